@@ -1,0 +1,7 @@
+namespace Highscores
+{
+    /// <summary>
+    /// Raised when the table changes, passing the component and its current top score.
+    /// </summary>
+    public delegate void HighscoresChanged(HighscoreComponent sender, Highscore highestScore);
+}
