@@ -92,6 +92,11 @@ namespace Framework
 			return mItems[index];
 		}
 
+		public T this[int index]
+		{
+			get { return Get(index); }
+		}
+
 		////////////////////////////////////////////////////////////////////////////////
 
 		public T GetLast()

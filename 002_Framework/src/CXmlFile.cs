@@ -13,7 +13,7 @@ namespace Framework
         protected CXmlFile(string fileName)
         {
             // The path is relative to the title's install folder.
-            string file = Path.Combine(StorageContainer.TitleLocation, fileName);
+            string file = Path.Combine(StorageContainer.TitleLocation, fileName.Replace('\\', Path.DirectorySeparatorChar));
             mReader = new XmlTextReader(file);
             // A null resolver stops the reader from fetching external DTDs or entities.
             mReader.XmlResolver = null;

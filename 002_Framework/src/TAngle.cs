@@ -8,7 +8,7 @@ namespace Framework
     {
         private float mDegrees;
 
-        public TAngle(float angle, bool degrees)
+        public TAngle(float angle, bool degrees = true)
         {
             mDegrees = 0;
 
@@ -36,7 +36,7 @@ namespace Framework
             return positive == false && mDegrees >= 180 ? mDegrees - 360 : mDegrees;
         }
 
-        public float ToRadians(bool positive)
+        public float ToRadians(bool positive = true)
         {
             return CMathUtils.Deg2Rad(ToDegrees(positive));
         }

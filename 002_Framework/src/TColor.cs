@@ -62,7 +62,7 @@ namespace Framework
 		}
 
 		//---------------------------------------------------------------------------------------------------------------------
-		public TColor(Microsoft.Xna.Framework.Graphics.Color xnaColor)
+		public TColor(Microsoft.Xna.Framework.Color xnaColor)
 		{
 			Vector4 _color = xnaColor.ToVector4();
 			mRed = _color.X;
@@ -99,9 +99,9 @@ namespace Framework
 		public byte GetAlphaAsByte(){ return (byte)(mAlpha * 255.0f); }
 
 		//---------------------------------------------------------------------------------------------------------------------
-		public Microsoft.Xna.Framework.Graphics.Color ToXnaColor()
+		public Microsoft.Xna.Framework.Color ToXnaColor()
 		{
-			return new Microsoft.Xna.Framework.Graphics.Color(mRed, mGreen, mBlue, mAlpha);
+			return new Microsoft.Xna.Framework.Color(mRed, mGreen, mBlue, mAlpha);
 		}
 
 		//---------------------------------------------------------------------------------------------------------------------
