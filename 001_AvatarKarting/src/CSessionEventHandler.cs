@@ -18,6 +18,15 @@ public class CSessionEventHandler : ISessionEventHandler
 
     private static CSessionEventHandler mInstance;
 
+    /// <summary>
+    /// Race start codes: a guest tells the host it is ready to start, the host starts the countdown.
+    /// </summary>
+    public static class EMsgCode
+    {
+        public const int START = (int)EMessage.READY_TO_RACE;
+        public const int COUNTDOWN = (int)EMessage.BEGIN_COUNTDOWN;
+    }
+
     public CSessionEventHandler()
     {
         // The latest constructed instance becomes the one returned by Global().
