@@ -19,6 +19,15 @@ namespace Framework.Input
             /// </summary>
             PUSH,               // Button was pushed, this action is continious without requireing to "let go"
             DISCONNECT,         // Disconnect
+
+            // The names the game registers its actions with
+            BUTTON_PRESS = PRESS,
+            BUTTON_RELEASE = RELEASE,
+            BUTTON_HOLD = HOLD,
+            STATE = HOLD,       // Fires every frame the button or key is down
+            ANALOG = PUSH,      // Fills in the stick or trigger values
+            ANALOG_AXIS = PUSH,
+            MOUSE_MOVE = MOVE,
         }
 
         // The different groups that an action can belong to
@@ -34,6 +43,15 @@ namespace Framework.Input
             /// Count marker, not a real group; groups are created for every value below it.
             /// </summary>
             MAX,
+
+            // The names the game uses for the groups above
+            GENERAL = GUI,      // The menus of the first reader, enabled once at start
+            MENUS = GUI,
+            CAR_MENU = GUI,     // Moved to the second reader while its car setup window is open
+            RACE = PLAYER,      // The driving controls
+            INGAME = PLAYER,
+            DRIVER = PLAYER,
+            CAMERA = CHASECAM,
         }
 
         // The delegate to call when the action takes place
