@@ -82,6 +82,13 @@ namespace Framework.Audio {
 			return null;
 		}
 
+		// A filtered source, heard by the first listener.
+		public static CSource CreateSoundSource(string sampleName, CSource.EFilter filter, bool fake3d) {
+			CSource source = CreateSoundSource(sampleName, 0, fake3d);
+			if(source != null) source.SetFilter(filter);
+			return source;
+		}
+
 		public static void DestroySoundSource(ref CSource source) {
 			if(!source.IsStopped()) source.Stop();
 			mSources.Remove(source);

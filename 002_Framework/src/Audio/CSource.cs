@@ -1,3 +1,5 @@
+using System;
+using System.Reflection;
 using Microsoft.Xna.Framework.Audio;
 
 
@@ -8,6 +10,19 @@ namespace Framework.Audio
     /// </summary>
     public class CSource
     {
+        /// <summary>
+        /// Filters the sound can be heard through
+        /// </summary>
+        public enum EFilter
+        {
+            PULSE_MID,      // Band-pass around the middle frequencies
+        }
+
+        /// <summary>
+        /// The filter set by SetFilter, if any
+        /// </summary>
+        private EFilter? mFilter;
+
         /// <summary>
         /// Sound effect buffer
         /// </summary>
@@ -83,6 +98,7 @@ namespace Framework.Audio
                 // The instance is created lazily and reused by every later Play.
                 mSoundInstance = mSample.CreateInstance();
                 mSoundInstance.IsLooped = mSample.GetLoop();
+                ApplyFilter();
             }
             mSoundInstance.Volume = mSample.GetVolume() * mVolume;
             mSoundInstance.Play();
@@ -107,6 +123,7 @@ namespace Framework.Audio
                 {
                     mSoundInstance = mSample.CreateInstance();
                     mSoundInstance.IsLooped = mSample.GetLoop();
+                    ApplyFilter();
                 }
                 // In fake 3D mode volume is set by Apply3d from distance, so it is not set here.
                 if (!mFake3d)
@@ -219,6 +236,28 @@ namespace Framework.Audio
             // first call it is measured from the zero position of a new emitter.
             mEmitter.Velocity = position.ToXnaVector3() - mEmitter.Position;
             mEmitter.Position = position.ToXnaVector3();
+        }
+
+        /// <summary>
+        /// Set the filter the source is heard through
+        /// </summary>
+        internal void SetFilter(EFilter filter)
+        {
+            mFilter = filter;
+        }
+
+        /// <summary>
+        /// XNA's SoundEffectInstance has no public filter; MonoGame's band-pass (XACT's: mode, Q,
+        /// frequency) is internal
+        /// </summary>
+        private void ApplyFilter()
+        {
+            if (mFilter == EFilter.PULSE_MID)
+            {
+                Type mode = typeof(SoundEffectInstance).Assembly.GetType("Microsoft.Xna.Framework.Audio.FilterMode");
+                MethodInfo setFilter = typeof(SoundEffectInstance).GetMethod("PlatformSetFilter", BindingFlags.Instance | BindingFlags.NonPublic);
+                setFilter.Invoke(mSoundInstance, new object[] { Enum.Parse(mode, "BandPass"), 1.0f, 1000.0f });
+            }
         }
 
         ///<summary>
