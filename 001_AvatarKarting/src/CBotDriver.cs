@@ -143,7 +143,7 @@ public class CBotDriver : CDriver
         }
         else
         {
-            mGuide.SetLane(TimeToMakeMistake() ? CBotGuide.ELane.OUTSIDE : CBotGuide.ELane.INSIDE);
+            mGuide.SetLane(TimeToMakeMistake() ? CBotGuide.ELane.OVERTAKING : CBotGuide.ELane.BEST);
         }
     }
 

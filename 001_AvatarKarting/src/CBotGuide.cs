@@ -1,6 +1,7 @@
 using Microsoft.Xna.Framework;
 using Framework;
 using Framework.Gfx;
+using AvatarKarting;
 
 
 /// <summary>

@@ -63,7 +63,7 @@ public static class CCameraManager
 				CChaseCamera.EViewport vp = CChaseCamera.EViewport.FULLSCREEN;
 				if( splitScreen )
 				{
-					vp = (i==0)?  CChaseCamera.EViewport.TOP : CChaseCamera.EViewport.BOTTOM;
+					vp = (i==0)?  CChaseCamera.EViewport.TOPHALF : CChaseCamera.EViewport.BOTTOMHALF;
 				}
                 record = db.GetRecord("ChaseNear");
                 // Ids interleave by player: for player 0 the near, far and front cameras get 1, 3

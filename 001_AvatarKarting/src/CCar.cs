@@ -120,7 +120,7 @@ public class CCar : CEntity
         if (param.mPhysics)
         {
             CBody.TParams param2;
-            param2.mShape = CBody.EShape.OrientedBox;
+            param2.mShape = CBody.EShape.CAR;
             param2.mSize = new TVector3(param.mData.mWidth, param.mData.mHeight, param.mData.mLength);
             param2.mPivotOffset = param.mData.mPivotOffset;
             // Mass stays at 1 for every car, so engine and brake force values act directly as
@@ -890,7 +890,7 @@ public class CCar : CEntity
             mTraction = 1.0f - CMathUtils.Clamp(mLinearVelocity / 70.0f, 0.0f, 0.5f);
             
             // apply drag based on terrain type
-            Microsoft.Xna.Framework.Graphics.Color colStrip4 = mParams.mTerrain.GetBlendMapColorAtPoint(carPos);
+            Microsoft.Xna.Framework.Color colStrip4 = mParams.mTerrain.GetBlendMapColorAtPoint(carPos);
             if ( colStrip4.R > colStrip4.G && colStrip4.R > colStrip4.B )
             {
                 // gravel road

@@ -1,7 +1,5 @@
 using Framework;
-using Framework.Ai;
 using Framework.Logic;
-using Framework.Sfx;
 using Framework.Online;
 using Microsoft.Xna.Framework.Graphics;
 

@@ -6,6 +6,7 @@ using Framework.Input;
 using Framework.Gfx;
 using Framework.Gui;
 using Framework.Online;
+using AvatarKarting;
  
 /// <summary>
 /// Both players use this class. Only the window named "CarSetupWindow" is the primary player and

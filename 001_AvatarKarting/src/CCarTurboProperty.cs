@@ -2,7 +2,6 @@ using System.Linq;
 
 using Framework;
 using Framework.Logic;
-using Framework.Debug;
 
 /// <summary>
 /// Turbo charge runs from 0 to 1; it fills while the turbo is inactive and drains while it is

@@ -8,6 +8,7 @@
 
 using Framework;
 using Framework.Gfx;
+using AvatarKarting;
 #endregion
 
 /// <summary>
@@ -66,7 +67,7 @@ public class CCurveIndicator
       else
       {
         // Enable the next sprite for this section once we reach the halfway point
-        if (nextsectionIndex != mLastSectionIndex && nextSectionType != CTrackGuide.ESectionType.eStraight && sectorDistance > sectorLength * 0.5f)
+        if (nextsectionIndex != mLastSectionIndex && nextSectionType != CTrackGuide.ESectionType.STRAIGHT && sectorDistance > sectorLength * 0.5f)
         {
           mCurrentSprite = mSprites[(int)nextSectionType - 1];
           mCurrentSprite.Enable(true);

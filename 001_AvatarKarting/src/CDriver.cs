@@ -3,6 +3,7 @@ using Framework;
 using Framework.Gfx;
 using Framework.Gui;
 using Framework.Logic;
+using AvatarKarting;
 
 /// <summary>
 /// Base for every kart driver: owns lap counting, lap and split times, minimap icon placement and

@@ -4,7 +4,6 @@ using Microsoft.Xna.Framework.Content;
 
 using Framework;
 using Framework.Gfx;
-using Framework.Core2D;
 using Framework.Input;
 using Framework.Logic;
 

@@ -7,7 +7,6 @@ using System;
 using Microsoft.Xna.Framework.Graphics;
 using Framework;
 using Framework.Input;
-using Framework.Math;
 using Framework.Audio;
 
 ////////////////////////////////////////////////////////////////////////////////////////

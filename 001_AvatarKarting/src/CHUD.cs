@@ -6,6 +6,7 @@
 
 #region Using Statements
 using System.Text;
+using AvatarKarting;
 #endregion
 
 /// <summary>

@@ -5,6 +5,7 @@ using Framework.Gfx;
 using Framework.Gui;
 using Framework.Input;
 using Framework.Online;
+using AvatarKarting;
 
 /// <summary>
 /// Drives the local player's car from input, keeps its HUD current, watches for wrong-way driving

@@ -5,6 +5,7 @@ using Framework.Gui;
 using Framework.Logic;
 using Framework.Gfx;
 using Microsoft.Xna.Framework;
+using CEngine = Framework.Gfx.CEngine;
 
 /// <summary>
 /// Shows a tip and a spinning icon, opens the race window after two updates, and closes once the

@@ -1,5 +1,6 @@
 using Framework;
 using Framework.Online;
+using AvatarKarting;
 
 public class CMessageFactory : IMessageFactory
 {

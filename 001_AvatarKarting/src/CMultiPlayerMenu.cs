@@ -11,7 +11,6 @@ using Microsoft.Xna.Framework.GamerServices;
 using Framework;
 using Framework.Gui;
 using Framework.Gfx;
-using Framework.Scene;
 using Framework.Input;
 using Framework.Online;
 

@@ -7,14 +7,8 @@ using Microsoft.Xna.Framework.Net;
 using Microsoft.Xna.Framework.Storage;
 using Framework;
 using Framework.Gfx;
-using Framework.Profile;
 using Framework.Gui;
 using Framework.Logic;
-using Framework.Mission;
-using Framework.Physics;
-using Framework.Sfx;
-using Framework.Ai;
-using Framework.Net;
 using Microsoft.Xna.Framework.GamerServices;
 using Framework.Online;
 

@@ -2,6 +2,7 @@ using Framework;
 using Framework.Logic;
 using Framework.Online;
 using Framework.Phys;
+using AvatarKarting;
 
 /// <summary>
 /// Race variant for networked sessions: places every session player on the grid and syncs the start

@@ -10,7 +10,6 @@ using Microsoft.Xna.Framework.Graphics;
 
 using Framework.Gfx;
 using Framework.Gui;
-using Framework.Data;
 using Framework.Online;
 using Framework.Audio;
 using Framework;

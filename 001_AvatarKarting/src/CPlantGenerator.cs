@@ -8,7 +8,6 @@ using Microsoft.Xna.Framework.Storage;
 using Framework;
 using Framework.Gfx;
 using Framework.Logic;
-using Framework.Profile;
 
 public static class CPlantGenerator
 {

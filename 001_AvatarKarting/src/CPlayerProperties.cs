@@ -4,7 +4,7 @@ using Framework;
 using Framework.Audio;
 using Framework.Gui;
 using Framework.Online;
-using Framework.Stream;
+using AvatarKarting;
 
 /// <summary>
 /// Per-player state kept from messages that player sends; attached to each remote player when they

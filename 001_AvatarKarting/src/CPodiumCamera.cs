@@ -6,7 +6,6 @@ using Microsoft.Xna.Framework.Storage;
 using Framework;
 using Framework.Gfx;
 using Framework.Logic;
-using Framework.Profile;
 
 public class CPodiumCamera : CEntity
 {

@@ -11,6 +11,7 @@ using Framework.Phys;
 using Framework.Logic;
 using Framework.Input;
 using Framework.Audio;
+using AvatarKarting;
 
 //-------------------------------------------------------------------------------------------------
 // Name:	CRace
@@ -109,7 +110,7 @@ public class CRace
 	private void InitSplines()
 	{
 		// Get spline
-		string path = Path.Combine(StorageContainer.TitleLocation, mParams.mTrackData.mSplineFileName);
+		string path = Path.Combine(StorageContainer.TitleLocation, mParams.mTrackData.mSplineFileName.Replace('\\', Path.DirectorySeparatorChar));
 		mSplineList = CBezierSplineLoader.LoadSVG(path);
 
 		// Scale splines to match terrain dimensions
@@ -119,7 +120,7 @@ public class CRace
 		}
 
 		// Get spline
-		path = Path.Combine(StorageContainer.TitleLocation, mParams.mTrackData.mElevationFileName);
+		path = Path.Combine(StorageContainer.TitleLocation, mParams.mTrackData.mElevationFileName.Replace('\\', Path.DirectorySeparatorChar));
 		// Only the first spline of the elevation file is used.
 		mElevationSpline = CBezierSplineLoader.LoadSVG(path)[0];
 

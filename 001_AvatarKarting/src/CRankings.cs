@@ -1,6 +1,5 @@
 using System;
 using Framework;
-using Framework.Profile;
 using System.IO;
 using Microsoft.Xna.Framework.Storage;
 

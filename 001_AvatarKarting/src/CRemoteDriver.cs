@@ -1,6 +1,5 @@
 using Framework;
 using Framework.Gfx;
-using Framework.Hid;
 using Framework.Online;
 
 using Microsoft.Xna.Framework;

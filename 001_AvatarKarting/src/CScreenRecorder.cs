@@ -7,12 +7,7 @@ using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Net;
 using Microsoft.Xna.Framework.Storage;
 using Framework;
-using Framework.Collision;
-using Framework.States;
 using Framework.Online;
-using Framework.Graphics;
-using Framework.Tasks;
-using Framework.Utility;
 
 public class CScreenRecorder : GameComponent
 {

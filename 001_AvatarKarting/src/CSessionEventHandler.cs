@@ -3,6 +3,7 @@ using Framework;
 using Framework.Audio;
 using Framework.Gui;
 using Framework.Online;
+using AvatarKarting;
 
 /// <summary>
 /// Handles session events and shows queued join/leave notices one at a time, each for

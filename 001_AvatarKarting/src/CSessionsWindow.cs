@@ -5,6 +5,7 @@ using Framework.Input;
 using Framework.Online;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.GamerServices;
+using CEngine = Framework.Gfx.CEngine;
 
 /// <summary>
 /// Lists found sessions eight per page, with buttons Line0 to Line7 mapped to sessions on the
@@ -57,7 +58,7 @@ public class CSessionsWindow : CWindow
         SetAcceptCallback("Line7", OnJoinSession7);
 
         // Joining and creating are blocked until this search completes.
-        CSession.Global().BeginSessionSearch(mLiveSession, CSession.EPurpose.XBOX_ADVERTISING_PARTY);
+        CSession.Global().BeginSessionSearch(mLiveSession, CSession.EPurpose.PLAY);
         mInactiveCounter = 0;
         mCurrentPage = 0;
         mSearching = true;
@@ -189,7 +190,7 @@ public class CSessionsWindow : CWindow
         if (!mSearching)
         {
             ShowButtons(false);
-            CSession.Global().BeginSessionSearch(mLiveSession, CSession.EPurpose.XBOX_ADVERTISING_PARTY);
+            CSession.Global().BeginSessionSearch(mLiveSession, CSession.EPurpose.PLAY);
             mCurrentPage = 0;
             mSearching = true;
             FillSessionsList(false);
@@ -209,7 +210,7 @@ public class CSessionsWindow : CWindow
             createParams.mPacketLoss = 0.0f;
             
             createParams.mAllowHostMigration = false;
-            createParams.mPurpose = CSession.EPurpose.XBOX_ADVERTISING_PARTY;
+            createParams.mPurpose = CSession.EPurpose.PLAY;
             CSession.Global().SetEventHandler(CSessionEventHandler.Global());
             CSession.Global().SetCreationParams(createParams);
             CWindowManager.OpenWindow("CreatingSessionWindow");

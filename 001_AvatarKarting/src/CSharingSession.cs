@@ -8,12 +8,7 @@ using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Net;
 using Microsoft.Xna.Framework.Storage;
 using Framework;
-using Framework.Collision;
-using Framework.States;
 using Framework.Online;
-using Framework.Graphics;
-using Framework.Tasks;
-using Framework.Utility;
 
 public class CSharingSession : GameComponent, ISessionEventHandler, IMessageReceiver
 {
@@ -95,7 +90,7 @@ public class CSharingSession : GameComponent, ISessionEventHandler, IMessageRece
         create_params.mLatency						= new TTime(0);
         create_params.mPacketLoss					= 0.0f;
         create_params.mAllowHostMigration			= true;
-        create_params.mPurpose						= CSession.EPurpose.PURPOSE_MULTIPLAYER;
+        create_params.mPurpose						= CSession.EPurpose.SHARE;
         CSession.Global().SetCreationParams(create_params);
 
         CSession.Global().CreateAsync();
@@ -111,7 +106,7 @@ public class CSharingSession : GameComponent, ISessionEventHandler, IMessageRece
         {
             if ((!mLiveSession) || ((CProfileManager.Global().CanGetProfile()) && (CProfileManager.Global().GetProfile().OnlineAllowed())))
             {
-                CSession.Global().BeginSessionSearch(mLiveSession, CSession.EPurpose.PURPOSE_MULTIPLAYER);
+                CSession.Global().BeginSessionSearch(mLiveSession, CSession.EPurpose.SHARE);
             }
             else
             {

@@ -5,6 +5,7 @@ using Framework.Input;
 using Framework.Gui;
 using Framework.Audio;
 using Microsoft.Xna.Framework;
+using CEngine = Framework.Gfx.CEngine;
 
 public class CSinglePlayerMenu : CWindow
 {

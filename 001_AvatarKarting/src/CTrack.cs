@@ -2,6 +2,7 @@ using System;
 
 using Framework;
 using Framework.Gfx;
+using AvatarKarting;
 
 public class CTrack
 {

@@ -1,5 +1,6 @@
 using System;
 using Microsoft.Xna.Framework;
+using AvatarKarting;
 
 /// <summary>
 /// The main class.

@@ -361,7 +361,7 @@ namespace AvatarKarting
             }
             else
             {
-                COnlineChampionshipWindow.SetChampionshipLength( mSelectedGameMode == 1 ? CChampionship.ELength.SHORT : CChampionship.ELength.LONG );
+                COnlineChampionshipWindow.SetChampionshipLength( mSelectedGameMode == 1 ? CChampionship.ELength.SHORT : CChampionship.ELength.FULL );
                 CWindowManager.OpenWindow( "OnlineChampionshipWindow" );
             }
 

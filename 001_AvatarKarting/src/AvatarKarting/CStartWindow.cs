@@ -143,7 +143,7 @@ namespace AvatarKarting
 
         private void OnProceedWithoutSavingResult( CDialog.EResult res )
         {
-            if ( res == CDialog.EResult.YES )
+            if ( res == CDialog.EResult.BUTTON1 )
             {
                 if ( CProfileManager.Global().CanGetProfile() )
                 {
