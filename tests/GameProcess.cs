@@ -63,6 +63,9 @@ public static class GameProcess
         info.RedirectStandardError = true;
         info.Environment["XDG_DATA_HOME"] = dataFolder ?? NewDataFolder();
         if (!info.Environment.ContainsKey("ALSOFT_DRIVERS")) info.Environment["ALSOFT_DRIVERS"] = "null";
+        // Mesa's GLX crashes when a process opens a second game window (the crash screen does):
+        // SDL's EGL path doesn't.
+        info.Environment["SDL_VIDEO_X11_FORCE_EGL"] = "1";
         using (Process child = Process.Start(info))
         {
             System.Threading.Tasks.Task<string> err = child.StandardError.ReadToEndAsync();
