@@ -1,9 +1,6 @@
-using Framework.Core.Parse;
 using Microsoft.Xna.Framework;
 using Framework.Input;
 using Framework.Gfx;
-using Framework.Core;
-using Framework.Core.Resource;
 
 namespace Framework.Logic
 {

@@ -1,6 +1,5 @@
 namespace Framework.Logic
 {
-	using Framework.Math;
 
 	/// <summary>
 	/// Registry of entities keyed by their id, updated once per frame. Init must run first.
