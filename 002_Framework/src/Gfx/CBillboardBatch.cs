@@ -62,14 +62,14 @@ namespace Framework.Gfx
         // is a hard limit.
         int numVerts = maxBillboards * mNumVertsPerBillboard;
         mVertices = new VertexPositionNormalTexture[numVerts];
-        mVertexDeclaration = new VertexDeclaration(CEngine.GetDevice(),
+        mVertexDeclaration = new VertexDeclaration(
             VertexPositionNormalTexture.VertexElements);
 
         // Create the vertex buffer to feed billboard vertices to the GPU.
         if (dynamic)
         {
             mDynamicVertexBuffer = new DynamicVertexBuffer(CEngine.GetDevice(),
-                VertexPositionNormalTexture.SizeInBytes * numVerts, BufferUsage.WriteOnly);
+                mVertexDeclaration, numVerts, BufferUsage.WriteOnly);
             // Both fields refer to the same GPU buffer, and Release() drops both.
             mVertexBuffer = mDynamicVertexBuffer;
         }
@@ -77,7 +77,7 @@ namespace Framework.Gfx
         {
             mDynamicVertexBuffer = null;
             mVertexBuffer = new VertexBuffer(CEngine.GetDevice(),
-                VertexPositionNormalTexture.SizeInBytes * numVerts, BufferUsage.WriteOnly);
+                mVertexDeclaration, numVerts, BufferUsage.WriteOnly);
         }
 
         mMaxBillboards = maxBillboards;

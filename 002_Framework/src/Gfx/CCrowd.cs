@@ -94,7 +94,7 @@ namespace Framework.Gfx
 			int totalBillboards = points.Size();
 
 			// Create and setup billboard batch
-			CBillboardBatch batch = new CBillboardBatch(CEngine.CreateShader(param.mShaderName), false, totalBillboards, param.mTextureName);
+			CBillboardBatch batch = new CBillboardBatch(CEngine.CreateShader(param.mShaderName) ?? new CDefaultShader(), false, totalBillboards, param.mTextureName);
 
 			// Randomly mix up points so that sprites are uniformly spaced on the floor
 			points.Shuffle(new System.Random());

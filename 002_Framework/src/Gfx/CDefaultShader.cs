@@ -10,7 +10,7 @@ namespace Framework.Gfx
     {
         internal CDefaultShader()
         {
-            mBasic = new BasicEffect(CEngine.GetDevice(), null);
+            mBasic = new BasicEffect(CEngine.GetDevice());
         }
 
         internal CDefaultShader(BasicEffect basic)

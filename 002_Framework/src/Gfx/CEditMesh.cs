@@ -29,8 +29,8 @@ namespace Framework.Gfx {
 			mPrimCount = indexCount > 0 ? (indexCount / 3) : (vertexCount - 2);
 			mWorldSpaceVertices = worldSpaceVertices;
 			
-			mVertexDeclaration = new VertexDeclaration(CEngine.GetDevice(), vertexElements);
-			mVertexBuffer = new VertexBuffer(CEngine.GetDevice(), vertexSize * vertexCount, BufferUsage.WriteOnly);
+			mVertexDeclaration = new VertexDeclaration(vertexSize, vertexElements);
+			mVertexBuffer = new VertexBuffer(CEngine.GetDevice(), mVertexDeclaration, vertexCount, BufferUsage.WriteOnly);
 
 			if(mIndexCount > 0) {
 				int maxIndexValue = vertexCount - 1;

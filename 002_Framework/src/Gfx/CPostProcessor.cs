@@ -43,8 +43,7 @@ namespace Framework.Gfx
                 batch.Begin(SpriteBlendMode.None, SpriteSortMode.Deferred, SaveStateMode.SaveState);
 
                 // Clamping stops edge pixels from sampling wrapped texels on the far side.
-                device.SamplerStates[0].AddressU = TextureAddressMode.Clamp;
-                device.SamplerStates[0].AddressV = TextureAddressMode.Clamp;
+                device.SamplerStates[0] = SamplerState.LinearClamp;
 
                 if (mShader != null)
                 {
@@ -54,8 +53,7 @@ namespace Framework.Gfx
                         if (texture2 != null)
                         {
                             device.Textures[1] = texture2;
-                            device.SamplerStates[1].AddressU = TextureAddressMode.Clamp;
-                            device.SamplerStates[1].AddressV = TextureAddressMode.Clamp;
+                            device.SamplerStates[1] = SamplerState.LinearClamp;
 
                         }
                     }

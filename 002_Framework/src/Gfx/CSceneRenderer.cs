@@ -1,6 +1,5 @@
 namespace Framework.Gfx
 {
-	using Framework.Math;
 	using Microsoft.Xna.Framework.Graphics;
 	using Microsoft.Xna.Framework;
 

@@ -1,7 +1,6 @@
 namespace Framework.Gfx
 {
 	using System.Text;
-	using Framework.Math;
 	using Microsoft.Xna.Framework.Graphics;
 	using Microsoft.Xna.Framework;
     using Framework.Gui;
