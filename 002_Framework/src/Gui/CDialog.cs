@@ -4,7 +4,6 @@ using System.Linq;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.GamerServices;
 
-using Framework.Core;
 using Framework.Gfx;
 
 namespace Framework.Gui
