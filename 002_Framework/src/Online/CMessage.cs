@@ -77,6 +77,27 @@ namespace Framework.Online
         {
         }
 
+        /// <summary>
+        /// Decodes a whole packet the way CSession receives one: the header, then the message the
+        /// session's factory makes for that code, unpacked. Null for a code the factory doesn't know.
+        /// </summary>
+        public static CMessage CreateFromByteArray( byte[] data )
+        {
+            PacketReader reader = Reader();
+            reader.BaseStream.SetLength( 0 );
+            reader.BaseStream.Write( data, 0, data.Length );
+            reader.BaseStream.Position = 0;
+
+            int code = reader.ReadInt32();
+            reader.ReadBoolean();
+            CMessage msg = CSession.Global().GetMessageFactory().CreateMessage( code, false, false, false );
+            if ( msg != null )
+            {
+                msg.Unpack();
+            }
+            return msg;
+        }
+
         #region Packing
 
         static PacketWriter Writer()

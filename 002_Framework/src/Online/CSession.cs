@@ -807,6 +807,11 @@ namespace Framework.Online
       return mPacketWriter;
     }
 
+    internal IMessageFactory GetMessageFactory()
+    {
+      return mMessageFactory;
+    }
+
     //--------------------------------------------------------------/
     // Invitations
     //--------------------------------------------------------------/
