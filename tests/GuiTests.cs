@@ -1,5 +1,8 @@
+using System;
 using System.Collections;
 using System.IO;
+using System.Linq;
+using System.Threading;
 using Framework;
 using Framework.Gui;
 using Framework.Input;
@@ -81,6 +84,45 @@ public class GuiTests
                 Assert.Equal(CWindow.EState.CLOSED, window.GetState());
             }
             CScript.Play(new CGuiGame(), Steps());
+        });
+    }
+
+    [Fact]
+    public void SoundNamedInSoundsXmlPlaysThroughTheAudioEngine()
+    {
+        // OpenAL Soft in the game process mixes into a wave file, as the game's sound would reach
+        // a speaker.
+        string wav = Path.GetTempFileName();
+        string conf = Path.GetTempFileName();
+        File.WriteAllText(conf, "[general]\ndrivers = wave\n[wave]\nfile = " + wav + "\n");
+        Environment.SetEnvironmentVariable("ALSOFT_DRIVERS", "wave");
+        Environment.SetEnvironmentVariable("ALSOFT_CONF", conf);
+        try
+        {
+            PlaySounds();
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("ALSOFT_DRIVERS", null);
+            Environment.SetEnvironmentVariable("ALSOFT_CONF", null);
+        }
+        byte[] data = File.ReadAllBytes(wav);
+        int samples = data.AsSpan().IndexOf("data"u8) + 8;
+        Assert.Contains(data.Skip(samples), b => b != 0);
+    }
+
+    public void PlaySounds()
+    {
+        GameProcess.Run(() =>
+        {
+            var content = new Microsoft.Xna.Framework.Content.ContentManager(new GameServiceContainer(), "Content");
+            Framework.Audio.CEngine.Init(content, 2, 2.0f);
+            Framework.Audio.CEngine.LoadSampleDictionary("Content\\sounds\\sounds.xml");
+            Framework.Audio.CEngine.PlaySound("menu_enter");
+            Framework.Audio.CSource crowd = Framework.Audio.CEngine.CreateSoundSource("crowd", Framework.Audio.CSource.EFilter.PULSE_MID, true);
+            crowd.Play();
+            Thread.Sleep(500);
+            Assert.True(crowd.IsPlaying());
         });
     }
 }
