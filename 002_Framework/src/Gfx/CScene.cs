@@ -57,12 +57,12 @@ namespace Framework.Gfx {
 		// render target
 
 		/// <summary>
-		/// FLOAT targets hold half floats per channel. Antialiasing takes 4 samples.
+		/// FLOAT targets hold half floats per channel. They are not multisampled even when
+		/// antialiased: MonoGame's multisampled targets come out empty on this platform's GL.
 		/// </summary>
 		public void SetRenderTarget(TRenderTargetParams param) {
 			mRenderTarget = new RenderTarget2D(CEngine.GetDevice(), param.mWidth, param.mHeight, false,
-				SurfaceFormat.HalfVector4, param.mUseDepthBuffer ? DepthFormat.Depth24Stencil8 : DepthFormat.None,
-				param.mAntiAlias ? 4 : 0, RenderTargetUsage.DiscardContents);
+				SurfaceFormat.HalfVector4, param.mUseDepthBuffer ? DepthFormat.Depth24Stencil8 : DepthFormat.None);
 			mClearColor = param.mClearColor;
 		}
 
