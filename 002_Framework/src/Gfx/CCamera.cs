@@ -29,6 +29,7 @@ namespace Framework.Gfx {
 		TVector3 mTarget;
 		CScene mScene;
 		Rectangle mViewport;
+		BoundingFrustum mFrustum;
 
 		/// <summary>
 		/// The aspect ratio starts as the screen's; the viewport as the whole target of the scene.
@@ -43,6 +44,7 @@ namespace Framework.Gfx {
 			mTarget = new TVector3(0.0f, 0.0f, 1.0f);
 			mScene = scene;
 			mViewport = Rectangle.Empty;
+			mFrustum = new BoundingFrustum(Matrix.Identity);
 		}
 
 		public int GetId() { return mId; }
@@ -112,8 +114,12 @@ namespace Framework.Gfx {
 			return Matrix.CreatePerspectiveFieldOfView(fov, mAspectRatio, mNear, mFar);
 		}
 
+		/// <summary>
+		/// One frustum per camera, moved with it: every node of the scene is tested against it.
+		/// </summary>
 		BoundingFrustum GetFrustum() {
-			return new BoundingFrustum(GetViewMatrix() * GetProjectionMatrix());
+			mFrustum.Matrix = GetViewMatrix() * GetProjectionMatrix();
+			return mFrustum;
 		}
 
 		public bool BoundingSphereInFrustum(BoundingSphere sphere) { return GetFrustum().Intersects(sphere); }
