@@ -385,7 +385,7 @@ public class CRace
 		else if (mParams.SplitScreen() && !primary)
 		{
 			// In split screen mode all the locally connected profiles are available.
-            CPlayerIndex playerIndex = CReader.Second().GetCurrentPlayerIndex();
+            PlayerIndex playerIndex = CReader.Second().GetCurrentPlayerIndex();
             name = CProfileManager.Global().GetPlayerName(playerIndex, name);
 		}
 		else if (CProfileManager.Global().CanGetProfile())
