@@ -192,7 +192,7 @@ namespace Framework.Phys
 		//--------------------------------------------------------------------------------------------------------------
 		public TAngle3 GetRotation()
 		{
-			TAngle _angle = new TAngle(mBody.Rotation);
+			TAngle _angle = new TAngle(mBody.Rotation, false);
 			_angle.InvertClockwise();
 			return new TAngle3(_angle, TAngle.Zero(), TAngle.Zero());
 		}
@@ -263,7 +263,7 @@ namespace Framework.Phys
 		//--------------------------------------------------------------------------------------------------------------
 		public void SnapRotation(TAngle targetAngle, TTime elapsed)
 		{
-			TAngle _angle = new TAngle(mBody.Rotation);
+			TAngle _angle = new TAngle(mBody.Rotation, false);
 			_angle.InvertClockwise();
 
 			// The shortest distance avoids spinning the long way round at the wrap.
@@ -289,7 +289,7 @@ namespace Framework.Phys
 		//--------------------------------------------------------------------------------------------------------------
 		public TAngle GetAngularVelocity()
 		{
-			return new TAngle(mBody.AngularVelocity);
+			return new TAngle(mBody.AngularVelocity, false);
 		}
 
 		//--------------------------------------------------------------------------------------------------------------
@@ -355,7 +355,7 @@ namespace Framework.Phys
 			// The same clockwise flip as the constructor, so values from GetRotation round-trip.
 			mBody.Rotation = rotation.GetInvertedClockwise().ToRadians();
 			mBody.LinearVelocity = linearVelocity.ToXnaVector2XZ();
-			mBody.AngularVelocity = angularVelocity.ToRadians();
+			mBody.AngularVelocity = angularVelocity.ToRadians(false);
 		}
 	}
 }

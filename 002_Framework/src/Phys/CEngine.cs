@@ -85,10 +85,13 @@ namespace Framework.Phys
     {
         if (mThread != null)
         {
-            // The worker never exits on its own, so it has to be aborted; the signals are left as
-            // they are.
-            mThread.Abort();
+            // The worker wakes, finds mThread cleared and returns; with no signals left, a later
+            // update runs inline.
+            Thread thread = mThread;
             mThread = null;
+            mStartSignal.Set();
+            thread.Join();
+            mStartSignal = mEndSignal = null;
         }
     }
 
@@ -168,6 +171,8 @@ namespace Framework.Phys
         while (true)
         {
             mStartSignal.WaitOne();
+            if (mThread == null)
+                return;
             UpdateLoop();
             // Signals the main thread waiting in EndUpdate() that the results can be read.
             mEndSignal.Set();
