@@ -1,4 +1,3 @@
-#if GAME_JOINED // The message classes are game files: remove this line and the last when the game joins the build.
 using Framework;
 using Framework.Online;
 using AvatarKarting;
@@ -55,4 +54,3 @@ public class MessageTests
         Assert.Equal(board.BuildString(0, 1, false), gotBoard.BuildString(0, 1, false));
     }
 }
-#endif
