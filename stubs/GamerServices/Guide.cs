@@ -1,11 +1,13 @@
 // Stand-in for XNA 3.1's Microsoft.Xna.Framework.GamerServices.Guide (MonoGame has no
 // GamerServices namespace): the system screens over the game. The title is a trial (unpaid) and
 // the marketplace sells nothing; sign-in knows one local offline profile; the storage selector
-// picks this machine's data folder; a message box waits for the player's answer on the pad
-// (A: the focused button, D-pad up/down: move the focus, B: no answer). Nothing is drawn.
+// picks this machine's data folder (no device when it can't be made); a message box waits for the
+// player's answer on the pad (A: the focused button, D-pad up/down: move the focus, B: no
+// answer). Nothing is drawn.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using Microsoft.Xna.Framework.Input;
@@ -116,7 +118,16 @@ namespace Microsoft.Xna.Framework.GamerServices
         {
             CheckNotVisible();
             GuideAsyncResult result = new GuideAsyncResult(callback, state);
-            result.Complete(new StorageDevice(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create)));
+            StorageDevice device = null;
+            try
+            {
+                device = new StorageDevice(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create));
+            }
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+            {
+                // The data folder can't be made: no device, as when the player chooses none.
+            }
+            result.Complete(device);
             return result;
         }
 
