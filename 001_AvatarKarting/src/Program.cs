@@ -12,6 +12,11 @@ static class Program
     /// </summary>
     static void Main(string[] args)
     {
+        // The crash screen below is a second game: SDL unloads the GL library with the first game's
+        // window, while MonoGame keeps the addresses of a few GL functions from it, so the library
+        // is held for the whole run.
+        System.Runtime.InteropServices.NativeLibrary.TryLoad("libGL.so.1", out _);
+
         // With a debugger attached, exceptions are left uncaught so they break in the debugger.
         if( System.Diagnostics.Debugger.IsAttached)
         {
