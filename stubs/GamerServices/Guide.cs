@@ -2,7 +2,7 @@
 // GamerServices namespace): the system screens over the game. The title is a trial (unpaid) and
 // the marketplace sells nothing; sign-in knows one local offline profile; the storage selector
 // picks this machine's data folder; a message box waits for the player's answer on the pad
-// (A: the focused button, D-pad up/down: move the focus, B: no answer). Nothing is drawn.
+// (A: the focused button, D-pad up/down: move the focus, B: no answer); GuideScreen draws it.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -171,6 +171,19 @@ namespace Microsoft.Xna.Framework.GamerServices
         }
 
         /// <summary>
+        /// Closes the open message box with no answer.
+        /// </summary>
+        internal static void CloseMessageBox()
+        {
+            GuideMessageBox box = mMessageBox;
+            if (box != null)
+            {
+                mMessageBox = null;
+                box.Result.Complete(null);
+            }
+        }
+
+        /// <summary>
         /// Reads the open message box's pads and answers it on a fresh press.
         /// </summary>
         internal static void Update()
@@ -204,8 +217,7 @@ namespace Microsoft.Xna.Framework.GamerServices
                 }
                 if (state.IsButtonDown(Buttons.B) && previous.IsButtonUp(Buttons.B))
                 {
-                    mMessageBox = null;
-                    box.Result.Complete(null);
+                    CloseMessageBox();
                     return;
                 }
             }
