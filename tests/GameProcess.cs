@@ -21,19 +21,22 @@ public static class GameProcess
     public static int Main(string[] args)
     {
         sInChild = true;
+        int code = 0;
         try
         {
             Type type = typeof(GameProcess).Assembly.GetType(args[0], true);
             MethodInfo method = type.GetMethod(args[1]);
             method.Invoke(method.IsStatic ? null : Activator.CreateInstance(type), null);
             Console.WriteLine("GAMEPROCESS-OK");
-            return 0;
         }
         catch (Exception e)
         {
             Console.WriteLine((e is TargetInvocationException && e.InnerException != null) ? e.InnerException : e);
-            return 1;
+            code = 1;
         }
+        // A game that failed leaves its physics thread running: end the process anyway.
+        Environment.Exit(code);
+        return code;
     }
 
     public static string NewDataFolder()
