@@ -7,7 +7,9 @@ using Xunit;
 // thread), bodies made like CCar and CTrack, frames stepped like CRaceWindow.
 public class PhysTests : IDisposable
 {
-    public PhysTests() { CEngine.Init(new TTime(8), 2); }
+    // The engine starts with its end signal set, for the game's first EndUpdate of a frame;
+    // consumed here, each BeginUpdate/EndUpdate pair below is one whole pass.
+    public PhysTests() { CEngine.Init(new TTime(8), 2); CEngine.EndUpdate(); }
 
     // The crash path and Game1.EndRun may both stop the engine.
     public void Dispose() { CEngine.End(); CEngine.End(); }
