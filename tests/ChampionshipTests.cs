@@ -1,0 +1,122 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using AvatarKarting;
+using Framework;
+using Framework.Gui;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.GamerServices;
+using Xunit;
+
+public class ChampionshipTests
+{
+    static IEnumerable Choose(VirtualPad pad, string window, int downs)
+    {
+        yield return GameSteps.Opened(window);
+        for (int i = 0; i < downs; i++) yield return pad.Press(VirtualPad.DPAD_DOWN);
+        yield return pad.Press(VirtualPad.A);
+    }
+
+    static string Slot(string window, int i) => ((CLabel.TParams)typeof(CLabel).GetField("mParams", BindingFlags.NonPublic | BindingFlags.Instance)
+        .GetValue(CWindowManager.GetChildWindow(window, "Slot0" + i))).mTextLabel.ToString();
+
+    static CChampionship Short() => CChampionship.Create(CChampionship.EMode.SINGLE_PLAYER, CChampionship.ELength.SHORT, 0);
+
+    static TTime[] Times(params int[] ms) => Array.ConvertAll(ms, t => new TTime(t));
+
+    [Fact]
+    public void PointsAddUpTheStandingsSortTheLastEventStaysAndProgressIsSavedAndLoaded() => GameProcess.Run(() =>
+    {
+        // The profile and its storage device as the start screen selects them, and the data files.
+        Guide.ShowSignIn(1, false);
+        CProfileManager profiles = new CProfileManager(null);
+        profiles.SetTitleName("AvatarKarting");
+        profiles.SelectProfile(PlayerIndex.One);
+        while (!CProfileManager.Global().GetProfile().StorageDeviceSelectionCompleted()) { }
+        CDatabaseManager.Init(null);
+
+        CChampionship champ = Short();
+        // The human first, then the five drivers of category 0.
+        Assert.Equal(6, champ.GetNumDrivers());
+        Assert.True(champ.IsDriverHuman(0));
+        string me = champ.GetDriverName(0);
+        Assert.Equal(new[] { "Alex", "Bea", "Carl", "Dana", "Emil" }, new[] { 1, 2, 3, 4, 5 }.Select(champ.GetDriverName));
+        Assert.Equal("11", champ.GetCurrentTrackName());
+
+        // Points and times add up over the events; a name not in the championship is skipped.
+        champ.UpdateDriverResults(new[] { "Carl", me, "Alex", "Nobody" }, new[] { 10, 8, 7, 5 }, Times(60000, 61000, 60500, 59000));
+        champ.UpdateDriverResults(new[] { "Alex", "Carl", me }, new[] { 10, 8, 7 }, Times(50000, 52000, 53000));
+        champ.SortByPoints();
+        Assert.Equal(new[] { "Carl", "Alex", me }, new[] { 0, 1, 2 }.Select(champ.GetDriverName));
+        Assert.Equal(new[] { 18, 17, 15, 0 }, new[] { 0, 1, 2, 3 }.Select(champ.GetDriverPoints));
+        Assert.Equal(3, champ.GetHumanDriverPos());
+        // By total time the fastest comes first (the drivers with no time yet before all).
+        champ.SortByTime();
+        Assert.Equal(new[] { "Alex", "Carl", me }, new[] { 3, 4, 5 }.Select(champ.GetDriverName));
+        Assert.Equal(110500, champ.GetDriverTime(3).ToMilliseconds());
+
+        // The second event is the last: there is no move past it.
+        Assert.True(champ.MoveToNextEvent());
+        Assert.Equal("00", champ.GetCurrentTrackName());
+        Assert.False(champ.CanMoveToNextEvent());
+        Assert.False(champ.MoveToNextEvent());
+        Assert.Equal(1, champ.GetCurrentEvent());
+
+        // Saved, the same championship goes on at that event with the same standings; the other one starts afresh.
+        champ.SortByPoints();
+        Assert.True(champ.SaveProgress());
+        Assert.True(File.Exists(Path.Combine(Environment.GetEnvironmentVariable("XDG_DATA_HOME"), "AvatarKarting", me + "_ShortChampionship.sav")));
+        CChampionship loaded = Short();
+        Assert.Equal(1, loaded.GetCurrentEvent());
+        Assert.Equal(new[] { "Carl", "Alex", me }, new[] { 0, 1, 2 }.Select(loaded.GetDriverName));
+        Assert.Equal(new[] { 18, 17, 15 }, new[] { 0, 1, 2 }.Select(loaded.GetDriverPoints));
+        Assert.Equal(114000, loaded.GetDriverTime(2).ToMilliseconds());
+        Assert.True(loaded.IsDriverHuman(2) && !loaded.IsDriverHuman(0));
+        CChampionship full = CChampionship.Create(CChampionship.EMode.SINGLE_PLAYER, CChampionship.ELength.FULL, 0);
+        Assert.Equal(0, full.GetCurrentEvent());
+        Assert.Equal(0, full.GetDriverPoints(0));
+    });
+
+    [Fact]
+    public void ASavedChampionshipCanBeDiscardedAndQuittingFromThePreviewAsksFirst() => GameProcess.Run(() =>
+    {
+        Guide.IsTrialMode = false;
+        CScript.Play(new Game1(), DiscardAndQuit());
+    });
+
+    static IEnumerable DiscardAndQuit()
+    {
+        yield return 1;
+        VirtualPad pad = new VirtualPad();
+        yield return GameSteps.StartToMainMenu(pad);
+        CChampionship saved = Short();
+        saved.UpdateDriverResults(new[] { "Alex" }, new[] { 10 }, Times(60000));
+        saved.MoveToNextEvent();
+        saved.SaveProgress();
+
+        yield return Choose(pad, "MainMenu", 0);
+        yield return Choose(pad, "SinglePlayerMenu", 2);
+        yield return GameSteps.Opened("ContinueSavedGameDialog");
+        // B starts the championship again at its first event.
+        yield return pad.Press(VirtualPad.B);
+        yield return GameSteps.Closed("ContinueSavedGameDialog");
+        Assert.True(GameSteps.IsOpen("RacePreviewMenu"));
+        CChampionship champ = CRaceParams.Global().mChampionship;
+        Assert.Equal(0, champ.GetCurrentEvent());
+        Assert.Equal("Content\\tracks\\11.svg", CRaceParams.Global().mTrackData.mSplineFileName);
+        Assert.Equal(0, champ.GetDriverPoints(1));
+        // B in the preview asks; B stays, A quits to the single player menu.
+        yield return pad.Press(VirtualPad.B);
+        yield return GameSteps.Opened("QuitChampionshipDialog");
+        yield return pad.Press(VirtualPad.B);
+        yield return GameSteps.Closed("QuitChampionshipDialog");
+        Assert.True(GameSteps.IsOpen("RacePreviewMenu") && GameSteps.IsOpen("ChampionshipWindow"));
+        yield return pad.Press(VirtualPad.B);
+        yield return GameSteps.Opened("QuitChampionshipDialog");
+        yield return pad.Press(VirtualPad.A);
+        yield return GameSteps.Opened("SinglePlayerMenu");
+        Assert.False(GameSteps.IsOpen("RacePreviewMenu") || GameSteps.IsOpen("ChampionshipWindow"));
+    }
+}
