@@ -36,8 +36,8 @@ namespace Framework.Gfx {
 				int maxIndexValue = vertexCount - 1;
 				// 16-bit indices suffice while the highest vertex index fits in 65535; above that
 				// 32-bit indices are used.
-				Type indexType = maxIndexValue > 65535 ? typeof(int) : typeof(short);
-				mIndexBuffer = new IndexBuffer(CEngine.GetDevice(), indexType, indexCount, BufferUsage.WriteOnly);
+				IndexElementSize indexSize = maxIndexValue > 65535 ? IndexElementSize.ThirtyTwoBits : IndexElementSize.SixteenBits;
+				mIndexBuffer = new IndexBuffer(CEngine.GetDevice(), indexSize, indexCount, BufferUsage.WriteOnly);
 			}
 
 			mShader = new CDefaultShader();
