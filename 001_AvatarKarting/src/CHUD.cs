@@ -121,6 +121,7 @@ public class CHUD
     if (mGearLabel != null)
     {
       mGearLabel.ChangeText(mGearString);
+      mGearLabel.Hide(false);
     }
 
     mGear = 1;
@@ -584,6 +585,7 @@ public class CHUD
     if(mRankingLabel != null) mRankingLabel.Hide(true);
 
     if(mSpeedLabel != null) mSpeedLabel.Hide(true);
+    if(mGearLabel != null) mGearLabel.Hide(true);
     if (mSpeedFormatLabel != null) mSpeedFormatLabel.Hide(true);
     
     if(mTurboBar != null) mTurboBar.Hide(true);

@@ -226,6 +226,7 @@ public class CHumanDriver : CDriver
 			// Update speed to HUD
 			int speed = mSpeedInMPH ? CMathUtils.MetersPerSecondToMPH( GetCar().GetLinearVelocity() ) : CMathUtils.MetersPerSecondToKMH( GetCar().GetLinearVelocity() );
 			mHud.SetSpeed( speed );
+			mHud.SetGear( GetCar().GetGearBox().GetCurrentGear() );
 		}
 
 		// Turbo is not charged in time trial mods
