@@ -235,7 +235,7 @@ public class CHUD
     mTurboBar = Framework.Gui.CWindowManager.GetChildWindow(windowName, "TurboBar" + suffix) as Framework.Gui.CProgressBar;
     if (mTurboBar != null) mTurboBar.SetPercentComplete(0.0f);
     mTurboLabel = Framework.Gui.CWindowManager.GetChildWindow(windowName, "TurboLabel" + suffix) as Framework.Gui.CLabel;
-    if (mTurboLabel != null) mTurboLabel.Hide(false);
+    if (mTurboLabel != null) mTurboLabel.Hide(timeTrial);
   }
 
   /// <summary>
