@@ -320,12 +320,8 @@ public static class RaceSteps
 {
     static Game sGame;
 
-    /// <summary>Runs Game1 with the steps; the physics thread is stopped even when a step fails, so the process ends.</summary>
-    public static void Play(IEnumerable steps)
-    {
-        try { CScript.Play(sGame = new Game1(), steps); }
-        finally { Framework.Phys.CEngine.End(); }
-    }
+    /// <summary>Runs Game1 with the steps, keeping the game for Begin.</summary>
+    public static void Play(IEnumerable steps) { CScript.Play(sGame = new Game1(), steps); }
 
     public static CRace Race()
     {
