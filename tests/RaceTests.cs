@@ -69,14 +69,28 @@ public class RaceTests
     }
 
     [Fact]
-    public void PauseContinuesRestartsAndQuitsTheRace() => GameProcess.Run(() => RaceSteps.Play(PauseRestart()));
+    public void PauseContinuesRestartsAndQuitsTheRaceOnADemoTrack() => GameProcess.Run(() => RaceSteps.Play(PauseRestart()));
 
     static IEnumerable PauseRestart()
     {
         yield return 1;
         VirtualPad pad = new VirtualPad();
         yield return RaceSteps.ToPreview(pad, 0, false);
+        // The trial locks the track that isn't in the demo (the third): Start race offers the full game.
+        yield return pad.Press(VirtualPad.DPAD_DOWN);
+        yield return pad.Press(VirtualPad.DPAD_RIGHT);
+        yield return pad.Press(VirtualPad.DPAD_RIGHT);
+        yield return pad.Press(VirtualPad.DPAD_UP);
+        yield return pad.Press(VirtualPad.A);
+        yield return GameSteps.Opened("FeatureNotAvailableDialog");
+        Assert.False(GameSteps.IsOpen("LoadingWindow"));
+        yield return pad.Press(VirtualPad.B);
+        yield return GameSteps.Closed("FeatureNotAvailableDialog");
+        yield return pad.Press(VirtualPad.DPAD_DOWN);
+        yield return pad.Press(VirtualPad.DPAD_RIGHT);
+        yield return pad.Press(VirtualPad.DPAD_UP);
         yield return RaceSteps.Begin(pad);
+        Assert.True(CRaceParams.Global().mTrackData.mAvailableInDemo);
         TVector3 grid = RaceSteps.Human().GetCar().GetPosition();
         yield return RaceSteps.Drive(pad, () => RaceSteps.Human().GetLapCount() >= 0, 300);
         RaceSteps.Release(pad);
