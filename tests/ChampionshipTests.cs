@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using AvatarKarting;
 using Framework;
 using Framework.Gui;
@@ -18,9 +17,6 @@ public class ChampionshipTests
         for (int i = 0; i < downs; i++) yield return pad.Press(VirtualPad.DPAD_DOWN);
         yield return pad.Press(VirtualPad.A);
     }
-
-    static string Slot(string window, int i) => ((CLabel.TParams)typeof(CLabel).GetField("mParams", BindingFlags.NonPublic | BindingFlags.Instance)
-        .GetValue(CWindowManager.GetChildWindow(window, "Slot0" + i))).mTextLabel.ToString();
 
     static CChampionship Short() => CChampionship.Create(CChampionship.EMode.SINGLE_PLAYER, CChampionship.ELength.SHORT, 0);
 
@@ -118,5 +114,104 @@ public class ChampionshipTests
         yield return pad.Press(VirtualPad.A);
         yield return GameSteps.Opened("SinglePlayerMenu");
         Assert.False(GameSteps.IsOpen("RacePreviewMenu") || GameSteps.IsOpen("ChampionshipWindow"));
+    }
+
+    [Fact]
+    public void AShortChampionshipIsSavedAfterItsFirstRaceAndContinuedToTheCupAfterARestart()
+    {
+        string data = GameProcess.NewDataFolder();
+        GameProcess.Run(null, data, 300, nameof(FirstEventRun));
+        GameProcess.Run(null, data, 300, nameof(LastEventRun));
+    }
+
+    public void FirstEventRun() => GameProcess.Run(() => { Guide.IsTrialMode = false; RaceSteps.Play(FirstEvent()); });
+    public void LastEventRun() => GameProcess.Run(() => { Guide.IsTrialMode = false; RaceSteps.Play(LastEvent()); });
+
+    static CChampionship Champ() => CRaceParams.Global().mChampionship;
+
+    /// <summary>
+    /// Races the previewed event and checks the standings that follow against the race's results. From
+    /// the race on a press is held for 35 updates (see RaceSteps.Begin).
+    /// </summary>
+    static IEnumerable RaceAnEvent(VirtualPad pad)
+    {
+        CChampionship champ = Champ();
+        string[] names = Enumerable.Range(0, champ.GetNumDrivers()).Select(champ.GetDriverName).ToArray();
+        int[] before = Enumerable.Range(0, champ.GetNumDrivers()).Select(champ.GetDriverPoints).ToArray();
+        yield return RaceSteps.Begin(pad);
+        yield return RaceSteps.Drive(pad, () => RaceSteps.Race().GetState() != CRace.EState.RUNNING, 60 * 120);
+        RaceSteps.Release(pad);
+        yield return GameSteps.Opened("ChampRaceResultsWindow");
+        CRaceWindow.TResults race = ((CRaceWindow)CWindowManager.GetWindow("RaceWindow")).GetRaceResults();
+        Assert.Equal(new[] { 10, 8, 7, 5, 4, 3 }, race.mDriverPoints);
+        Assert.Equal(names.Order(), race.mDriverNames.Order());
+        Assert.Matches("^1 +" + race.mDriverNames[0] + " .* 10$", RaceSteps.Label("ChampRaceResultsWindow", "Slot01"));
+        yield return pad.Press(VirtualPad.A, 35);
+        yield return GameSteps.Closed("ChampRaceResultsWindow");
+        yield return pad.Press(VirtualPad.A, 35);                               // ends the podium
+        yield return GameSteps.Opened("ChampionshipResultsWindow");
+
+        // The standings: each driver's points so far plus the race's, most points first.
+        int[] expected = names.Select((n, i) => before[i] + race.mDriverPoints[Array.IndexOf(race.mDriverNames, n)]).ToArray();
+        Assert.Equal(expected.OrderDescending(), Enumerable.Range(0, champ.GetNumDrivers()).Select(champ.GetDriverPoints));
+        for (int i = 0; i < champ.GetNumDrivers(); i++)
+        {
+            Assert.Equal(expected[Array.IndexOf(names, champ.GetDriverName(i))], champ.GetDriverPoints(i));
+            Assert.Matches("^" + (i + 1) + " +" + champ.GetDriverName(i) + " +" + champ.GetDriverPoints(i) + "$", RaceSteps.Label("ChampionshipResultsWindow", "Slot0" + (i + 1)));
+        }
+    }
+
+    static IEnumerable FirstEvent()
+    {
+        yield return 1;
+        VirtualPad pad = new VirtualPad();
+        yield return GameSteps.StartToMainMenu(pad);
+        yield return Choose(pad, "MainMenu", 0);
+        yield return Choose(pad, "SinglePlayerMenu", 2);
+        yield return GameSteps.Opened("CarSetupWindow");
+        yield return pad.Press(VirtualPad.B);
+        yield return GameSteps.Closed("CarSetupWindow");
+        Assert.Equal(6, Champ().GetNumDrivers());
+        yield return RaceAnEvent(pad);
+        yield return pad.Press(VirtualPad.A, 35);
+        yield return GameSteps.Opened("SaveProgressDialog");
+        yield return pad.Press(VirtualPad.A, 35);
+        // On to the preview of the second event, on the other track.
+        yield return GameSteps.Opened("RacePreviewMenu");
+        Assert.Equal(1, Champ().GetCurrentEvent());
+        Assert.Equal("Content\\tracks\\00.svg", CRaceParams.Global().mTrackData.mSplineFileName);
+    }
+
+    static IEnumerable LastEvent()
+    {
+        yield return 1;
+        VirtualPad pad = new VirtualPad();
+        yield return GameSteps.StartToMainMenu(pad);
+        yield return Choose(pad, "MainMenu", 0);
+        yield return Choose(pad, "SinglePlayerMenu", 2);
+        // The saved championship goes on: the standings so far, then the second event.
+        yield return GameSteps.Opened("ContinueSavedGameDialog");
+        yield return pad.Press(VirtualPad.A);
+        yield return GameSteps.Opened("ChampionshipResultsWindow");
+        Assert.Equal(1, Champ().GetCurrentEvent());
+        Assert.Equal(10, Champ().GetDriverPoints(0));
+        yield return pad.Press(VirtualPad.A);
+        yield return GameSteps.Opened("CarSetupWindow");
+        yield return pad.Press(VirtualPad.B);
+        yield return GameSteps.Closed("CarSetupWindow");
+        Assert.Equal("Content\\tracks\\00.svg", CRaceParams.Global().mTrackData.mSplineFileName);
+        CChampionship champ = Champ();
+        yield return RaceAnEvent(pad);
+
+        // The last event: the championship is over, with the cup for the player's place.
+        yield return pad.Press(VirtualPad.A, 35);
+        yield return GameSteps.Opened("ChampionshipOverWindow");
+        int place = champ.GetHumanDriverPos();
+        string cup = place > 3 ? "BlackCup" : new[] { "GoldCup", "SilverCup", "BronzeCup" }[place - 1];
+        foreach (string label in new[] { "GoldCup", "SilverCup", "BronzeCup", "BlackCup", "1", "2", "3", "4", "5", "6" })
+            Assert.Equal(label == cup || label == place.ToString(), CWindowManager.GetChildWindow("ChampionshipOverWindow", label).GetState() == CWindow.EState.OPEN);
+        yield return pad.Press(VirtualPad.A, 35);
+        yield return GameSteps.Opened("SinglePlayerMenu");
+        Assert.False(GameSteps.IsOpen("ChampionshipWindow"));
     }
 }
