@@ -117,6 +117,41 @@ public class ChampionshipTests
     }
 
     [Fact]
+    public void WithTheStorageDeviceGoneSavingSaysSoOverTheNextPreviewAndStopsAsking() => GameProcess.Run(() =>
+    {
+        Guide.IsTrialMode = false;
+        CScript.Play(new Game1(), DeviceGone());
+    });
+
+    static IEnumerable DeviceGone()
+    {
+        yield return 1;
+        VirtualPad pad = new VirtualPad();
+        yield return GameSteps.StartToMainMenu(pad);
+        yield return Choose(pad, "MainMenu", 0);
+        yield return Choose(pad, "SinglePlayerMenu", 2);
+        yield return GameSteps.Opened("CarSetupWindow");
+        yield return pad.Press(VirtualPad.B);
+        yield return GameSteps.Closed("CarSetupWindow");
+        // As after a completed race (the preview closed by its start): the standings, then the save dialog.
+        CWindowManager.CloseWindow("RacePreviewMenu");
+        CWindowManager.OpenWindow("ChampionshipResultsWindow");
+        yield return pad.Press(VirtualPad.A);
+        yield return GameSteps.Opened("SaveProgressDialog");
+        Directory.Delete(Environment.GetEnvironmentVariable("XDG_DATA_HOME"), true);
+        yield return pad.Press(VirtualPad.A);
+        // The dialog comes over the next preview and A closes it there; saving is off from then on.
+        yield return GameSteps.Opened("DeviceDisconnectedDialog");
+        Assert.True(GameSteps.IsOpen("RacePreviewMenu"));
+        Assert.False(CProfileManager.Global().GetProfile().IsSavingEnabled());
+        yield return pad.Press(VirtualPad.A);
+        yield return GameSteps.Closed("DeviceDisconnectedDialog");
+        Assert.True(GameSteps.IsOpen("RacePreviewMenu"));
+        yield return pad.Press(VirtualPad.B);
+        yield return GameSteps.Opened("QuitChampionshipDialog");
+    }
+
+    [Fact]
     public void AShortChampionshipIsSavedAfterItsFirstRaceAndContinuedToTheCupAfterARestart()
     {
         string data = GameProcess.NewDataFolder();

@@ -253,6 +253,11 @@ public class CChampionshipWindow : CWindow
 
     private void OnConfirmSaveProgress()
     {
+        // The next preview opens first, so a DeviceDisconnectedDialog opened below comes over it
+        // and takes the input until it is accepted.
+        this.CloseClassificationWindowWithoutCallback();
+        this.ContinueToNextRace();
+
         if (CProfileManager.Global().CanGetProfile())
         {
             if (CProfileManager.Global().GetProfile().StorageDeviceConnected())
@@ -268,9 +273,6 @@ public class CChampionshipWindow : CWindow
                 CProfileManager.Global().GetProfile().EnableSaving(false);
             }
         }
-
-        this.CloseClassificationWindowWithoutCallback();
-        this.ContinueToNextRace();
     }
 
     private void OnCancelSaveProgress()
