@@ -121,6 +121,7 @@ public class CHUD
     if (mGearLabel != null)
     {
       mGearLabel.ChangeText(mGearString);
+      mGearLabel.Hide(false);
     }
 
     mGear = 1;
@@ -234,7 +235,7 @@ public class CHUD
     mTurboBar = Framework.Gui.CWindowManager.GetChildWindow(windowName, "TurboBar" + suffix) as Framework.Gui.CProgressBar;
     if (mTurboBar != null) mTurboBar.SetPercentComplete(0.0f);
     mTurboLabel = Framework.Gui.CWindowManager.GetChildWindow(windowName, "TurboLabel" + suffix) as Framework.Gui.CLabel;
-    if (mTurboLabel != null) mTurboLabel.Hide(false);
+    if (mTurboLabel != null) mTurboLabel.Hide(timeTrial);
   }
 
   /// <summary>
@@ -584,6 +585,7 @@ public class CHUD
     if(mRankingLabel != null) mRankingLabel.Hide(true);
 
     if(mSpeedLabel != null) mSpeedLabel.Hide(true);
+    if(mGearLabel != null) mGearLabel.Hide(true);
     if (mSpeedFormatLabel != null) mSpeedFormatLabel.Hide(true);
     
     if(mTurboBar != null) mTurboBar.Hide(true);
