@@ -73,6 +73,12 @@ public class CSessionEventHandler : ISessionEventHandler
                 mMessages.Add("  " + player.GetName() + "\n  has joined the session");
             }
         }
+        else if (CWindowManager.GetWindow("LobbyWindow").GetState() == CWindow.EState.OPEN)
+        {
+            // The lobby opens on the join itself, before the session's first update names the
+            // local player, so it could not listen to it yet.
+            player.AddMessageReceiver(CWindowManager.GetWindow("LobbyWindow") as CLobbyWindow);
+        }
     }
 
     public void OnPlayerLeft(CPlayer player)
