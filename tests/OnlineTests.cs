@@ -1,0 +1,167 @@
+using System;
+using System.Collections;
+using System.Diagnostics;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using System.Threading.Tasks;
+using AvatarKarting;
+using Framework.Gui;
+using Framework.Online;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.GamerServices;
+using Xunit;
+
+public class OnlineTests
+{
+    // Runs the two named sides of this class at once, each a game in a child process of its own,
+    // on a port range of this run's own so that parallel runs don't find each other's sessions.
+    static string[] Pair(string host, string guest)
+    {
+        Environment.SetEnvironmentVariable("AVATARKARTING_NET_PORT", new Random().Next(20000, 60000).ToString());
+        // Mesa's software rasterizer threads crashed when two games loaded races at once.
+        Environment.SetEnvironmentVariable("LP_NUM_THREADS", "0");
+        Task<string> h = Task.Run(() => Side(host));
+        Task<string> g = Task.Run(() => Side(guest));
+        return new[] { h.Result, g.Result };
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    static string Side(string method) { return GameProcess.Run(null, timeoutSeconds: 900, method: method); }
+
+    [DllImport("libc")] static extern int setenv(string name, string value, int overwrite);
+
+    // The guest plays on a screen of its own, as on a machine of its own: on one shared screen
+    // only the window with the focus runs its menus.
+    static void OnOwnDisplay(Action body)
+    {
+        using (Process xvfb = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -terminate -screen 0 1280x720x24") { RedirectStandardOutput = true }))
+        {
+            setenv("DISPLAY", ":" + xvfb.StandardOutput.ReadLine(), 1);
+            try { body(); }
+            finally { xvfb.Kill(); }
+        }
+    }
+
+    static Func<bool> Until(Func<bool> condition) { return condition; }
+
+    // The text a label shows (kept in its creation parameters).
+    static string Label(string window, string child)
+    {
+        CWindow w = CWindowManager.GetChildWindow(window, child);
+        object p = w.GetType().GetField("mParams", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(w);
+        return p.GetType().GetField("mTextLabel").GetValue(p)?.ToString() ?? "";
+    }
+
+    // From the start screen to the System Link session list, paid (the trial locks System Link).
+    static IEnumerable ToSessions(VirtualPad pad)
+    {
+        CScript.sWaitLimit = TimeSpan.FromMinutes(5);
+        Guide.IsTrialMode = false;
+        yield return GameSteps.StartToMainMenu(pad);
+        yield return pad.Press(VirtualPad.DPAD_DOWN);
+        yield return pad.Press(VirtualPad.A);
+        yield return GameSteps.Opened("MultiPlayerMenu");
+        yield return pad.Press(VirtualPad.DPAD_DOWN);
+        yield return pad.Press(VirtualPad.DPAD_DOWN);
+        yield return pad.Press(VirtualPad.A);
+        yield return GameSteps.Opened("SessionsWindow");
+    }
+
+    [Fact]
+    public void AGuestFindsAndJoinsTheHostsSessionAndTheyRaceOnline() => Pair(nameof(HostSide), nameof(GuestSide));
+
+    public void HostSide() => GameProcess.Run(() => CScript.Play(new Game1(), HostSteps()));
+
+    static IEnumerable HostSteps()
+    {
+        yield return 1;
+        VirtualPad pad = new VirtualPad();
+        yield return ToSessions(pad);
+        yield return Until(CSession.Global().SessionSearchCompleted);
+        yield return pad.Press(VirtualPad.X);
+        yield return GameSteps.Opened("LobbyWindow");
+        yield return Until(() => Label("LobbyWindow", "RemotePlayer1").StartsWith("Guest "));
+        Assert.StartsWith("Player1 ", Label("LobbyWindow", "RemotePlayer0"));
+
+        // The guest picks the second colour in its car setup.
+        CPlayerProperties guest = CSession.Global().GetRemotePlayer(0).FindMessageReceiver<CPlayerProperties>();
+        yield return Until(() => guest.GetColor().Equals(CDatabaseManager.GetColorDB().GetColor("1")));
+
+        // Car setup done (ready), then track 11, one lap, and start.
+        yield return pad.Press(VirtualPad.B);
+        yield return Until(CSession.Global().AreAllPlayersReady);
+        yield return pad.Press(VirtualPad.DPAD_DOWN);
+        yield return pad.Press(VirtualPad.DPAD_RIGHT);
+        yield return pad.Press(VirtualPad.DPAD_DOWN);
+        yield return pad.Press(VirtualPad.DPAD_LEFT);
+        yield return pad.Press(VirtualPad.DPAD_LEFT);
+        yield return pad.Press(VirtualPad.DPAD_UP);
+        yield return pad.Press(VirtualPad.DPAD_UP);
+        yield return pad.Press(VirtualPad.A);
+        yield return GameSteps.Opened("RaceWindow");
+    }
+
+    public void GuestSide() => GameProcess.Run(() => OnOwnDisplay(() => CScript.Play(new Game1(), GuestSteps())));
+
+    static IEnumerable GuestSteps()
+    {
+        yield return 1;
+        VirtualPad pad = new VirtualPad();
+        yield return ToSessions(pad);
+        // The profile of the guest's machine.
+        Gamer.SignedInGamers[PlayerIndex.One].Gamertag = "Guest";
+        // The host's game may get there later: search again until its session shows.
+        while (true)
+        {
+            yield return Until(CSession.Global().SessionSearchCompleted);
+            if (Label("SessionsWindow", "Line0").Contains("Player1")) break;
+            yield return pad.Press(VirtualPad.Y);
+        }
+        yield return pad.Press(VirtualPad.A);
+        yield return GameSteps.Opened("LobbyWindow");
+        yield return Until(() => Label("LobbyWindow", "RemotePlayer1").StartsWith("Player1 "));
+        Assert.StartsWith("Guest ", Label("LobbyWindow", "RemotePlayer0"));
+
+        // Second colour, then car setup done (ready).
+        yield return pad.Press(VirtualPad.DPAD_DOWN);
+        yield return pad.Press(VirtualPad.DPAD_RIGHT);
+        yield return pad.Press(VirtualPad.B);
+
+        // The host's start opens the race here too, on the host's track and laps.
+        yield return GameSteps.Opened("RaceWindow");
+        Assert.Equal(1, CRaceParams.Global().mLaps);
+        Assert.EndsWith("11.svg", CRaceParams.Global().mTrackData.mSplineFileName);
+    }
+
+    [Fact]
+    public void XboxLiveIsLockedInTheTrialAndRefusedToAProfileNotOnLive() => GameProcess.Run(() => CScript.Play(new Game1(), LiveSteps()));
+
+    static IEnumerable LiveSteps()
+    {
+        yield return 1;
+        VirtualPad pad = new VirtualPad();
+        yield return GameSteps.StartToMainMenu(pad);
+        yield return pad.Press(VirtualPad.DPAD_DOWN);
+        yield return pad.Press(VirtualPad.A);
+        yield return GameSteps.Opened("MultiPlayerMenu");
+        // Background score sharing needs a profile on LIVE: it turns itself off.
+        Assert.False(CSharingSession.Global().Enabled);
+        yield return pad.Press(VirtualPad.DPAD_DOWN);
+        yield return pad.Press(VirtualPad.A);
+        yield return GameSteps.Opened("FeatureNotAvailableDialog");
+        yield return pad.Press(VirtualPad.B);
+        yield return GameSteps.Closed("FeatureNotAvailableDialog");
+
+        // Paid, the menu opens again with the focus on its first entry.
+        Guide.IsTrialMode = false;
+        yield return 2;
+        yield return pad.Press(VirtualPad.DPAD_DOWN);
+        yield return pad.Press(VirtualPad.A);
+        yield return GameSteps.Opened("ProfileCannotPlayOnlineDialog");
+        yield return pad.Press(VirtualPad.A);
+        yield return GameSteps.Closed("ProfileCannotPlayOnlineDialog");
+        Assert.False(GameSteps.IsOpen("SessionsWindow"));
+        Assert.False(CSession.Global().IsConnected());
+    }
+}
