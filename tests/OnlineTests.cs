@@ -19,8 +19,6 @@ public class OnlineTests
     static string[] Pair(string host, string guest)
     {
         Environment.SetEnvironmentVariable("AVATARKARTING_NET_PORT", new Random().Next(20000, 60000).ToString());
-        // Mesa's software rasterizer threads crashed when two games loaded races at once.
-        Environment.SetEnvironmentVariable("LP_NUM_THREADS", "0");
         Task<string> h = Task.Run(() => Side(host));
         Task<string> g = Task.Run(() => Side(guest));
         return new[] { h.Result, g.Result };
@@ -68,12 +66,33 @@ public class OnlineTests
         yield return GameSteps.Opened("SessionsWindow");
     }
 
+    // The race from its start: each side drives its lap (the guest after a late start, so that it
+    // comes second), reaches the results, and tells the finishing order.
+    static IEnumerable RaceOnline(Game game, VirtualPad pad, int lateStart)
+    {
+        yield return GameSteps.Opened("RaceWindow");
+        game.IsFixedTimeStep = true;
+        game.Components.Add(new CDrawSeldom(game));
+        yield return Until(() => RaceSteps.Race() != null && RaceSteps.Race().GetState() == CRace.EState.RUNNING);
+        yield return lateStart;
+        yield return RaceSteps.Drive(pad, () => RaceSteps.Human().GetState() == CDriver.EState.FINISHED, 6000);
+        RaceSteps.Release(pad);
+        yield return GameSteps.Opened("RaceResultsWindow");
+        CDriver[] results = RaceSteps.Race().GetResults().ToArray();
+        Console.WriteLine("ORDER " + string.Join(",", Array.ConvertAll(results, d => d.GetName())));
+    }
+
     [Fact]
-    public void AGuestFindsAndJoinsTheHostsSessionAndTheyRaceOnline() => Pair(nameof(HostSide), nameof(GuestSide));
+    public void AGuestFindsAndJoinsTheHostsSessionAndTheyRaceOnline()
+    {
+        string[] sides = Pair(nameof(HostSide), nameof(GuestSide));
+        Assert.Contains("ORDER Player1,Guest\n", sides[0]);
+        Assert.Contains("ORDER Player1,Guest\n", sides[1]);
+    }
 
-    public void HostSide() => GameProcess.Run(() => CScript.Play(new Game1(), HostSteps()));
+    public void HostSide() => GameProcess.Run(() => { Game1 game = new Game1(); CScript.Play(game, HostSteps(game)); });
 
-    static IEnumerable HostSteps()
+    static IEnumerable HostSteps(Game game)
     {
         yield return 1;
         VirtualPad pad = new VirtualPad();
@@ -99,12 +118,26 @@ public class OnlineTests
         yield return pad.Press(VirtualPad.DPAD_UP);
         yield return pad.Press(VirtualPad.DPAD_UP);
         yield return pad.Press(VirtualPad.A);
-        yield return GameSteps.Opened("RaceWindow");
+        yield return RaceOnline(game, pad, 0);
+
+        // Once the guest has had time to see its results too: results, podium, and back to the
+        // lobby, which shows the race's points (20 for the first of two, 10 for the second).
+        yield return 900;
+        yield return pad.Press(VirtualPad.A, 35);
+        yield return Until(() => RaceSteps.Race().GetState() == CRace.EState.PODIUM);
+        yield return pad.Press(VirtualPad.A, 35);
+        yield return GameSteps.Opened("LobbyWindow");
+        yield return Until(() => Label("LobbyWindow", "RemotePlayer0").EndsWith(" 20") && Label("LobbyWindow", "RemotePlayer1").EndsWith(" 10"));
+
+        // The host leaves: the session ends for the guest too.
+        yield return pad.Press(VirtualPad.B, 35);
+        yield return pad.Press(VirtualPad.A, 35);
+        yield return GameSteps.Opened("MultiPlayerMenu");
     }
 
-    public void GuestSide() => GameProcess.Run(() => OnOwnDisplay(() => CScript.Play(new Game1(), GuestSteps())));
+    public void GuestSide() => GameProcess.Run(() => OnOwnDisplay(() => { Game1 game = new Game1(); CScript.Play(game, GuestSteps(game)); }));
 
-    static IEnumerable GuestSteps()
+    static IEnumerable GuestSteps(Game game)
     {
         yield return 1;
         VirtualPad pad = new VirtualPad();
@@ -132,6 +165,13 @@ public class OnlineTests
         yield return GameSteps.Opened("RaceWindow");
         Assert.Equal(1, CRaceParams.Global().mLaps);
         Assert.EndsWith("11.svg", CRaceParams.Global().mTrackData.mSplineFileName);
+        yield return RaceOnline(game, pad, 180);
+
+        // The host's race ends the game, which brings the guest back to the lobby.
+        yield return GameSteps.Opened("LobbyWindow");
+        yield return Until(() => Label("LobbyWindow", "RemotePlayer0").EndsWith(" 10"));
+        yield return GameSteps.Opened("MultiPlayerMenu");
+        Assert.False(GameSteps.IsOpen("LobbyWindow"));
     }
 
     [Fact]
