@@ -26,7 +26,16 @@ public class SplitScreenTests
     /// multiplayer menu.
     /// </summary>
     [Fact]
-    public void OneLapRaceWithEachPadDrivingItsCarEndsInTheResults() => GameProcess.Run(() => CScript.Play(new Game1(), Race()), timeoutSeconds: 420);
+    public void OneLapRaceWithEachPadDrivingItsCarEndsInTheResults() => GameProcess.Run(() => Play(Race()));
+
+    static Game sGame;
+
+    /// <summary>As RaceSteps.Play: the physics thread is stopped even when a step fails.</summary>
+    static void Play(IEnumerable steps)
+    {
+        try { CScript.Play(sGame = new Game1(), steps); }
+        finally { Framework.Phys.CEngine.End(); }
+    }
 
     static IEnumerable ToPlayer2Start(VirtualPad pad)
     {
@@ -85,31 +94,38 @@ public class SplitScreenTests
         for (int i = 0; i < 2; i++) yield return pad.Press(VirtualPad.DPAD_LEFT);
         for (int i = 0; i < 3; i++) yield return pad.Press(VirtualPad.DPAD_UP);
         yield return pad.Press(VirtualPad.A);
-        yield return GameSteps.Opened("SplitScreenRaceWindow");
+        yield return GameSteps.Opened("LoadingWindow");
+        // As in RaceTests: 60 updates a second, one drawn in 60 (a press is held for 35 updates).
+        sGame.IsFixedTimeStep = true;
+        sGame.Components.Add(new CDrawSeldom(sGame));
+        yield return () => RaceSteps.Race() != null && RaceSteps.Race().GetState() == CRace.EState.RUNNING;
+        Assert.True(GameSteps.IsOpen("SplitScreenRaceWindow"));
 
-        CDriver driver1 = null, driver2 = null;
-        yield return (Func<bool>)(() => (driver1 = Driver(CReader.First())) != null && (driver2 = Driver(CReader.Second())) != null
-            && driver1.GetState() == CDriver.EState.RUNNING);
+        CDriver driver1 = Driver(CReader.First()), driver2 = Driver(CReader.Second());
         CCar car1 = driver1.GetCar(), car2 = driver2.GetCar();
         Assert.NotSame(car1, car2);
         pad2.Axis(VirtualPad.RIGHT_TRIGGER, 32767);
-        yield return (Func<bool>)(() => car2.GetLinearVelocity() > 2.0f);
+        yield return () => car2.GetLinearVelocity() > 2.0f;
         Assert.True(car1.IsStopped());
         pad.Axis(VirtualPad.RIGHT_TRIGGER, 32767);
-        while (!GameSteps.IsOpen("RaceResultsWindow"))
+        for (int i = 0; RaceSteps.Race().GetState() == CRace.EState.RUNNING; i++)
         {
+            Assert.True(i < 3000, "the race did not end in time");
             Steer(pad, car1, -2.5f);
             Steer(pad2, car2, 2.5f);
-            yield return 1;
+            yield return 0;
         }
+        pad.Axis(VirtualPad.RIGHT_TRIGGER, -32768);
+        pad2.Axis(VirtualPad.RIGHT_TRIGGER, -32768);
+        yield return GameSteps.Opened("RaceResultsWindow");
 
         CRaceWindow.TResults results = ((CRaceWindow)CWindowManager.GetWindow("SplitScreenRaceWindow")).GetRaceResults();
         Assert.True(results.mRaceCompleted);
         Assert.Equal(new[] { "Player1", "Player2" }, new[] { results.mDriverNames[0], results.mDriverNames[1] }.Order());
         Assert.True(results.mDriverTimes[0].ToFloatSeconds() > 0 && results.mDriverTimes[0] <= results.mDriverTimes[1]);
-        yield return pad.Press(VirtualPad.A);
-        yield return GameSteps.Closed("RaceResultsWindow");
-        yield return pad.Press(VirtualPad.A);
+        yield return pad.Press(VirtualPad.A, 35);
+        yield return () => RaceSteps.Race().GetState() == CRace.EState.PODIUM;
+        yield return pad.Press(VirtualPad.A, 35);
         yield return GameSteps.Opened("MultiPlayerMenu");
         Assert.False(GameSteps.IsOpen("SplitScreenRaceWindow"));
     }
@@ -124,13 +140,13 @@ public class SplitScreenTests
     }
 
     /// <summary>
-    /// The left stick turns the car toward its lane of the road a little ahead (lane: metres right of the
-    /// middle of the road).
+    /// As RaceTests steers, with the stick toward the car's own lane of the road 15 units ahead (lane:
+    /// units right of the middle of the road), so the two cars keep apart.
     /// </summary>
     static void Steer(VirtualPad pad, CCar car, float lane)
     {
         CBezierSpline spline = car.GetParams().mSpline;
-        TVector3 pos = car.GetPosition(), nearest = pos;
+        TVector3 pos = car.GetPosition();
         float best = float.MaxValue, ahead = 0.0f;
         for (float d = 0.0f; d < spline.GetTotalLength(); d += 1.0f)
         {
@@ -140,10 +156,11 @@ public class SplitScreenTests
             if ((point - pos).Length() < best) { best = (point - pos).Length(); ahead = d; }
         }
         int s = 0;
-        float at = (ahead + 12.0f) % spline.GetTotalLength();
+        float at = (ahead + 15.0f) % spline.GetTotalLength();
         spline.GetPoint(ref s, ref at, out TVector3 target, out TVector3 t, out TVector3 r);
         target += r * lane;
-        TAngle turn = TAngle.GetShortestDistance(car.GetRotation().mYaw, (target - pos).GetAngleXZ());
-        pad.Axis(VirtualPad.LEFT_X, (short)(Math.Clamp(-turn.ToDegrees(false) / 15.0f, -1.0f, 1.0f) * 32767));
+        float delta = TAngle.GetShortestDistance(car.GetRotation().mYaw, (target - pos).GetAngleXZ()).ToDegrees(false);
+        float wanted = -delta * 0.5f / car.GetMaxSteeringAngle().ToDegrees(true);
+        pad.Axis(VirtualPad.LEFT_X, (short)(Math.Clamp((wanted - car.GetSteering()) * 4.0f, -1.0f, 1.0f) * 32767));
     }
 }
