@@ -26,16 +26,9 @@ public class SplitScreenTests
     /// multiplayer menu.
     /// </summary>
     [Fact]
-    public void OneLapRaceWithEachPadDrivingItsCarEndsInTheResults() => GameProcess.Run(() => Play(Race()));
+    public void OneLapRaceWithEachPadDrivingItsCarEndsInTheResults() => GameProcess.Run(() => CScript.Play(sGame = new Game1(), Race()));
 
     static Game sGame;
-
-    /// <summary>As RaceSteps.Play: the physics thread is stopped even when a step fails.</summary>
-    static void Play(IEnumerable steps)
-    {
-        try { CScript.Play(sGame = new Game1(), steps); }
-        finally { Framework.Phys.CEngine.End(); }
-    }
 
     static IEnumerable ToPlayer2Start(VirtualPad pad)
     {
