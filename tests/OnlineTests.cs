@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Diagnostics;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
@@ -72,7 +73,7 @@ public class OnlineTests
     {
         yield return GameSteps.Opened("RaceWindow");
         game.IsFixedTimeStep = true;
-        game.Components.Add(new CDrawSeldom(game));
+        if (!game.Components.OfType<CDrawSeldom>().Any()) game.Components.Add(new CDrawSeldom(game));
         yield return Until(() => RaceSteps.Race() != null && RaceSteps.Race().GetState() == CRace.EState.RUNNING);
         yield return lateStart;
         yield return RaceSteps.Drive(pad, () => RaceSteps.Human().GetState() == CDriver.EState.FINISHED, 6000);
@@ -96,20 +97,9 @@ public class OnlineTests
     {
         yield return 1;
         VirtualPad pad = new VirtualPad();
-        yield return ToSessions(pad);
-        yield return Until(CSession.Global().SessionSearchCompleted);
-        yield return pad.Press(VirtualPad.X);
-        yield return GameSteps.Opened("LobbyWindow");
-        yield return Until(() => Label("LobbyWindow", "RemotePlayer1").StartsWith("Guest "));
-        Assert.StartsWith("Player1 ", Label("LobbyWindow", "RemotePlayer0"));
+        yield return HostLobby(pad);
 
-        // The guest picks the second colour in its car setup.
-        CPlayerProperties guest = CSession.Global().GetRemotePlayer(0).FindMessageReceiver<CPlayerProperties>();
-        yield return Until(() => guest.GetColor().Equals(CDatabaseManager.GetColorDB().GetColor("1")));
-
-        // Car setup done (ready), then track 11, one lap, and start.
-        yield return pad.Press(VirtualPad.B);
-        yield return Until(CSession.Global().AreAllPlayersReady);
+        // Track 11, one lap, and start.
         yield return pad.Press(VirtualPad.DPAD_DOWN);
         yield return pad.Press(VirtualPad.DPAD_RIGHT);
         yield return pad.Press(VirtualPad.DPAD_DOWN);
@@ -135,12 +125,48 @@ public class OnlineTests
         yield return GameSteps.Opened("MultiPlayerMenu");
     }
 
+    // The host creates a session; the guest joins, picks its colour and is ready, as the host is.
+    static IEnumerable HostLobby(VirtualPad pad)
+    {
+        yield return ToSessions(pad);
+        yield return Until(CSession.Global().SessionSearchCompleted);
+        yield return pad.Press(VirtualPad.X);
+        yield return GameSteps.Opened("LobbyWindow");
+        yield return Until(() => Label("LobbyWindow", "RemotePlayer1").StartsWith("Guest "));
+        Assert.StartsWith("Player1 ", Label("LobbyWindow", "RemotePlayer0"));
+
+        // The guest picks the second colour in its car setup.
+        CPlayerProperties guest = CSession.Global().GetRemotePlayer(0).FindMessageReceiver<CPlayerProperties>();
+        yield return Until(() => guest.GetColor().Equals(CDatabaseManager.GetColorDB().GetColor("1")));
+
+        // Car setup done (ready).
+        yield return pad.Press(VirtualPad.B);
+        yield return Until(CSession.Global().AreAllPlayersReady);
+    }
+
     public void GuestSide() => GameProcess.Run(() => OnOwnDisplay(() => { Game1 game = new Game1(); CScript.Play(game, GuestSteps(game)); }));
 
     static IEnumerable GuestSteps(Game game)
     {
         yield return 1;
         VirtualPad pad = new VirtualPad();
+        yield return GuestLobby(pad);
+
+        // The host's start opens the race here too, on the host's track and laps.
+        yield return GameSteps.Opened("RaceWindow");
+        Assert.Equal(1, CRaceParams.Global().mLaps);
+        Assert.EndsWith("11.svg", CRaceParams.Global().mTrackData.mSplineFileName);
+        yield return RaceOnline(game, pad, 180);
+
+        // The host's race ends the game, which brings the guest back to the lobby.
+        yield return GameSteps.Opened("LobbyWindow");
+        yield return Until(() => Label("LobbyWindow", "RemotePlayer0").EndsWith(" 10"));
+        yield return GameSteps.Opened("MultiPlayerMenu");
+        Assert.False(GameSteps.IsOpen("LobbyWindow"));
+    }
+
+    static IEnumerable GuestLobby(VirtualPad pad)
+    {
         yield return ToSessions(pad);
         // The profile of the guest's machine.
         Gamer.SignedInGamers[PlayerIndex.One].Gamertag = "Guest";
@@ -160,18 +186,72 @@ public class OnlineTests
         yield return pad.Press(VirtualPad.DPAD_DOWN);
         yield return pad.Press(VirtualPad.DPAD_RIGHT);
         yield return pad.Press(VirtualPad.B);
+    }
 
-        // The host's start opens the race here too, on the host's track and laps.
-        yield return GameSteps.Opened("RaceWindow");
-        Assert.Equal(1, CRaceParams.Global().mLaps);
-        Assert.EndsWith("11.svg", CRaceParams.Global().mTrackData.mSplineFileName);
-        yield return RaceOnline(game, pad, 180);
+    [Fact]
+    public void AnOnlineShortChampionshipRunsItsEventsInTurnForBothPlayers()
+    {
+        string[] sides = Pair(nameof(ChampHostSide), nameof(ChampGuestSide));
+        // Each event in the same order on both sides; the points add up from the two races.
+        foreach (string side in sides)
+        {
+            Assert.Equal(2, side.Split("ORDER Player1,Guest\n").Length - 1);
+            Assert.Contains("STANDINGS Player1 20,Guest 16\n", side);
+        }
+    }
 
-        // The host's race ends the game, which brings the guest back to the lobby.
+    public void ChampHostSide() => GameProcess.Run(() => { Game1 game = new Game1(); CScript.Play(game, ChampHostSteps(game)); });
+
+    static IEnumerable ChampHostSteps(Game game)
+    {
+        yield return 1;
+        VirtualPad pad = new VirtualPad();
+        yield return HostLobby(pad);
+        // One lap, the short championship, and start.
+        yield return pad.Press(VirtualPad.DPAD_DOWN);
+        yield return pad.Press(VirtualPad.DPAD_DOWN);
+        yield return pad.Press(VirtualPad.DPAD_LEFT);
+        yield return pad.Press(VirtualPad.DPAD_LEFT);
+        yield return pad.Press(VirtualPad.DPAD_DOWN);
+        yield return pad.Press(VirtualPad.DPAD_DOWN);
+        yield return pad.Press(VirtualPad.DPAD_RIGHT);
+        for (int i = 0; i < 4; i++) yield return pad.Press(VirtualPad.DPAD_UP);
+        yield return pad.Press(VirtualPad.A);
+        yield return ChampEvents(game, pad, 0);
+    }
+
+    public void ChampGuestSide() => GameProcess.Run(() => OnOwnDisplay(() => { Game1 game = new Game1(); CScript.Play(game, ChampGuestSteps(game)); }));
+
+    static IEnumerable ChampGuestSteps(Game game)
+    {
+        yield return 1;
+        VirtualPad pad = new VirtualPad();
+        yield return GuestLobby(pad);
+        yield return ChampEvents(game, pad, 180);
+    }
+
+    // Both events of the short championship, each raced by both players, with the standings after
+    // each (an online race shows the plain results window).
+    static IEnumerable ChampEvents(Game game, VirtualPad pad, int lateStart)
+    {
+        foreach (string track in new[] { "11", "00" })
+        {
+            yield return GameSteps.Opened("RaceWindow");
+            CChampionship champ = CRaceParams.Global().mChampionship;
+            Assert.Equal(track, champ.GetCurrentTrackName());
+            yield return RaceOnline(game, pad, lateStart);
+            // The host lets the guest see its results first: the host's last race ends the game.
+            if (lateStart == 0) yield return 900;
+            yield return pad.Press(VirtualPad.A, 35);
+            yield return GameSteps.Closed("RaceResultsWindow");
+            yield return pad.Press(VirtualPad.A, 35);
+            yield return GameSteps.Opened("ChampionshipResultsWindow");
+            Console.WriteLine("STANDINGS " + string.Join(",", Enumerable.Range(0, champ.GetNumDrivers()).Select(i => champ.GetDriverName(i) + " " + champ.GetDriverPoints(i))));
+            yield return pad.Press(VirtualPad.A, 35);
+        }
+        yield return GameSteps.Opened("ChampionshipOverWindow");
+        yield return pad.Press(VirtualPad.A, 35);
         yield return GameSteps.Opened("LobbyWindow");
-        yield return Until(() => Label("LobbyWindow", "RemotePlayer0").EndsWith(" 10"));
-        yield return GameSteps.Opened("MultiPlayerMenu");
-        Assert.False(GameSteps.IsOpen("LobbyWindow"));
     }
 
     [Fact]
