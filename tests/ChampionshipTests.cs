@@ -11,11 +11,19 @@ using Xunit;
 
 public class ChampionshipTests
 {
-    static IEnumerable Choose(VirtualPad pad, string window, int downs)
+    // Main menu, Single player, Short championship.
+    static IEnumerable ToShortChampionship(VirtualPad pad)
     {
-        yield return GameSteps.Opened(window);
-        for (int i = 0; i < downs; i++) yield return pad.Press(VirtualPad.DPAD_DOWN);
-        yield return pad.Press(VirtualPad.A);
+        yield return GameSteps.Choose(pad, "MainMenu", 0);
+        yield return GameSteps.Choose(pad, "SinglePlayerMenu", 2);
+    }
+
+    // The car setup over the preview, left as it is.
+    static IEnumerable LeaveCarSetup(VirtualPad pad)
+    {
+        yield return GameSteps.Opened("CarSetupWindow");
+        yield return pad.Press(VirtualPad.B);
+        yield return GameSteps.Closed("CarSetupWindow");
     }
 
     static CChampionship Short() => CChampionship.Create(CChampionship.EMode.SINGLE_PLAYER, CChampionship.ELength.SHORT, 0);
@@ -92,8 +100,7 @@ public class ChampionshipTests
         saved.MoveToNextEvent();
         saved.SaveProgress();
 
-        yield return Choose(pad, "MainMenu", 0);
-        yield return Choose(pad, "SinglePlayerMenu", 2);
+        yield return ToShortChampionship(pad);
         yield return GameSteps.Opened("ContinueSavedGameDialog");
         // B starts the championship again at its first event.
         yield return pad.Press(VirtualPad.B);
@@ -128,11 +135,8 @@ public class ChampionshipTests
         yield return 1;
         VirtualPad pad = new VirtualPad();
         yield return GameSteps.StartToMainMenu(pad);
-        yield return Choose(pad, "MainMenu", 0);
-        yield return Choose(pad, "SinglePlayerMenu", 2);
-        yield return GameSteps.Opened("CarSetupWindow");
-        yield return pad.Press(VirtualPad.B);
-        yield return GameSteps.Closed("CarSetupWindow");
+        yield return ToShortChampionship(pad);
+        yield return LeaveCarSetup(pad);
         // As after a completed race (the preview closed by its start): the standings, then the save dialog.
         CWindowManager.CloseWindow("RacePreviewMenu");
         CWindowManager.OpenWindow("ChampionshipResultsWindow");
@@ -201,11 +205,8 @@ public class ChampionshipTests
         yield return 1;
         VirtualPad pad = new VirtualPad();
         yield return GameSteps.StartToMainMenu(pad);
-        yield return Choose(pad, "MainMenu", 0);
-        yield return Choose(pad, "SinglePlayerMenu", 2);
-        yield return GameSteps.Opened("CarSetupWindow");
-        yield return pad.Press(VirtualPad.B);
-        yield return GameSteps.Closed("CarSetupWindow");
+        yield return ToShortChampionship(pad);
+        yield return LeaveCarSetup(pad);
         Assert.Equal(6, Champ().GetNumDrivers());
         yield return RaceAnEvent(pad);
         yield return pad.Press(VirtualPad.A, 35);
@@ -222,8 +223,7 @@ public class ChampionshipTests
         yield return 1;
         VirtualPad pad = new VirtualPad();
         yield return GameSteps.StartToMainMenu(pad);
-        yield return Choose(pad, "MainMenu", 0);
-        yield return Choose(pad, "SinglePlayerMenu", 2);
+        yield return ToShortChampionship(pad);
         // The saved championship goes on: the standings so far, then the second event.
         yield return GameSteps.Opened("ContinueSavedGameDialog");
         yield return pad.Press(VirtualPad.A);
@@ -231,9 +231,7 @@ public class ChampionshipTests
         Assert.Equal(1, Champ().GetCurrentEvent());
         Assert.Equal(10, Champ().GetDriverPoints(0));
         yield return pad.Press(VirtualPad.A);
-        yield return GameSteps.Opened("CarSetupWindow");
-        yield return pad.Press(VirtualPad.B);
-        yield return GameSteps.Closed("CarSetupWindow");
+        yield return LeaveCarSetup(pad);
         Assert.Equal("Content\\tracks\\00.svg", CRaceParams.Global().mTrackData.mSplineFileName);
         CChampionship champ = Champ();
         yield return RaceAnEvent(pad);

@@ -24,4 +24,12 @@ public static class GameSteps
         yield return pad.Press(VirtualPad.START);
         yield return Opened("MainMenu");
     }
+
+    /// <summary>Moves the focus down the window's buttons and accepts.</summary>
+    public static IEnumerable Choose(VirtualPad pad, string window, int downs)
+    {
+        yield return Opened(window);
+        for (int i = 0; i < downs; i++) yield return pad.Press(VirtualPad.DPAD_DOWN);
+        yield return pad.Press(VirtualPad.A);
+    }
 }

@@ -17,14 +17,6 @@ public class MenuTests
 
     static bool UnlockShown() => CWindowManager.GetChildWindow("MainMenu", "Unlock").GetState() == CWindow.EState.OPEN;
 
-    /// <summary>Moves the focus down the window's buttons and accepts.</summary>
-    static IEnumerable Choose(VirtualPad pad, string window, int downs)
-    {
-        yield return GameSteps.Opened(window);
-        for (int i = 0; i < downs; i++) yield return pad.Press(VirtualPad.DPAD_DOWN);
-        yield return pad.Press(VirtualPad.A);
-    }
-
     [Fact]
     public void OptionsChangedInTheMenuAreSavedAndBackAfterARestart()
     {
@@ -44,7 +36,7 @@ public class MenuTests
         yield return GameSteps.StartToMainMenu(pad);
         // No preferences file yet: the defaults apply (music 6 of 10).
         Assert.Equal(0.6f, CMusicPlayer.Global().GetVolume(), 3);
-        yield return Choose(pad, "MainMenu", 2);
+        yield return GameSteps.Choose(pad, "MainMenu", 2);
         yield return GameSteps.Opened("OptionsMenu");
         yield return pad.Press(VirtualPad.DPAD_LEFT);                                   // sound 10 -> 9
         Assert.Equal(0.9f, FxVolume(), 3);
@@ -96,7 +88,7 @@ public class MenuTests
 
         // Unlock: the local profile may not buy, so it is offered the sign-in, which changes nothing.
         Assert.True(UnlockShown());
-        yield return Choose(pad, "MainMenu", 3);
+        yield return GameSteps.Choose(pad, "MainMenu", 3);
         yield return GameSteps.Opened("ProfileCannotPurchaseDialog");
         yield return pad.Press(VirtualPad.A);
         yield return GameSteps.Closed("ProfileCannotPurchaseDialog");
@@ -108,8 +100,8 @@ public class MenuTests
         yield return pad.Press(VirtualPad.DPAD_UP);
         yield return pad.Press(VirtualPad.DPAD_UP);
         yield return pad.Press(VirtualPad.DPAD_UP);
-        yield return Choose(pad, "MainMenu", 0);
-        yield return Choose(pad, "SinglePlayerMenu", 2);
+        yield return GameSteps.Choose(pad, "MainMenu", 0);
+        yield return GameSteps.Choose(pad, "SinglePlayerMenu", 2);
         yield return GameSteps.Opened("FeatureNotAvailableDialog");
         yield return pad.Press(VirtualPad.A);
         yield return GameSteps.Opened("ProfileCannotPurchaseDialog");
@@ -117,8 +109,8 @@ public class MenuTests
         yield return GameSteps.Closed("ProfileCannotPurchaseDialog");
         Assert.False(GameSteps.IsOpen("ChampionshipWindow"));
         yield return pad.Press(VirtualPad.B);
-        yield return Choose(pad, "MainMenu", 1);
-        yield return Choose(pad, "MultiPlayerMenu", 2);
+        yield return GameSteps.Choose(pad, "MainMenu", 1);
+        yield return GameSteps.Choose(pad, "MultiPlayerMenu", 2);
         yield return GameSteps.Opened("FeatureNotAvailableDialog");
         yield return pad.Press(VirtualPad.B);
         yield return GameSteps.Closed("FeatureNotAvailableDialog");
@@ -126,7 +118,7 @@ public class MenuTests
         yield return pad.Press(VirtualPad.B);
 
         // Exit in the trial goes through the buy window back to the start screen.
-        yield return Choose(pad, "MainMenu", 5);
+        yield return GameSteps.Choose(pad, "MainMenu", 5);
         yield return GameSteps.Opened("BuyWindow");
         yield return pad.Press(VirtualPad.B);
         yield return GameSteps.Opened("StartWindow");
@@ -141,7 +133,7 @@ public class MenuTests
         yield return 1;
         VirtualPad pad = new VirtualPad();
         yield return GameSteps.StartToMainMenu(pad);
-        yield return Choose(pad, "MainMenu", 4);
+        yield return GameSteps.Choose(pad, "MainMenu", 4);
         yield return GameSteps.Opened("CreditsWindow");
         yield return pad.Press(VirtualPad.A);
         yield return GameSteps.Opened("MoreGamesWindow");
@@ -167,7 +159,7 @@ public class MenuTests
         VirtualPad pad = new VirtualPad();
         yield return GameSteps.StartToMainMenu(pad);
         Assert.False(UnlockShown());
-        yield return Choose(pad, "MainMenu", 4);
+        yield return GameSteps.Choose(pad, "MainMenu", 4);
         yield return GameSteps.Opened("QuitGameDialog");
         yield return pad.Press(VirtualPad.A);
         // The game ends by itself once no window is open.
@@ -212,7 +204,7 @@ public class MenuTests
         yield return () => Guide.OpenMessageBox != null;
         yield return pad2.Press(VirtualPad.B);
         yield return GameSteps.Closed("ProfileNotSignedInDialog");
-        yield return Choose(pad2, "MainMenu", 2);
+        yield return GameSteps.Choose(pad2, "MainMenu", 2);
         yield return GameSteps.Opened("OptionsMenu");
     }
 }
