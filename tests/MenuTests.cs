@@ -3,8 +3,10 @@ using System.Collections;
 using System.IO;
 using System.Reflection;
 using AvatarKarting;
+using Framework;
 using Framework.Audio;
 using Framework.Gui;
+using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.GamerServices;
 using Xunit;
 
@@ -206,5 +208,27 @@ public class MenuTests
         yield return GameSteps.Closed("ProfileNotSignedInDialog");
         yield return GameSteps.Choose(pad2, "MainMenu", 2);
         yield return GameSteps.Opened("OptionsMenu");
+    }
+
+    [Fact]
+    public void TheProfileSigningOutOnThePlayersPadBringsBackTheStartScreen() => GameProcess.Run(() => CScript.Play(new Game1(), SignOut()));
+
+    static IEnumerable SignOut()
+    {
+        yield return 1;
+        VirtualPad pad = new VirtualPad();
+        yield return GameSteps.StartToMainMenu(pad);
+        yield return GameSteps.Choose(pad, "MainMenu", 2);
+        yield return GameSteps.Opened("OptionsMenu");
+        CArray<CWindow> open = (CArray<CWindow>)typeof(CWindowManager).GetField("mOpenWindows", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        // The console's own screens sign a profile in and out on another pad: nothing changes.
+        SignedInGamer.SignIn(PlayerIndex.Two);
+        SignedInGamer.SignOut(PlayerIndex.Two);
+        Assert.Equal(2, open.Size());
+        SignedInGamer.SignOut(PlayerIndex.One);
+        Assert.Equal(1, open.Size());
+        Assert.Same(CWindowManager.GetWindow("StartWindow"), open.Get(0));
+        yield return GameSteps.Opened("StartWindow");
+        Assert.False(GameSteps.IsOpen("MainMenu") || GameSteps.IsOpen("OptionsMenu"));
     }
 }

@@ -1,7 +1,8 @@
 // Stand-in for XNA 3.1's gamer profiles in Microsoft.Xna.Framework.GamerServices (Gamer,
 // SignedInGamer and their events, privileges and presence; MonoGame has no GamerServices
 // namespace). The profiles are local and offline: not signed in to Xbox LIVE, with online
-// sessions, purchases and communication refused.
+// sessions, purchases and communication refused. SignIn and SignOut stand for the console's own
+// sign-in and sign-out screens: only the Guide stand-in and tests call them.
 using System;
 
 namespace Microsoft.Xna.Framework.GamerServices
@@ -78,6 +79,11 @@ namespace Microsoft.Xna.Framework.GamerServices
         {
             mGamers[(int)gamer.PlayerIndex] = gamer;
         }
+
+        internal void Remove(SignedInGamer gamer)
+        {
+            mGamers[(int)gamer.PlayerIndex] = null;
+        }
     }
 
     public class SignedInEventArgs : EventArgs
@@ -107,15 +113,7 @@ namespace Microsoft.Xna.Framework.GamerServices
         private AvatarDescription mAvatar = AvatarDescription.CreateRandom();
 
         public static event EventHandler<SignedInEventArgs> SignedIn;
-
-        /// <summary>
-        /// No profile signs out here, so nothing is kept to be told.
-        /// </summary>
-        public static event EventHandler<SignedOutEventArgs> SignedOut
-        {
-            add { }
-            remove { }
-        }
+        public static event EventHandler<SignedOutEventArgs> SignedOut;
 
         private SignedInGamer(PlayerIndex index)
         {
@@ -133,6 +131,23 @@ namespace Microsoft.Xna.Framework.GamerServices
             if (SignedIn != null)
             {
                 SignedIn(null, new SignedInEventArgs(gamer));
+            }
+        }
+
+        /// <summary>
+        /// Signs the profile on the given pad out, if one is signed in, and tells the SignedOut handlers.
+        /// </summary>
+        internal static void SignOut(PlayerIndex index)
+        {
+            SignedInGamer gamer = SignedInGamers[index];
+            if (gamer == null)
+            {
+                return;
+            }
+            SignedInGamers.Remove(gamer);
+            if (SignedOut != null)
+            {
+                SignedOut(null, new SignedOutEventArgs(gamer));
             }
         }
 
