@@ -394,14 +394,30 @@ public static class RaceSteps
         Assert.False(GameSteps.IsOpen("LoadingWindow"));
     }
 
-    /// <summary>Full throttle, steering at the road 15 units ahead, until done (at most that many updates).</summary>
+    /// <summary>
+    /// Full throttle, steering at the road 15 units ahead, until done (at most that many updates). A
+    /// car that has stood still for a second (against a wall or another car) backs off for two
+    /// seconds on the brake, which reverses a stopped car, then drives on.
+    /// </summary>
     public static IEnumerable Drive(VirtualPad pad, Func<bool> done, int updates)
     {
         pad.Axis(VirtualPad.RIGHT_TRIGGER, 32767);
-        for (int i = 0; !done(); i++)
+        for (int i = 0, still = 0; !done(); i++)
         {
             Assert.True(i < updates, "the race did not get there in time");
             Steer(pad, Human());
+            still = Human().GetCar().GetLinearVelocity() < 0.5f ? still + 1 : 0;
+            if (still == 60)
+            {
+                pad.Axis(VirtualPad.RIGHT_TRIGGER, -32768);
+                pad.Axis(VirtualPad.LEFT_X, 0);
+                pad.Axis(VirtualPad.LEFT_TRIGGER, 32767);
+                yield return 120;
+                pad.Axis(VirtualPad.LEFT_TRIGGER, -32768);
+                pad.Axis(VirtualPad.RIGHT_TRIGGER, 32767);
+                i += 120;
+                still = 0;
+            }
             yield return 0;
         }
     }

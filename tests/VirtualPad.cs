@@ -16,6 +16,7 @@ public class VirtualPad
     [DllImport(SDL)] static extern IntPtr SDL_JoystickOpen(int deviceIndex);
     [DllImport(SDL)] static extern int SDL_JoystickSetVirtualButton(IntPtr joystick, int button, byte value);
     [DllImport(SDL)] static extern int SDL_JoystickSetVirtualAxis(IntPtr joystick, int axis, short value);
+    [DllImport(SDL)] static extern void SDL_JoystickUpdate();
 
     readonly IntPtr mJoystick;
 
@@ -27,7 +28,9 @@ public class VirtualPad
     }
 
     public void Set(int button, bool down) { SDL_JoystickSetVirtualButton(mJoystick, button, (byte)(down ? 1 : 0)); }
-    public void Axis(int axis, short value) { SDL_JoystickSetVirtualAxis(mJoystick, axis, value); }
+    /// <summary>The axis takes the value at once: SDL would read it at its next event pump only,
+    /// and the game runs several updates between two pumps after a slow frame.</summary>
+    public void Axis(int axis, short value) { SDL_JoystickSetVirtualAxis(mJoystick, axis, value); SDL_JoystickUpdate(); }
 
     /// <summary>Script steps: holds the button down for a few frames, then lets it go.</summary>
     public System.Collections.IEnumerable Press(int button, int frames = 3)
