@@ -67,14 +67,15 @@ public class OnlineTests
         yield return GameSteps.Opened("SessionsWindow");
     }
 
-    // The race from its start: each side drives its lap (the guest after a late start, so that it
-    // comes second), reaches the results, and tells the finishing order.
+    // The race from its loading, every frame drawn until it runs (as Program.Main draws): each side
+    // drives its lap (the guest after a late start, so that it comes second), reaches the results,
+    // and tells the finishing order.
     static IEnumerable RaceOnline(Game game, VirtualPad pad, int lateStart)
     {
         yield return GameSteps.Opened("RaceWindow");
-        game.IsFixedTimeStep = true;
-        if (!game.Components.OfType<CDrawSeldom>().Any()) game.Components.Add(new CDrawSeldom(game));
+        RaceSteps.DrawEveryFrame(game);
         yield return Until(() => RaceSteps.Race() != null && RaceSteps.Race().GetState() == CRace.EState.RUNNING);
+        RaceSteps.DrawSeldom(game);
         yield return lateStart;
         yield return RaceSteps.Drive(pad, () => RaceSteps.Human().GetState() == CDriver.EState.FINISHED, 6000);
         RaceSteps.Release(pad);

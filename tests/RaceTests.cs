@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using AvatarKarting;
@@ -385,13 +386,26 @@ public static class RaceSteps
     {
         yield return pad.Press(VirtualPad.A);
         yield return GameSteps.Opened("LoadingWindow");
-        sGame.IsFixedTimeStep = true;
-        sGame.Components.Add(new CDrawSeldom(sGame));
+        DrawSeldom(sGame);
         yield return () => Race() != null && Race().GetState() == CRace.EState.INTRO;
         yield return pad.Press(VirtualPad.A, 35);
         yield return () => Race().GetState() == CRace.EState.COUNTDOWN;
         yield return () => Race().GetState() == CRace.EState.RUNNING;
         Assert.False(GameSteps.IsOpen("LoadingWindow"));
+    }
+
+    /// <summary>60 updates a second, one drawn in 60 (a press is then held for 35 updates).</summary>
+    public static void DrawSeldom(Game game)
+    {
+        game.IsFixedTimeStep = true;
+        if (!game.Components.OfType<CDrawSeldom>().Any()) game.Components.Add(new CDrawSeldom(game));
+    }
+
+    /// <summary>Back to the way Program.Main runs the game: a variable step, every frame drawn.</summary>
+    public static void DrawEveryFrame(Game game)
+    {
+        game.IsFixedTimeStep = false;
+        foreach (CDrawSeldom seldom in game.Components.OfType<CDrawSeldom>().ToArray()) game.Components.Remove(seldom);
     }
 
     /// <summary>

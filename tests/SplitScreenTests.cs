@@ -88,10 +88,9 @@ public class SplitScreenTests
         for (int i = 0; i < 3; i++) yield return pad.Press(VirtualPad.DPAD_UP);
         yield return pad.Press(VirtualPad.A);
         yield return GameSteps.Opened("LoadingWindow");
-        // As in RaceTests: 60 updates a second, one drawn in 60 (a press is held for 35 updates).
-        sGame.IsFixedTimeStep = true;
-        sGame.Components.Add(new CDrawSeldom(sGame));
+        // The loading draws every frame, as Program.Main does; the race as in RaceTests.
         yield return () => RaceSteps.Race() != null && RaceSteps.Race().GetState() == CRace.EState.RUNNING;
+        RaceSteps.DrawSeldom(sGame);
         Assert.True(GameSteps.IsOpen("SplitScreenRaceWindow"));
 
         CDriver driver1 = Driver(CReader.First()), driver2 = Driver(CReader.Second());
