@@ -423,8 +423,7 @@ public static class RaceSteps
             still = Human().GetCar().GetLinearVelocity() < 0.5f ? still + 1 : 0;
             if (still == 60)
             {
-                pad.Axis(VirtualPad.RIGHT_TRIGGER, -32768);
-                pad.Axis(VirtualPad.LEFT_X, 0);
+                Release(pad);
                 pad.Axis(VirtualPad.LEFT_TRIGGER, 32767);
                 yield return 120;
                 pad.Axis(VirtualPad.LEFT_TRIGGER, -32768);
