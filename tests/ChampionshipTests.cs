@@ -81,6 +81,8 @@ public class ChampionshipTests
         CChampionship full = CChampionship.Create(CChampionship.EMode.SINGLE_PLAYER, CChampionship.ELength.FULL, 0);
         Assert.Equal(0, full.GetCurrentEvent());
         Assert.Equal(0, full.GetDriverPoints(0));
+        // A championship of another category keeps a save of its own.
+        Assert.Equal(0, CChampionship.Create(CChampionship.EMode.SINGLE_PLAYER, CChampionship.ELength.SHORT, 1).GetCurrentEvent());
     });
 
     [Fact]

@@ -43,6 +43,11 @@ public class CoreTests
         Assert.Equal(90f, start.mX, 3);
         Assert.Equal(180f, start.mZ, 3);
         Assert.Equal(100f, track.GetSectionLength(0), 3);
+
+        // Scaled to a canvas and then to another, it has the last one's size.
+        track.ScaleTo(200, 400);
+        track.ScaleTo(50, 100);
+        Assert.Equal(50f, track.GetSectionLength(0), 3);
     }
 
     [Fact]

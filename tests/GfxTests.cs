@@ -1,6 +1,8 @@
 using System.Collections;
+using System.Reflection;
 using Framework;
 using Framework.Gfx;
+using Framework.Logic;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Xunit;
@@ -114,6 +116,31 @@ public class GfxTests
         for (int x = 20; x < 120; ++x)
             textDrawn |= game.Pixel(x, 30) != background;
         Assert.True(textDrawn);
+
+        // Turned and drawn at half size, the sprite stays in its rectangle: the kart in its middle.
+        CSprite turned = scene.CreateSprite(null);
+        turned.SetTexture(preview.GetRenderTarget());
+        turned.SetPosition(100, 100, 0);
+        turned.SetDestWidth(225);
+        turned.SetDestHeight(270);
+        turned.SetSpriteRotation(new TAngle(180f));
+        yield return 2;
+        Assert.NotEqual(background, game.Pixel(100 + 112, 100 + 135 - 15));
+
+        // The cars' smoke, 30 a second, comes out at 60 frames a second too; released, its
+        // buffer goes with it.
+        CDatabaseManager.Init(null);
+        CParticleEmitter.TParams smoke = new CParticleEmitter.TParams();
+        CDatabaseManager.GetParticleEmitterDB().GetRecord("Smoke").CopyToEmitterParams(ref smoke);
+        smoke.mSceneId = 2;
+        CParticleEmitter emitter = new CParticleEmitter(300, smoke);
+        emitter.Enable(true);
+        for (int i = 0; i < 60; i++) emitter.Update(new TTime(16));
+        CBillboardBatch batch = (CBillboardBatch)typeof(CParticleEmitter).GetField("mBatch", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(emitter);
+        Assert.InRange(batch.GetActiveBillboards(), 27, 30);
+        VertexBuffer buffer = (VertexBuffer)typeof(CBillboardBatch).GetField("mVertexBuffer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(batch);
+        emitter.Release();
+        Assert.True(buffer.IsDisposed);
 
         // Destroyed, they leave the frame.
         scene.DestroyModel(ref model);

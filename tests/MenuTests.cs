@@ -72,6 +72,11 @@ public class MenuTests
         Assert.Equal(new[] { 9, 5, 1, 0 }, new[] { Spinner("SoundVolume"), Spinner("MusicVolume"), Spinner("Speed"), Spinner("Vibration") });
         Assert.False(COptionsMenu.GetSpeedIsMPH());
         Assert.True(COptionsMenu.GetVibrationEnabled());
+
+        // A preferences file that can't be read gives the defaults again.
+        File.WriteAllText(Path.Combine(Environment.GetEnvironmentVariable("XDG_DATA_HOME"), "AvatarKarting", "Player1_Preferences.sav"), "<TPreferences>");
+        CProfileManager.Global().GetProfile().LoadPreferences();
+        Assert.Equal(10, CProfileManager.Global().GetProfile().GetPreferences().mSoundVolume);
     }
 
     [Fact]

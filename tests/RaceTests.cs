@@ -38,6 +38,8 @@ public class RaceTests
         Assert.Equal(1 + CDatabaseManager.GetDriverDB().GetDriverCount(0), RaceSteps.Race().GetResults().Size());
         Assert.Equal(1, CRaceParams.Global().mLaps);
         yield return RaceSteps.Drive(pad, () => RaceSteps.Human().GetLapCount() >= 0, 300);
+        // The lap is timed from the line, not from the grid.
+        Assert.True(RaceSteps.Human().GetCurrentLapTime().ToMilliseconds() < RaceSteps.Human().GetTotalRaceTime().ToMilliseconds());
         Assert.Contains("/6", RaceSteps.Label("RaceWindow", "Position"));
         Assert.Contains("1/1", RaceSteps.Label("RaceWindow", "Lap"));
         Assert.NotEqual("000", RaceSteps.Label("RaceWindow", "Speed"));
@@ -164,6 +166,15 @@ public class RaceTests
         Assert.Contains(best, RaceSteps.Label("RaceWindow", "TargetTime"));
         Assert.Contains(best, global.BuildString(0, 0, true));
 
+        // Rewound from just past the line to before it, the car has the lap again as it recrosses.
+        pad.Set(VirtualPad.LEFT_SHOULDER, true);
+        yield return () => RaceSteps.Human().GetLapCount() == 0;
+        yield return 30;
+        pad.Set(VirtualPad.LEFT_SHOULDER, false);
+        yield return () => RaceSteps.Race().GetState() == CRace.EState.RUNNING;
+        yield return RaceSteps.Drive(pad, () => RaceSteps.Human().GetLapCount() >= 1, 600);
+        RaceSteps.Release(pad);
+
         yield return pad.Press(VirtualPad.START, 35);
         yield return GameSteps.Opened("PauseDialog");
         for (int i = 0; i < 3; i++) yield return pad.Press(VirtualPad.DPAD_DOWN, 35);
@@ -190,6 +201,12 @@ public class RaceTests
         yield return pad.Press(VirtualPad.A);
         Assert.Contains("TRACK 2/16", RaceSteps.Label("SinglePlayerRankingsWindow", "TrackNumber"));
         Assert.DoesNotContain("Player1", RaceSteps.Label("SinglePlayerRankingsWindow", "LeftColumn"));
+
+        // Cut short right after its boards, the global file is rejected too.
+        string global = Path.Combine(Environment.GetEnvironmentVariable("XDG_DATA_HOME"), "AvatarKarting", "GlobalRankings.bin");
+        File.WriteAllBytes(global, File.ReadAllBytes(global)[..^12]);
+        CRankings.Global().LoadFromFile();
+        Assert.Equal(0, CRankings.Global().GetScoreBoard(0).GetNumEntries());
     }
 
     // ****************************** the rules the race rests on ******************************
@@ -235,6 +252,20 @@ public class RaceTests
         }
         Assert.Equal(road.GetSectionCount() - 1, prevSection);
         Assert.Equal(list.GetSectorData(numSectors - 1).mDistanceAhead, list.GetSectorData(numSectors + 5).mDistanceAhead);
+
+        // A section shorter than a sector moves the starts after it on by no more than its length.
+        CBezierSpline square = new CBezierSpline(100, 100);
+        square.BeginConstruction(0, 0, 0);
+        foreach (TVector3 corner in new[] { new TVector3(10, 0, 0), new TVector3(10.5f, 0, 0), new TVector3(10.5f, 0, 10), new TVector3(0, 0, 10), new TVector3(0, 0, 0) })
+            square.AddLine(corner);
+        square.EndConstruction();
+        CCheckPointList squareList = new CCheckPointList(square, 5.0f, 13, 3.0f);
+        float[] sectionStarts = { 0, 10, 10.5f, 20.5f, 31 };
+        for (int i = 0; i < 13; i++)
+        {
+            CCheckPointList.TSectorData sector = squareList.GetSectorData(i);
+            Assert.Equal(i * 3.0f, sectionStarts[sector.mCheckPoint.GetSplineSection()] + sector.mDistanceBehind, 3);
+        }
     }
 
     static CDriver Driver(bool human, CDriver.EState state, int laps, int sector, int ms)

@@ -128,6 +128,7 @@ public class CBotGuide
                 UpdateDestLane(lane);
             }
             mChangingLane = true;
+            mLaneChangeTime.Clear();
             mLane = lane;
         }
     }
@@ -135,6 +136,9 @@ public class CBotGuide
 
     public void ChangeLane()
     {
+        // Like SetLane, the change starts over from the current offset.
+        mSourceLane = mInterpLane;
+        mLaneChangeTime.Clear();
         switch(mLane)
         {
             case ELane.BEST:

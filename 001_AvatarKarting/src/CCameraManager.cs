@@ -24,9 +24,8 @@ public static class CCameraManager
 		// method creates.
 		TAngle yaw = new TVector3(-1.0f, 1.0f, 1.0f).GetAngleXZ();
         CShader shader = null;
-        // roadSpline is dereferenced here before the null check further down, so a null spline
-        // fails at this line.
-        TVector3 startPoint = roadSpline.GetStartPoint();
+        // Without a road spline the free camera starts around the origin.
+        TVector3 startPoint = roadSpline != null ? roadSpline.GetStartPoint() : new TVector3();
         
         CFreeCamera freeCamera = new CFreeCamera(0, 6, startPoint + new TVector3(20.0f, 5.0f, -20.0f), CReader.First());
         CWorld.AddEntity(freeCamera);

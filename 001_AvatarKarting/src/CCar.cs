@@ -890,7 +890,8 @@ public class CCar : CEntity
             mTraction = 1.0f - CMathUtils.Clamp(mLinearVelocity / 70.0f, 0.0f, 0.5f);
             
             // apply drag based on terrain type
-            Microsoft.Xna.Framework.Color colStrip4 = mParams.mTerrain.GetBlendMapColorAtPoint(carPos);
+            // With no terrain there is no blend map, and the ground counts as dirt.
+            Microsoft.Xna.Framework.Color colStrip4 = mParams.mTerrain != null ? mParams.mTerrain.GetBlendMapColorAtPoint(carPos) : new Microsoft.Xna.Framework.Color();
             if ( colStrip4.R > colStrip4.G && colStrip4.R > colStrip4.B )
             {
                 // gravel road

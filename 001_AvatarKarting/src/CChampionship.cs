@@ -79,8 +79,9 @@ public class CChampionship : CXmlFile
 
     private static string GetSaveFileName(EMode mode, ELength length, int category)
     {
-        // Name depends only on length; the profile's player name is prefixed on load and save.
-        string fileName = (length == ELength.SHORT ? "_ShortChampionship.sav" : "_FullChampionship.sav");
+        // Name depends on length and category (category 0 has none in its name); the profile's
+        // player name is prefixed on load and save.
+        string fileName = (length == ELength.SHORT ? "_ShortChampionship" : "_FullChampionship") + (category > 0 ? category.ToString() : "") + ".sav";
         return fileName;
     }
 

@@ -65,7 +65,8 @@ public class CChaseCamera : CEntity
         mShakeFrequency = 0.0f;
 
         // Above 1.5 the render target is treated as widescreen and each view gets half its width,
-        // centred by the offset: at a width of 1280, the view is 640 wide starting at 213.
+        // a third of the spare width in, between the minimap and the split-screen HUD: at a width
+        // of 1280, the view is 640 wide starting at 213.
         bool wideScreen = (CEngine.GetAspectRatio() > 1.5f);
         int vpWidth = scene.GetRenderTargetWidth() / (wideScreen ? 2 : 1);
         int vpHeight = scene.GetRenderTargetHeight();

@@ -17,6 +17,7 @@ public class CCheckPointList
     private int mListSize;
     private float mLineLength;
     private TSectorData[] mSectors;
+    private float mNextSectorStart;
     
     /// <summary>
     /// numSectors is reused as the running fill counter after sizing the array; unfilled sectors
@@ -115,10 +116,10 @@ public class CCheckPointList
         float sectionLenCp = sectionLen;
         
         // Subtracts what the previous sector still needed: sector length 50, previous sector had
-        // 20 of this section left to cover, so a 100 long section yields starts at 70 and 20
-        // ahead.
+        // 20 of its section left to cover, so a 100 long section yields starts at 70 and 20
+        // ahead. A section too short for a start passes the rest of the gap on to the next one.
         if(counter > 0 && counter <= mSectors.Length)
-            sectionLen -= (sectorLen - mSectors[counter-1].mDistanceAhead);
+            sectionLen -= mNextSectorStart;
         
         while(sectionLen > 0 && counter < mSectors.Length)
         {
@@ -129,6 +130,7 @@ public class CCheckPointList
         
             sectionLen -= sectorLen;
         }
+        mNextSectorStart = -sectionLen;
     }
     
     /// <summary>

@@ -105,6 +105,7 @@ public class CDriver : CEntity
         public EState mDriverState;
         public CCar.TStateData mCarState;
         public CBotGuide.TStateData mBotGuideState;
+        public TLapQuarter[] mLapQuarters;
 
         public TRewindFrame(CDriver driver)
         {
@@ -124,6 +125,7 @@ public class CDriver : CEntity
             // cleared the car.
             mCarState = driver.GetCar().GetState();
             mBotGuideState = driver.GetBotGuideState();
+            mLapQuarters = (TLapQuarter[])driver.mLapQuarters.Clone();
         }
     }
 
@@ -131,7 +133,7 @@ public class CDriver : CEntity
     /// A quarter of the lap measured in road sectors. A lap only counts once all four quarters have
     /// been visited, so crossing the line backwards or cutting straight back over it is ignored.
     /// </summary>
-    private struct TLapQuarter
+    protected struct TLapQuarter
     {
         public int mFirstRoadSector;
         public int mLastRoadSector;
@@ -474,6 +476,11 @@ public class CDriver : CEntity
                 }
             }
         }
+        else
+        {
+            // The out lap ends at the first crossing, so lap 1 is timed from the line.
+            mCurrentLapTime.Clear();
+        }
     }
 
     //--------------------------------------------------------------
@@ -771,6 +778,7 @@ public class CDriver : CEntity
 
         mLastValidRoadSector = frame.mLastValidRoadSector;
         mState = frame.mDriverState;
+        mLapQuarters = (TLapQuarter[])frame.mLapQuarters.Clone();
 
         GetCar().SetState(frame.mCarState);
         mCarPos = GetCar().GetPosition();

@@ -245,9 +245,9 @@ public class CGearBox
 			if(mGears[i].mTorque < mGears[i].mMaxTorque)
 			{
 				// Only the lowest gear below its maximum is raised each frame, at that gear's
-				// rev-up rate. Nothing here clamps the Lerp factor above 1.
+				// rev-up rate, up to its maximum.
 				float rpm = mGears[i].mTorque / mGears[i].mMaxTorque;
-				rpm += elapsed.ToFloatSeconds() / mGears[i].mRevUpSeconds;
+				rpm = CMathUtils.Min(rpm + elapsed.ToFloatSeconds() / mGears[i].mRevUpSeconds, 1.0f);
 				mGears[i].mTorque = CMathUtils.Lerp(0.0f, mGears[i].mMaxTorque, rpm);
 				break;
 			}
@@ -440,6 +440,12 @@ public class CGearBox
 		mCurrentGear = data.mCurrentGear;
 		mRpm = data.mRpm;
 		mCarPos = data.mCarPos;
+		// A different gear switches the sounds, as a shift does.
+		if(mCurrentSound != mGears[mCurrentGear].mSound)
+		{
+			StopSound();
+			StartSound();
+		}
 
 		//Re-calculate torque and acceleration after setting the data.
 		UpdateTorque(new TTime());

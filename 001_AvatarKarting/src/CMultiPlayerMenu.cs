@@ -245,9 +245,8 @@ public class CMultiPlayerMenu : CWindow
 
     private void OnSplitScreenRaceFinished()
     {
-        // The close callback is cleared on "RaceWindow", while OnPlaySplitScreen set it on
-        // "SplitScreenRaceWindow".
-        CWindowManager.SetCloseCallback("RaceWindow", null);
+        // One-shot: the callback OnPlaySplitScreen set is cleared.
+        CWindowManager.SetCloseCallback("SplitScreenRaceWindow", null);
        	CWindowManager.OpenWindow("MultiPlayerMenu");
     }
 

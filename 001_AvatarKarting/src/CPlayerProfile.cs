@@ -239,17 +239,15 @@ public class CPlayerProfile
                     XmlSerializer serializer = new XmlSerializer(typeof(T));
                     try
                     {
-                        // A serialization failure is swallowed and still counts as a completed
-                        // save. The file may be left truncated.
+                        // A serialization failure is swallowed and the save is not done.
                         serializer.Serialize(stream, data);
+                        saveDone = true;
                     }
                     catch
                     {
                     }
 
                     stream.Close();
-
-                    saveDone = true;
                 }
                 container.Dispose();
             }
@@ -277,17 +275,16 @@ public class CPlayerProfile
 
                     try
                     {
-                        // If deserializing fails, data keeps its old value but the load is still
-                        // reported as done, so the defaults are not applied.
+                        // If deserializing fails, data keeps its old value and the load is not
+                        // done, so callers apply their defaults.
                         data = (T)serializer.Deserialize(stream);
+                        loadDone = true;
                     }
                     catch
                     {
                     }
 
                     stream.Close();
-
-                    loadDone = true;
                 }
                 container.Dispose();
             }
@@ -351,7 +348,7 @@ public class CPlayerProfile
     public void LoadPreferences()
     {
         // Defaults apply only when the load returns false: saving is disabled, no device is
-        // connected, or the file or container is missing.
+        // connected, the file or container is missing, or the file cannot be read.
         if (!this.LoadData<TPreferences>(this.GetPreferencesFileName(), ref mPreferences))
         {
             mPreferences.SetDefaults();

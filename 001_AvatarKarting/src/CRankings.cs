@@ -275,9 +275,8 @@ public class CRankings
                     }
                     catch (EndOfStreamException)
                     {
-                        // A file that ends right after the boards, with no checksum, is accepted
-                        // as valid.
-                        rankingsValid = true;
+                        // A file that ends right after the boards has no checksum to check.
+                        rankingsValid = false;
                     }
                 }
 

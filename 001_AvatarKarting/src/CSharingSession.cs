@@ -115,7 +115,7 @@ public class CSharingSession : GameComponent, ISessionEventHandler, IMessageRece
         }
         else
         {
-            if (CSession.Global().IsConnected())
+            if (CSession.Global().IsConnected() || CSession.Global().CreatingSession() || CSession.Global().JoiningSession())
             {
                 CPlayer player = CSession.Global().GetLocalPlayer();
                 if (player != null)

@@ -221,8 +221,10 @@ public class CTrack
         float desiredSegLen = mWallParam.mWallLength;
         // Rounds down, then spreads the leftover length over the segments so wall pieces tile the
         // spline exactly. Example: length 105 and desired 10 give 10 segments of 10.5. A spline
-        // shorter than one piece gives zero segments and a division by zero.
+        // shorter than one piece gives zero segments and gets no pieces.
         int numSegments = CMathUtils.Floor(splineLen / desiredSegLen);
+        if (numSegments == 0)
+            return;
         float error = splineLen - (numSegments * desiredSegLen);
         float newSegLen = desiredSegLen + (error / (float)numSegments);
         TVector3 startPoint = mWallParam.mWallSpline.GetStartPoint();

@@ -135,8 +135,8 @@ namespace Framework
         }
     }
 
-    int mCanvasWidth;
-    int mCanvasHeight;
+    float mCanvasWidth;
+    float mCanvasHeight;
 
     // Starting point.
     TVector3 mStartPoint;
@@ -172,14 +172,14 @@ namespace Framework
 
     public int GetCanvasWidth()
     {
-        return mCanvasWidth;
+        return (int)mCanvasWidth;
     }
 
     // ----------------------------------------------------------------------------------------------------
 
     public int GetCanvasHeight()
     {
-        return mCanvasHeight;
+        return (int)mCanvasHeight;
     }
 
     // ----------------------------------------------------------------------------------------------------
@@ -383,8 +383,8 @@ namespace Framework
     {
         TSection sect = mSections.Get(section);
         // For example, length 10 and maxEdgeLen 3 gives 1 + 4 = 5 points at alpha 0, 0.25, 0.5,
-        // 0.75 and 1. A zero length gives 1 point, and the division below becomes 0/0.
-        int pointCount = 1 + CMathUtils.Ceiling(sect.mLength / maxEdgeLen);
+        // 0.75 and 1. A zero length still gives 2 points.
+        int pointCount = 1 + CMathUtils.Max(CMathUtils.Ceiling(sect.mLength / maxEdgeLen), 1);
         points = new TVector3[pointCount];
         tangents = new TVector3[pointCount];
         rights = new TVector3[pointCount];
@@ -432,10 +432,12 @@ namespace Framework
        from canvas size assigned in the constructor. */
     public void ScaleTo(float canvasWidth, float canvasHeight)
     {
-        // Dividing by the stored integer canvas makes the scale factor relative to the original
-        // canvas size, not the last scaled size.
+        // Dividing by the stored canvas makes the scale factor relative to the current canvas
+        // size, which then becomes the new one.
         float factorX = canvasWidth / mCanvasWidth;
         float factorZ = canvasHeight / mCanvasHeight;
+        mCanvasWidth = canvasWidth;
+        mCanvasHeight = canvasHeight;
 
         for (int i = 0; i < mSections.Size(); i++)
         {

@@ -24,13 +24,19 @@ namespace Framework
             // Scans the whole file flat. Every matching element, at any depth, triggers OnReadNode
             // in document order, and the reader is closed afterwards, so Read works only once per
             // instance.
-            while (mReader.Read())
+            try
             {
-                mReader.MoveToContent();
-                if ((mReader.NodeType == XmlNodeType.Element) && (string.Compare(mReader.Name, nodeName, true) == 0))
-                    OnReadNode();
+                while (mReader.Read())
+                {
+                    mReader.MoveToContent();
+                    if ((mReader.NodeType == XmlNodeType.Element) && (string.Compare(mReader.Name, nodeName, true) == 0))
+                        OnReadNode();
+                }
             }
-            mReader.Close();
+            finally
+            {
+                mReader.Close();
+            }
         }
         
         protected virtual void OnReadNode()

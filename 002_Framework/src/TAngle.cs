@@ -88,8 +88,8 @@ namespace Framework
             else if (mDegrees < 0)
             {
                 // The remainder keeps the sign, so adding 360 brings it into range: -30 gives 330.
-                // An exact -360 gives 0 + 360 = 360, outside the range.
-                mDegrees = mDegrees % 360 + 360;
+                // An exact -360 gives 0 + 360 = 360, which the last remainder takes back to 0.
+                mDegrees = (mDegrees % 360 + 360) % 360;
             }
         }
 

@@ -607,15 +607,14 @@ namespace AvatarKarting
             CWindowManager.OpenWindow("QuitChampionshipDialog");
         }
 
-        // If user confirms quit championship dialog, go back to single player menu
+        // If user confirms quit championship dialog, go back to the lobby
         private void OnConfirmQuitChampionship()
         {
             // The race preview menu is closed before this window, because OnClose clears the
             // championship.
             CWindowManager.CloseWindow("RacePreviewMenu");
             CloseThis();
-            // This goes to the single player menu even though this is the online mode.
-            CWindowManager.OpenWindow("SinglePlayerMenu");
+            CWindowManager.OpenWindow("LobbyWindow");
         }
 
         // Set championship length

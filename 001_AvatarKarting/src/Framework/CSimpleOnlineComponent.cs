@@ -55,9 +55,8 @@ namespace Framework
                     }
                     else
                     {
-                        // This subscribes again on every call. OnSessionStart unsubscribes one
-                        // instance per firing, so extra handlers stay attached until the game
-                        // starts.
+                        // Removed first, so the handler is attached once however often this runs.
+                        mNetSession.GameStarted -= new EventHandler<GameStartedEventArgs>(this.OnSessionStart);
                         mNetSession.GameStarted += new EventHandler<GameStartedEventArgs>(this.OnSessionStart);
 
                         try

@@ -123,10 +123,10 @@ namespace Highscores {
 
             // Check time (older is higher in list)
             if (other.When > When) {
-                return +1;
+                return -1;
             }
             else if (other.When < When) {
-                return -1;
+                return +1;
             }
 
             // Sort by gamer name

@@ -98,6 +98,9 @@ namespace Framework.Gfx
     // Can't do this in destructor because XNA resources can only be released in the (UI) main thread.
     public void Release()
     {
+        // mVertexBuffer is also the dynamic buffer when there is one.
+        mVertexBuffer.Dispose();
+        mVertexDeclaration.Dispose();
         mVertexBuffer = null;
         mDynamicVertexBuffer = null;
     }

@@ -40,7 +40,7 @@ namespace Framework.Gfx
 
                 // SaveState restores device state after End, so the sampler changes below do not
                 // persist.
-                batch.Begin(SpriteBlendMode.None, SpriteSortMode.Deferred, SaveStateMode.SaveState);
+                batch.Begin(SpriteBlendMode.None, SpriteSortMode.Immediate, SaveStateMode.SaveState);
 
                 // Clamping stops edge pixels from sampling wrapped texels on the far side.
                 device.SamplerStates[0] = SamplerState.LinearClamp;

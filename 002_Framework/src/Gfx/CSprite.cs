@@ -115,11 +115,11 @@ namespace Framework.Gfx
 
 			if ( !mRotation.IsZero() ) {
 				rotation			= mRotation.ToRadians(true);
-				// Rotation pivots on the sprite centre; the destination is moved by the same
-				// amount so an unrotated position still marks the top-left corner.
+				// Rotation pivots on the sprite centre; the destination is moved to its own centre
+				// so an unrotated position still marks the top-left corner.
 				origin				= new Vector2( sourceRect.Width / 2, sourceRect.Height / 2 );
-				destRect.X			+= (int)origin.X;
-				destRect.Y			+= (int)origin.Y;
+				destRect.X			+= destRect.Width / 2;
+				destRect.Y			+= destRect.Height / 2;
 			}
 
 			mBatch.Draw( mTexture, destRect, sourceRect, mColor.ToXnaColor(), rotation, origin, effects, 0.0f );

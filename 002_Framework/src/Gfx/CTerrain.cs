@@ -97,8 +97,8 @@ namespace Framework.Gfx
 
 			// get sector size
 			int sectorSizeX = mHeightMap.GetSizeX() / param.mNumSectorsX;
-			// The last sector takes the remainder. Example: 257 samples in 4 sectors gives 64, 64,
-			// 64 and 65.
+			// The last sector takes the remainder and ends on the last sample. Example: 257 samples
+			// in 4 sectors gives 64, 64, 64 and 65.
 			int lastSectorSizeX = mHeightMap.GetSizeX() - (param.mNumSectorsX - 1) * sectorSizeX;
 			int sectorSizeZ = mHeightMap.GetSizeY() / param.mNumSectorsZ;
 			int lastSectorSizeZ = mHeightMap.GetSizeY() - (param.mNumSectorsZ - 1) * sectorSizeZ;
@@ -121,12 +121,12 @@ namespace Framework.Gfx
 
 					// make copy next to it
 					_sectorParams.mX0 = _sectorParams.mX1;	// note: overlapping edges
-					_sectorParams.mX1 = _sectorParams.mX0 + (x < param.mNumSectorsX-1 ? sectorSizeX : lastSectorSizeX);
+					_sectorParams.mX1 = _sectorParams.mX0 + (x < param.mNumSectorsX-2 ? sectorSizeX : lastSectorSizeX-1);
 				}
 
 				// move up
 				_sectorParams.mY0 = _sectorParams.mY1;	// note: overlapping edges
-				_sectorParams.mY1 = _sectorParams.mY0 + (z < param.mNumSectorsZ-1 ? sectorSizeZ : lastSectorSizeZ);
+				_sectorParams.mY1 = _sectorParams.mY0 + (z < param.mNumSectorsZ-2 ? sectorSizeZ : lastSectorSizeZ-1);
 			}
 		}
 

@@ -35,6 +35,7 @@ namespace Framework.Logic
 		private bool mUseOrigin1;
 		private TTime mCurrentTime;
 		private System.Random mRandGen;
+		private float mParticlesToEmit;
 
 		////////////////////////////////////////////////////////////////////////////////
 
@@ -142,12 +143,18 @@ namespace Framework.Logic
             firstIndex = 0;
             lastIndex = 0;
 
-            // Update how many new particles we should emit
-            int particlesToEmit = CMathUtils.Round(elapsed.ToFloatSeconds() * mParams.mParticlesPerSecond);
+            // Update how many new particles we should emit; the fraction left carries on to the
+            // next frame, so slow rates still emit.
+            mParticlesToEmit += elapsed.ToFloatSeconds() * mParams.mParticlesPerSecond;
+            int particlesToEmit = CMathUtils.Round(mParticlesToEmit);
+            mParticlesToEmit -= particlesToEmit;
             if (particlesToEmit > 0)
             {
                 // Emit new particles (always at the end of the heap of particles)
                 changed = EmitNewParticles(particlesToEmit, out firstIndex, out lastIndex);
+                // The burst covered the move, so the next one starts from here.
+                mPrevPos1 = mParams.mOrigin1;
+                mPrevPos2 = mParams.mOrigin2;
             }
 
             return changed;
