@@ -212,6 +212,7 @@ public class CRankings
                     }
                     catch
                     {
+                        saved = false;
                     }
                 }
                 
