@@ -45,7 +45,7 @@ namespace Framework.Gui
 		{
 			// The text sprite exists only between OnOpen and OnClose.
 			mTextSprite = GetScene().CreateTextSprite(mParams.mFontName, mParams.mTextLabel, mParams.mCenterText);
-			mTextSprite.SetPosition((float)mParams.mRect.X, (float)mParams.mRect.Y, 0.0f);
+			mTextSprite.SetPosition(mParams.mRect.X, mParams.mRect.Y, 0.0f);
 			mTextSprite.SetDestWidth(mParams.mRect.Width);
 			mTextSprite.SetDestHeight(mParams.mRect.Height);
 			mTextSprite.SetRenderOrder(mParams.mRenderOrder + 1);

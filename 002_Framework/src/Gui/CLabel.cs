@@ -45,7 +45,7 @@ namespace Framework.Gui
             // The text sprite exists only between OnOpen and OnClose, so every other method checks
             // it for null. mTextLabel must not be null by the time the label opens.
             mTextSprite = GetScene().CreateTextSprite(mParams.mFontName, mParams.mTextLabel.ToString(), mParams.mCenterText);
-			mTextSprite.SetPosition((float)mParams.mRect.X, (float)mParams.mRect.Y, 0.0f);
+			mTextSprite.SetPosition(mParams.mRect.X, mParams.mRect.Y, 0.0f);
 			mTextSprite.SetDestWidth(mParams.mRect.Width);
 			mTextSprite.SetDestHeight(mParams.mRect.Height);
 			// Drawn one step above the label's own order so the text sits on its background.
