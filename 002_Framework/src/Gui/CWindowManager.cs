@@ -230,10 +230,10 @@ namespace Framework.Gui
 		/// </summary>
 		internal static void ScaleWindow( ref Microsoft.Xna.Framework.Rectangle rect )
 		{
-			rect.X			= CMathUtils.Round( (float)rect.X * mScaleX );
-			rect.Y			= CMathUtils.Round( (float)rect.Y * mScaleY );
-            rect.Width		= CMathUtils.Round( (float)rect.Width * mScaleX );
-            rect.Height		= CMathUtils.Round( (float)rect.Height * mScaleY );
+			rect.X			= CMathUtils.Round( rect.X * mScaleX );
+			rect.Y			= CMathUtils.Round( rect.Y * mScaleY );
+            rect.Width		= CMathUtils.Round( rect.Width * mScaleX );
+            rect.Height		= CMathUtils.Round( rect.Height * mScaleY );
             rect.Y		   += mOffsetY;
 		}
 
@@ -242,8 +242,8 @@ namespace Framework.Gui
         /// </summary>
         internal static void ScaleWindowSize( ref Microsoft.Xna.Framework.Rectangle rect )
         {
-            rect.Width  = CMathUtils.Round( (float)rect.Width  * mScaleX );
-            rect.Height = CMathUtils.Round( (float)rect.Height * mScaleY );
+            rect.Width  = CMathUtils.Round( rect.Width  * mScaleX );
+            rect.Height = CMathUtils.Round( rect.Height * mScaleY );
         }
 
 		public static float GetScaleX()
