@@ -50,7 +50,6 @@ namespace Framework.Gui
             // - 960) / 2 = -120, so a taller layout is cropped equally top and bottom.
             mOffsetY = ( Gfx.CEngine.GetScreenHeight() - extra ) / 2;
 
-            CReader reader = CReader.First();
             if ( CPlatform.IsXbox() == true )
             {
                 // Both gamepads drive the same menus, so each reader gets the same bindings.
