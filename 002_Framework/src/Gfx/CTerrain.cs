@@ -382,14 +382,14 @@ namespace Framework.Gfx
 				for (int _v = 0; _v < _count; _v++)
 				{
 					Vector3 _position = _sector.mVertices[_v].Position;
-					float _terrainHeight = 0;
-					if (polyGrid.GetHeightAtPoint(new TVector2(_position.X, _position.Z), ref _terrainHeight))
+					float _gridHeight = 0;
+					if (polyGrid.GetHeightAtPoint(new TVector2(_position.X, _position.Z), ref _gridHeight))
 					{
 						// Lowers any vertex within offset of the poly surface to sit offset below
 						// it; vertices outside the grid are left unchanged.
-						if (_position.Y + offset > _terrainHeight)
+						if (_position.Y + offset > _gridHeight)
 						{
-							_sector.mVertices[_v].Position.Y = _terrainHeight - offset;
+							_sector.mVertices[_v].Position.Y = _gridHeight - offset;
 							_modified = true;
 						}
 					}
