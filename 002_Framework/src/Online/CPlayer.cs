@@ -72,11 +72,11 @@ namespace Framework.Online
 
         internal void Dispatch( CMessage msg )
         {
-            for( int messageIndex=0;
-                messageIndex<mReceivers.Size();
-                messageIndex++ )
+            for( int receiverIndex=0;
+                receiverIndex<mReceivers.Size();
+                receiverIndex++ )
             {
-                IMessageReceiver curr = mReceivers.Get(messageIndex);
+                IMessageReceiver curr = mReceivers.Get(receiverIndex);
                 // Null entries are skipped, so a null receiver added earlier does no harm at
                 // dispatch.
                 if( curr != null )
@@ -90,11 +90,11 @@ namespace Framework.Online
         {
             T found = default(T);
             // Returns the first receiver of type T, or null if none matches.
-            for (int messageIndex = 0, param = mReceivers.Size();
-                messageIndex < param && found == null;
-                messageIndex++)
+            for (int receiverIndex = 0, receiverCount = mReceivers.Size();
+                receiverIndex < receiverCount && found == null;
+                receiverIndex++)
             {
-                found = mReceivers.Get(messageIndex) as T;
+                found = mReceivers.Get(receiverIndex) as T;
             }
 
             return found;
