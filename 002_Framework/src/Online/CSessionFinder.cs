@@ -135,8 +135,8 @@ namespace Framework.Online {
 			bool available = true;
 		
 			// Stops at the first session whose quality-of-service data is not ready yet.
-			for(int i = mAvailableSessions.Count, j = 0; (j < i) && (available != false); j++) {
-				AvailableNetworkSession session = mAvailableSessions[j];
+			for(int sessionCount = mAvailableSessions.Count, sessionIndex = 0; (sessionIndex < sessionCount) && (available != false); sessionIndex++) {
+				AvailableNetworkSession session = mAvailableSessions[sessionIndex];
 
 				if(session != null) {
 					// one of the session does not have "QoS" available (does not have valid ping) 
@@ -152,10 +152,10 @@ namespace Framework.Online {
 		/// </summary>
 		public int GetJoinableSessionIndex() {
 			int index = -1;
-			for(int i = GetSessionCount(), j = 0; (j < i) && (index < 0); j++) {
-				TSessionInfo info = GetSessionInfo(j);
+			for(int sessionCount = GetSessionCount(), sessionIndex = 0; (sessionIndex < sessionCount) && (index < 0); sessionIndex++) {
+				TSessionInfo info = GetSessionInfo(sessionIndex);
 				if(info.IsValid() && info.mCurrentPlayers < info.mMaxPlayers) {
-					index = j;
+					index = sessionIndex;
 				}
 			}
 			return index;
