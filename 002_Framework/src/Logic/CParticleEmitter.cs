@@ -164,7 +164,7 @@ namespace Framework.Logic
 
         private bool EmitNewParticles(int amount, out int firstIndex, out int lastIndex)
         {
-            bool anyLeft = false;
+            bool anyEmitted = false;
             bool xFlip = false;
             bool yFlip = false;
             float creationTime = mCurrentTime.ToFloatSeconds();
@@ -228,11 +228,11 @@ namespace Framework.Logic
                     }
                     // Alternates particles between the two ends of the segment.
                     mUseOrigin1 = !mUseOrigin1;
-					anyLeft = true;
+					anyEmitted = true;
                 }
             }
 
-            return anyLeft;
+            return anyEmitted;
         }
 		
 		////////////////////////////////////////////////////////////////////////////////
