@@ -245,7 +245,7 @@ namespace Framework.Phys
 			if (elapsed.IsPositive() && !invalidate.IsZero())
 			{
 				TVector3 invalidateForce = invalidate / elapsed.ToFloatSeconds();
-				ApplyImpulse((invalidateForce - GetLinearVelocityVector()) / (float)CEngine.GetLoopCount());
+				ApplyImpulse((invalidateForce - GetLinearVelocityVector()) / CEngine.GetLoopCount());
 			}
 		}
 
