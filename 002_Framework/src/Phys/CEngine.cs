@@ -265,8 +265,7 @@ namespace Framework.Phys
 
     public static CAnchor CreateAnchor(CBody body, TVector2 position)
     {
-        CAnchor anchor = new CAnchor(mSimulator, body.GetBody(), position.ToXnaVector2());
-        return anchor;
+        return new CAnchor(mSimulator, body.GetBody(), position.ToXnaVector2());
     }
 
     // ----------------------------------------------------------------------------------------------------
