@@ -80,7 +80,7 @@ namespace Framework
 
         public TVector3 InterpolateTangent(float alpha)
         {
-            TVector3 normal;
+            TVector3 tangent;
 
             if (mCurve)
             {
@@ -93,17 +93,17 @@ namespace Framework
                 TVector3 c = mP2.Lerp(mP3, alpha);
                 TVector3 aa = a.Lerp(b, alpha);
                 TVector3 bb = b.Lerp(c, alpha);
-                normal = bb - aa;
+                tangent = bb - aa;
             }
             else
             {
-                normal = mP1 - mP0;
+                tangent = mP1 - mP0;
             }
 
             // If the control points coincide, the direction is zero, and the normalized result
             // depends on TVector3.Normalize().
-            normal.Normalize();
-            return normal;
+            tangent.Normalize();
+            return tangent;
         }
 
         // Scale position of nodes. The curve is stretched along x and z scaled by specified factors.
