@@ -75,8 +75,8 @@ namespace Framework
 			int i = 0;
 			while (i < tokens.Length)
 			{
-				string p = tokens[i++];
-				switch (p)
+				string command = tokens[i++];
+				switch (command)
 				{
 					case "M":
 					{
