@@ -87,15 +87,15 @@ namespace Framework
             string[] strings = val.Split(',');
             if (strings.Length >= 3)
             {
-                r = (float)XmlConvert.ToInt32(strings[0]);
+                r = XmlConvert.ToInt32(strings[0]);
                 r = CMathUtils.Clamp(r / 255.0f, 0.0f, 1.0f);
-                g = (float)XmlConvert.ToInt32(strings[1]);
+                g = XmlConvert.ToInt32(strings[1]);
                 g = CMathUtils.Clamp(g / 255.0f, 0.0f, 1.0f);
-                b = (float)XmlConvert.ToInt32(strings[2]);
+                b = XmlConvert.ToInt32(strings[2]);
                 b = CMathUtils.Clamp(b / 255.0f, 0.0f, 1.0f);
                 if (strings.Length > 3)
                 {
-                    alpha = (float)XmlConvert.ToInt32(strings[3]);
+                    alpha = XmlConvert.ToInt32(strings[3]);
                     alpha = CMathUtils.Clamp(alpha / 255.0f, 0.0f, 1.0f);
                 }
             }
