@@ -74,11 +74,11 @@ namespace Framework.Gfx
 				{
 					// Each row rises by mVerticalSpacing and moves back along the normal, giving
 					// tiered rows.
-					TVector3 stepY = new TVector3(0, z * param.mVerticalSpacing, 0) - (stepZ * (float)z);
+					TVector3 stepY = new TVector3(0, z * param.mVerticalSpacing, 0) - (stepZ * z);
 					for (int x = 0; x < numPeople; x++)
 					{
 						// Position for each billboard
-						posList.Add(startPoint + stepY + (stepX * (float)x));
+						posList.Add(startPoint + stepY + (stepX * x));
 					}
 				}
 				// Each repeat copies the whole block of rows, moved by the accumulated offset.
