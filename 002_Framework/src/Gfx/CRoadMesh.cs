@@ -47,7 +47,7 @@ namespace Framework.Gfx
             // V grows in proportion to the segment length divided by the width, which keeps the
             // texture square-ish. For example, mTileScaleV 1, length 25 and width 10 give a step
             // of 2.5.
-            float vStep = param.mTileScaleV * (float)uOffs * param.mSegmentLen / param.mWidth;
+            float vStep = param.mTileScaleV * uOffs * param.mSegmentLen / param.mWidth;
             for (int i = 0; i < segmentCount; i++)
             {
                 TVector3 point, tangent, perp;
@@ -332,7 +332,7 @@ namespace Framework.Gfx
             
             int uOffs = 1;
             float vOffs = 0.0f;
-            float vStep = param.mTileScaleV * (float)uOffs * param.mSegmentLen / param.mWidth;
+            float vStep = param.mTileScaleV * uOffs * param.mSegmentLen / param.mWidth;
             for (int i = 0; i < segmentCount; i++)
             {
                 TVector3 point, tangent, perp;
