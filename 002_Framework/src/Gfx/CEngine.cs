@@ -76,7 +76,7 @@ namespace Framework.Gfx {
 		public static bool GetFullScreen() { return mDevice.PresentationParameters.IsFullScreen; }
 		public static int GetScreenWidth() { return mDevice.PresentationParameters.BackBufferWidth; }
 		public static int GetScreenHeight() { return mDevice.PresentationParameters.BackBufferHeight; }
-		public static float GetAspectRatio() { return (float)GetScreenWidth() / (float)GetScreenHeight(); }
+		public static float GetAspectRatio() { return (float)GetScreenWidth() / GetScreenHeight(); }
 
 		/// <summary>
 		/// Scenes with a render target are drawn first, so the others can show those targets as
