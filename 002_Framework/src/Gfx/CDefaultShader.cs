@@ -70,8 +70,7 @@ namespace Framework.Gfx
 
         internal override TColor GetSpecularColor()
         {
-            TColor color = new TColor(mBasic.SpecularColor);
-            return color;
+            return new TColor(mBasic.SpecularColor);
         }
 
 		public override void SetDiffuseTexture(int index, string textureName)
