@@ -72,11 +72,11 @@ public class CChampionshipWindow : CWindow
 
     protected override void OnOpen()
     {
-        int humanPlayer = 0;
+        int categoryIndex = 0;
 
         // The championship is rebuilt on each open from the mode and length set through the static
         // setters, so those must be called before the window opens.
-        mChamp = CChampionship.Create(mMode, mLength, humanPlayer);
+        mChamp = CChampionship.Create(mMode, mLength, categoryIndex);
         mFinished = false;
 
         CWindowManager.SetCloseCallback("RaceWindow", OnRaceWindowClosed);
@@ -97,7 +97,7 @@ public class CChampionshipWindow : CWindow
         CRacePreviewMenu.SetReverseTrack(mChamp.GetCurrentTrackReverse());
 
         this.SetupRaceParams();
-        Framework.CArray<string> availCars = CDatabaseManager.GetCategoryDB().GetAvailableCars(humanPlayer.ToString());
+        Framework.CArray<string> availCars = CDatabaseManager.GetCategoryDB().GetAvailableCars(categoryIndex.ToString());
         CCarSetupWindow.SetAvailableCars("CarSetupWindow", availCars);
 
         CRacePreviewMenu.SetSplitScreen(false);
