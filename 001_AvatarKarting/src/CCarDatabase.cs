@@ -178,7 +178,6 @@ public class CCarDatabase : CXmlFile
     /// </summary>
     public bool PreLoadComplete()
     {
-        bool res = true;
-        return res;
+        return true;
     }
 }
