@@ -29,7 +29,7 @@ public class CCarInputMessage : CMessage
     /// Constructor suitable for receiving.
     /// </summary>
     public CCarInputMessage() : 
-        base(10, false, true, true)
+        base((int)EMessage.CAR_INPUT, false, true, true)
     {
     }
 
@@ -37,7 +37,7 @@ public class CCarInputMessage : CMessage
     /// Constructor suitable for sending.
     /// </summary>
     public CCarInputMessage(float steering, float throttle, float brake, bool reversing, bool turbo) :
-        base(10, false, true, true)
+        base((int)EMessage.CAR_INPUT, false, true, true)
     {
         mSteering = steering;
         mThrottle = throttle;
