@@ -133,7 +133,7 @@ public class CCarPreviewWindow : CWindow
     {
         mUpdateCount = 0;
         // Scene 0 is switched on only while this window is open; OnClose switches it off again.
-        CEngine.GetScene(0).Enable(true);
+        CEngine.GetScene((int)ESceneId.CAR_PREVIEW).Enable(true);
         InitCamera();
         InitAvatar();
 		InitGarage();
@@ -141,7 +141,7 @@ public class CCarPreviewWindow : CWindow
 
     protected override void OnClose()
     {
-        CEngine.GetScene(0).Enable(false);
+        CEngine.GetScene((int)ESceneId.CAR_PREVIEW).Enable(false);
 
         EndGarage();
         EndAvatar();
@@ -155,7 +155,7 @@ public class CCarPreviewWindow : CWindow
     {
         mUpdateCount++;
 
-        SetBackgroundFromRenderTarget(CEngine.GetScene(0));
+        SetBackgroundFromRenderTarget(CEngine.GetScene((int)ESceneId.CAR_PREVIEW));
 
         if (mCarModel == null)
         {
@@ -173,7 +173,7 @@ public class CCarPreviewWindow : CWindow
         // Falls back to 16:9 when the parent window is missing.
         float aspect = parent != null ? ((float)parent.GetWidth()) / ((float)parent.GetHeight()) : 16.0f/9.0f;
         
-        mCamera = CEngine.GetScene(0).CreateCamera(10, CCamera.EMode.ORTHO, 0.1f, 100, 30);
+        mCamera = CEngine.GetScene((int)ESceneId.CAR_PREVIEW).CreateCamera((int)ECameraId.CAR_PREVIEW, CCamera.EMode.ORTHO, 0.1f, 100, 30);
         mCamera.SetAspectRatio(aspect);
         mCamera.SetPosition(new TVector3(3.0f, 1.2f, 3.0f));
         mCamera.SetTarget(new TVector3(0.0f, 0.8f, -0.1f));
@@ -183,7 +183,7 @@ public class CCarPreviewWindow : CWindow
     {
         CCarDatabase.TRecord record = CDatabaseManager.GetCarDB().GetRecord(mCarName);
 
-        mCarModel = CEngine.GetScene(0).CreateModel(record.mModelName);
+        mCarModel = CEngine.GetScene((int)ESceneId.CAR_PREVIEW).CreateModel(record.mModelName);
 
         CMesh shadowMesh = mCarModel.GetMesh("mesh_shadow");
         CMesh primaryMesh = mCarModel.GetMesh("mesh_body");
@@ -241,7 +241,7 @@ public class CCarPreviewWindow : CWindow
 
     private void InitGarage()
 	{
-	    mGarageModel = CEngine.GetScene(0).CreateModel("models\\garage\\garage");
+	    mGarageModel = CEngine.GetScene((int)ESceneId.CAR_PREVIEW).CreateModel("models\\garage\\garage");
 		if(mGarageModel != null)
 		{	
 			// Lowered by 0.01 so the floor sits just below the car's shadow mesh.
@@ -274,7 +274,7 @@ public class CCarPreviewWindow : CWindow
     {
         if (mAvatarDesc != null && mAvatarDesc.IsValid)
         {
-            mAvatarModel = CEngine.GetScene(0).CreateAvatarModel(mAvatarDesc);
+            mAvatarModel = CEngine.GetScene((int)ESceneId.CAR_PREVIEW).CreateAvatarModel(mAvatarDesc);
             mAvatarModel.SetAmbientColor(new TColor(0.5f));
             mAvatarModel.SetLight(new TVector3(1, -1, -1), new TColor(1.0f));
             mAvatarModel.SetPosition(new TVector3(-1.0f, 0.0f, -1.5f));
@@ -291,23 +291,23 @@ public class CCarPreviewWindow : CWindow
     {
         if (mAvatarModel != null)
         {
-            CEngine.GetScene(0).DestroyAvatarModel(ref mAvatarModel);
+            CEngine.GetScene((int)ESceneId.CAR_PREVIEW).DestroyAvatarModel(ref mAvatarModel);
         }
     }
 
     private void EndCamera()
     {
-        CEngine.GetScene(0).DestroyCamera(ref mCamera);
+        CEngine.GetScene((int)ESceneId.CAR_PREVIEW).DestroyCamera(ref mCamera);
     }
 
     private void EndCar()
     {
-        CEngine.GetScene(0).DestroyModel(ref mCarModel);
+        CEngine.GetScene((int)ESceneId.CAR_PREVIEW).DestroyModel(ref mCarModel);
     }
     
     private void EndGarage()
     {
-        CEngine.GetScene(0).DestroyModel(ref mGarageModel);
+        CEngine.GetScene((int)ESceneId.CAR_PREVIEW).DestroyModel(ref mGarageModel);
     }
     
     public bool CarAvailableInDemo()
