@@ -30,7 +30,7 @@ public class CCarPreviewWindow : CWindow
     /// <summary>
     /// Constructor.
     /// </summary>
-    public CCarPreviewWindow(string name, Rectangle rect, int renderOrder) : base(name, rect, CEngine.GetScene(2), renderOrder, true)
+    public CCarPreviewWindow(string name, Rectangle rect, int renderOrder) : base(name, rect, CEngine.GetScene(CScene.ID_COMPOSE), renderOrder, true)
     {
         mUpdateCount = 0;
         mCamera = null;

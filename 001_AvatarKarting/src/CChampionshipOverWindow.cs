@@ -14,7 +14,7 @@ public class CChampionshipOverWindow : CWindow
     private CChampionship mChamp;
 
     public CChampionshipOverWindow(string name, Rectangle rect, int renderOrder)
-        : base(name, rect, Framework.Gfx.CEngine.GetScene(2), renderOrder, true)
+        : base(name, rect, Framework.Gfx.CEngine.GetScene(Framework.Gfx.CScene.ID_COMPOSE), renderOrder, true)
     {
         mChamp = null;
     }

@@ -9,7 +9,7 @@ public class CChampionshipResultsWindow : CWindow
     /// <summary>
     /// Constructor.
     /// </summary>
-    public CChampionshipResultsWindow(string name, Microsoft.Xna.Framework.Rectangle rect, int renderOrder) : base(name, rect, CEngine.GetScene(2), renderOrder, true)
+    public CChampionshipResultsWindow(string name, Microsoft.Xna.Framework.Rectangle rect, int renderOrder) : base(name, rect, CEngine.GetScene(CScene.ID_COMPOSE), renderOrder, true)
     {
     }
 

@@ -23,7 +23,7 @@ public class CChampionshipWindow : CWindow
     private bool mJustLoaded;
 
     public CChampionshipWindow(string name, int renderOrder)
-        : base(name, new Rectangle(), Framework.Gfx.CEngine.GetScene(2), renderOrder, true)
+        : base(name, new Rectangle(), Framework.Gfx.CEngine.GetScene(Framework.Gfx.CScene.ID_COMPOSE), renderOrder, true)
     {
         mChamp = null;
         mFinished = false;
