@@ -26,7 +26,7 @@ public class CCarSmokeProperty : CProperty
         emitterParams.mSceneId = 2;
 
         // smoke emitters
-        mSmokeEmitter = new CParticleEmitter(300 + carId - 100, emitterParams);
+        mSmokeEmitter = new CParticleEmitter((int)EEntityId.PARTICLE_EMITTER1 + carId - (int)EEntityId.CAR1, emitterParams);
         CWorld.AddEntity(mSmokeEmitter);
 
         // fire emitters
@@ -34,7 +34,7 @@ public class CCarSmokeProperty : CProperty
         CDatabaseManager.GetParticleEmitterDB().GetRecord("Fire").CopyToEmitterParams(ref emitterParams);
         emitterParams.mSceneId = 2;
 
-        mFireEmitter = new CParticleEmitter(400 + carId - 100, emitterParams);
+        mFireEmitter = new CParticleEmitter((int)EEntityId.PARTICLE_EMITTER2 + carId - (int)EEntityId.CAR1, emitterParams);
         CWorld.AddEntity(mFireEmitter);
     }
 
