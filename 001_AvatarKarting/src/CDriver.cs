@@ -674,7 +674,7 @@ public class CDriver : CEntity
                 // placing its corner there.
                 miniX = miniX - width / 2;
                 miniY = miniY - height / 2;
-                ((CSceneNode)mMinimapIcon).SetPosition(miniX, miniY, 0.0f);
+                mMinimapIcon.SetPosition(miniX, miniY, 0.0f);
             }
         }
     }
