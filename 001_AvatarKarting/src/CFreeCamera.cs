@@ -20,7 +20,7 @@ public class CFreeCamera : CEntity
     public CFreeCamera(int entityId, int cameraId, TVector3 pos, CReader reader) : base(entityId)
     {
         // Near plane 0.5, far plane 2000 and a 45 degree field of view.
-        mCamera = CEngine.GetScene((int)EScene.GAME).CreateCamera(cameraId, CCamera.EMode.QUATERNION, 0.5f, 2000.0f, 45.0f);
+        mCamera = CEngine.GetScene(EScene.GAME).CreateCamera(cameraId, CCamera.EMode.QUATERNION, 0.5f, 2000.0f, 45.0f);
         mCamera.SetPosition(pos);
         
         // On Xbox the gamepad is used with analog actions. Elsewhere WASD/QE are held for movement
@@ -60,7 +60,7 @@ public class CFreeCamera : CEntity
     {
         if (mCamera != null)
         {
-            CEngine.GetScene((int)EScene.GAME).DestroyCamera(ref mCamera);
+            CEngine.GetScene(EScene.GAME).DestroyCamera(ref mCamera);
             // Input is cleared only when a camera existed, so calling Release twice leaves the
             // DEBUG group alone on the second call.
             reader.ClearGroup(TAction.EGroup.DEBUG);
@@ -82,7 +82,7 @@ public class CFreeCamera : CEntity
     {
         // The handler only acts while this camera is the scene's first camera, so input has no
         // effect when a different camera is in use.
-        if (CEngine.GetScene((int)EScene.GAME).GetFirstCameraId() == mCamera.GetId())
+        if (CEngine.GetScene(EScene.GAME).GetFirstCameraId() == mCamera.GetId())
         {
             if (action.mDevice == EDevice.KEYBOARD)
             {
@@ -98,7 +98,7 @@ public class CFreeCamera : CEntity
 
     private void OnBackwardAction(TAction action)
     {
-        if (CEngine.GetScene((int)EScene.GAME).GetFirstCameraId() == mCamera.GetId())
+        if (CEngine.GetScene(EScene.GAME).GetFirstCameraId() == mCamera.GetId())
         {
             if (action.mDevice == EDevice.KEYBOARD)
             {
@@ -116,7 +116,7 @@ public class CFreeCamera : CEntity
 
     private void OnStrafeLeftAction(TAction action)
     {
-        if (CEngine.GetScene((int)EScene.GAME).GetFirstCameraId() == mCamera.GetId())
+        if (CEngine.GetScene(EScene.GAME).GetFirstCameraId() == mCamera.GetId())
         {
             if (action.mDevice == EDevice.KEYBOARD)
             {
@@ -132,7 +132,7 @@ public class CFreeCamera : CEntity
 
     private void OnStrafeRightAction(TAction action)
     {
-        if (CEngine.GetScene((int)EScene.GAME).GetFirstCameraId() == mCamera.GetId())
+        if (CEngine.GetScene(EScene.GAME).GetFirstCameraId() == mCamera.GetId())
         {
             if (action.mDevice == EDevice.KEYBOARD)
             {
@@ -148,7 +148,7 @@ public class CFreeCamera : CEntity
 
     private void OnMoveUpAction(TAction action)
     {
-        if (CEngine.GetScene((int)EScene.GAME).GetFirstCameraId() == mCamera.GetId())
+        if (CEngine.GetScene(EScene.GAME).GetFirstCameraId() == mCamera.GetId())
         {
             if (action.mDevice == EDevice.KEYBOARD)
             {
@@ -165,7 +165,7 @@ public class CFreeCamera : CEntity
 
     private void OnMoveDownAction(TAction action)
     {
-        if (CEngine.GetScene((int)EScene.GAME).GetFirstCameraId() == mCamera.GetId())
+        if (CEngine.GetScene(EScene.GAME).GetFirstCameraId() == mCamera.GetId())
         {
             if (action.mDevice == EDevice.KEYBOARD)
             {
@@ -190,7 +190,7 @@ public class CFreeCamera : CEntity
         }
         else
         {
-            if (CEngine.GetScene((int)EScene.GAME).GetFirstCameraId() == mCamera.GetId())
+            if (CEngine.GetScene(EScene.GAME).GetFirstCameraId() == mCamera.GetId())
             {
                 mCamera.IncRotation(new TAngle3(action.mAnalogX * -mRotSpeed, action.mAnalogY * -mRotSpeed, 0.0f, true));
             }

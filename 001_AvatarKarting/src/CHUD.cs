@@ -17,7 +17,7 @@ public class CHUD
 {
   public CHUD(int numLaps, int numDrivers, int initialPos, string windowName, string minimapName, string suffix, bool splitScreen)
   {
-    Framework.Gfx.CScene scene = Framework.Gfx.CEngine.GetScene((int)CGame.EScene.eHUD);
+    Framework.Gfx.CScene scene = Framework.Gfx.CEngine.GetScene(CGame.EScene.eHUD);
 
     ///////////////////////////
     // Lap indicator
@@ -245,10 +245,10 @@ public class CHUD
   public void Release()
   {
     if(mCurveIndicator != null) mCurveIndicator.Release();
-    if (mBigTextSprite != null) Framework.Gfx.CEngine.GetScene((int)CGame.EScene.eHUD).DestroySprite(ref mBigTextSprite);
-    if (mCheckeredFlag != null) Framework.Gfx.CEngine.GetScene((int)CGame.EScene.eHUD).DestroySprite(ref mCheckeredFlag);
-    if (mWrongWaySprite != null) Framework.Gfx.CEngine.GetScene((int)CGame.EScene.eHUD).DestroySprite(ref mWrongWaySprite);
-    if (mRewindSprite != null) Framework.Gfx.CEngine.GetScene((int)CGame.EScene.eHUD).DestroySprite(ref mRewindSprite);
+    if (mBigTextSprite != null) Framework.Gfx.CEngine.GetScene(CGame.EScene.eHUD).DestroySprite(ref mBigTextSprite);
+    if (mCheckeredFlag != null) Framework.Gfx.CEngine.GetScene(CGame.EScene.eHUD).DestroySprite(ref mCheckeredFlag);
+    if (mWrongWaySprite != null) Framework.Gfx.CEngine.GetScene(CGame.EScene.eHUD).DestroySprite(ref mWrongWaySprite);
+    if (mRewindSprite != null) Framework.Gfx.CEngine.GetScene(CGame.EScene.eHUD).DestroySprite(ref mRewindSprite);
   }
 
   /// <summary>

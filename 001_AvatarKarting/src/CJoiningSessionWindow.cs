@@ -16,7 +16,7 @@ public class CJoiningSessionWindow : CWindow
     private TTime mTime;
     
     
-    public CJoiningSessionWindow(string name, Rectangle rect, int renderOrder) : base(name, rect, CEngine.GetScene((int)EScene.GAME), renderOrder, true)
+    public CJoiningSessionWindow(string name, Rectangle rect, int renderOrder) : base(name, rect, CEngine.GetScene(EScene.GAME), renderOrder, true)
     {
     }
 

@@ -16,7 +16,7 @@ using Microsoft.Xna.Framework.Graphics;
 
 public class CMainMenu : CWindow
 {
-  public CMainMenu(string name, Rectangle rect, int renderOrder) : base(name, rect, Framework.Gfx.CEngine.GetScene((int)CGame.EScene.eGUI), renderOrder, true)
+  public CMainMenu(string name, Rectangle rect, int renderOrder) : base(name, rect, Framework.Gfx.CEngine.GetScene(CGame.EScene.eGUI), renderOrder, true)
   {
   }
   public static CWindow Create(string name, Rectangle rect, int renderOrder)

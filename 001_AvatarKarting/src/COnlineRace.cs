@@ -311,7 +311,7 @@ public class COnlineRace : CRace, IMessageReceiver
     {
         switch(msg.GetCode())
         {
-            case (int)CSessionEventHandler.EMsgCode.COUNTDOWN:
+            case CSessionEventHandler.EMsgCode.COUNTDOWN:
                 mState = CRace.EState.COUNTDOWN;
                 if(!CSession.Global().IsHost())
                     CSessionEventHandler.Global().ClearCurrentMessage();
