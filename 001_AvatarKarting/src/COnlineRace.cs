@@ -132,11 +132,11 @@ public class COnlineRace : CRace, IMessageReceiver
         else
             avatarDescription = Microsoft.Xna.Framework.GamerServices.AvatarDescription.CreateRandom(Microsoft.Xna.Framework.GamerServices.AvatarBodyType.Male);
         
-        bool isPlayer = true;
-        bool isCpu = false;
+        bool physics = true;
+        bool anchor = false;
         // Car ids are offset by 100 and driver ids by 200 from the session index so the two ranges
         // stay apart for up to 100 players.
-        CCar car = CreateCar(true, canBeControlled, laneOffs, row, index + 100, carRecord, color, flag, true, isPlayer, isCpu, avatarDescription);
+        CCar car = CreateCar(true, canBeControlled, laneOffs, row, index + 100, carRecord, color, flag, true, physics, anchor, avatarDescription);
         
         CDriverDatabase.TRecord driverRecord = new CDriverDatabase.TRecord(name, carName);
         CDriver driver = CreateDriver(CDriver.EType.HUMAN, driverRecord, index + 200, car, mParams.mNumCars, startPos, trackGuide, false, mParams.mAutoBrakes, onlineId);
@@ -155,9 +155,9 @@ public class COnlineRace : CRace, IMessageReceiver
             CCarDatabase.TRecord carRecord = CDatabaseManager.GetCarDB().GetRecord(carName);
             Microsoft.Xna.Framework.GamerServices.AvatarDescription avatarDescription = CPredefinedAvatars.GetByName(record.mAvatar);
             
-            bool isPlayer = false;
-            bool isCpu = true;
-            CCar car = CreateCar(isPlayer, true, laneOffs, row, index + 100, carRecord, color, flag, record.mMale, isCpu, false, avatarDescription);
+            bool human = false;
+            bool physics = true;
+            CCar car = CreateCar(human, true, laneOffs, row, index + 100, carRecord, color, flag, record.mMale, physics, false, avatarDescription);
             CreateDriver(CDriver.EType.BOT, record, index + 200, car, mParams.mNumCars, startPos, trackGuide, false, true, onlineId);
         }
     }
@@ -187,9 +187,9 @@ public class COnlineRace : CRace, IMessageReceiver
         
         CCarDatabase.TRecord carRecord = CDatabaseManager.GetCarDB().GetRecord(carName);
         
-        bool isPlayer = true;
-        bool isCpu = true;
-        CCar car = CreateCar(false, true, laneOffs, row, index + 100, carRecord, color, flag, true, isPlayer, isCpu, avatarDescription);
+        bool physics = true;
+        bool anchor = true;
+        CCar car = CreateCar(false, true, laneOffs, row, index + 100, carRecord, color, flag, true, physics, anchor, avatarDescription);
         
         CDriverDatabase.TRecord driverRecord = new CDriverDatabase.TRecord(name, carName);
         
