@@ -338,9 +338,9 @@ public class CGearBox
 	////////////////////////////////////////////////////////////////////////////////////
 	private float GetGearSoundVolume(int gear, float rpm)
 	{
-		bool crossFadeCurrentGear = gear <= 1 || rpm > mCrossFadeRpmThreshold;
+		bool fullVolume = gear <= 1 || rpm > mCrossFadeRpmThreshold;
 
-		if(!crossFadeCurrentGear)
+		if(!fullVolume)
 		{
 			// Fades the current gear in linearly: at RPM 0.025 it plays at half volume and the
 			// previous gear at the other half.
