@@ -61,9 +61,9 @@ public class CHumanDriver : CDriver
 		
 		// The second split-screen player's HUD elements take a "2" suffix; everyone else uses the
 		// unsuffixed names.
-		string num = ( splitScreen && !primaryController ) ? "2" : "";
+		string hudSuffix = ( splitScreen && !primaryController ) ? "2" : "";
 		// HUD
-		mHud = new CHUD( param.mMaxLaps, param.mNumDrivers, param.mStartPos, mHUDWindowName, param.mTrackMinimapName, num, splitScreen );
+		mHud = new CHUD( param.mMaxLaps, param.mNumDrivers, param.mStartPos, mHUDWindowName, param.mTrackMinimapName, hudSuffix, splitScreen );
 		if ( CRaceParams.Global().TimeTrial() )
 		{
 			UpdateTimeTrialHUD();
