@@ -70,8 +70,7 @@ public class CHumanDriver : CDriver
 		}
 
 		// Spline
-		CCar.TParams p = GetCar().GetParams();
-		mSpline = p.mSpline;
+		mSpline = GetCar().GetParams().mSpline;
 		mTrackGuide = param.mTrackGuide;
 
 		mWrongWayCounter = 0;
