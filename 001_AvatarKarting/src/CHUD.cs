@@ -542,8 +542,8 @@ public class CHUD
       {
         // The clamp keeps the index inside the eight place names, so positions past 8th show "8th"
         // and a position of 0 or less shows "1st".
-        int n = Framework.CMathUtils.Clamp(mCurrentPos - 1, 0, mPlaceNumbers.Length - 1);
-        mBigTextSprite.SetText("  " + mPlaceNumbers[n] + "\nplace!");
+        int placeIndex = Framework.CMathUtils.Clamp(mCurrentPos - 1, 0, mPlaceNumbers.Length - 1);
+        mBigTextSprite.SetText("  " + mPlaceNumbers[placeIndex] + "\nplace!");
       }
 
       mBigTextSprite.Enable(enable);
