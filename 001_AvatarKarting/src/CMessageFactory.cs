@@ -12,17 +12,17 @@ public class CMessageFactory : IMessageFactory
     {
         switch ( code )
         {
-            case 0:
+            case (int)EMessage.RACE_SETUP:
                 return new CRaceSetupMessage();
-            case 1:
+            case (int)EMessage.CAR_SETUP:
                 return new CCarSetupMessage();
-            case 9:
+            case (int)EMessage.CAR_POSITION:
                 return new CCarPositionMessage();
-            case 10:
+            case (int)EMessage.CAR_INPUT:
                 return new CCarInputMessage();
-            case 11:
+            case (int)EMessage.SCOREBOARD:
                 return new CScoreBoardMessage();
-            case 2:
+            case (int)EMessage.PLAYER_SCORE:
                 return new CPlayerScoreMessage();
         }
 
