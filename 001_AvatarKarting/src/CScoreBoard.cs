@@ -189,8 +189,8 @@ public class CScoreBoard
                     if (scoreAsTime)
                     {
                         int minutes, seconds, milliseconds;
-                        TTime TTime = new TTime(entry.mScore);
-                        TTime.GetAsStopWatch(out minutes, out seconds, out milliseconds);
+                        TTime time = new TTime(entry.mScore);
+                        time.GetAsStopWatch(out minutes, out seconds, out milliseconds);
                         result += String.Format("{0,2:D}  {1,-18}  {2:D2}:{3:D2}.{4:D3}\n", i + 1, entry.mName, minutes, seconds, milliseconds);
                     }
                     else
