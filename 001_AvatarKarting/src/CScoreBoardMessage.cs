@@ -11,7 +11,7 @@ public class CScoreBoardMessage : CMessage
 	private CScoreBoard.TEntry[] mEntries;
 
 	public CScoreBoardMessage() 
-		: base((int)CMessageEngine.EType.eType_ScoreBoard, true, false, false)
+		: base(CMessageEngine.EType.eType_ScoreBoard, true, false, false)
 	{
 		mScoreBoardId = 0;
 		mAscendingOrder = true;
@@ -20,7 +20,7 @@ public class CScoreBoardMessage : CMessage
 	}
 
 	public CScoreBoardMessage(CScoreBoard board)
-		: base((int)CMessageEngine.EType.eType_ScoreBoard, true, false, false)
+		: base(CMessageEngine.EType.eType_ScoreBoard, true, false, false)
 	{
 		mScoreBoardId = board.GetId();
 		mAscendingOrder = board.GetAscendingOrder();
