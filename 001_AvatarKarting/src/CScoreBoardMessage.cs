@@ -80,7 +80,7 @@ public class CScoreBoardMessage : CMessage
 	{
 		// Capacity matches the unpack clamp. The other two arguments depend on the sort order, and
 		// the received entries are inserted again rather than copied.
-		CScoreBoard board = new CScoreBoard(mScoreBoardId, mAscendingOrder, kMaxEntries, mAscendingOrder ? 10000 : 1, mAscendingOrder ? 3600000 : 1000000);
+		CScoreBoard board = new CScoreBoard(mScoreBoardId, mAscendingOrder, kMaxEntries, mAscendingOrder ? CRankings.mMinValidTimeMSec : CRankings.mMinValidScore, mAscendingOrder ? CRankings.mMaxValidTimeMSec : CRankings.mMaxValidScore);
 		if (mNumEntries > 0 && mEntries != null)
 		{
 			for (int i = 0; i < mNumEntries; ++i)
