@@ -226,7 +226,7 @@ public class CTrack
         if (numSegments == 0)
             return;
         float error = splineLen - (numSegments * desiredSegLen);
-        float newSegLen = desiredSegLen + (error / (float)numSegments);
+        float newSegLen = desiredSegLen + (error / numSegments);
         TVector3 startPoint = mWallParam.mWallSpline.GetStartPoint();
         if (mWallParam.mTerrain != null)
             startPoint.mY = mWallParam.mTerrain.GetHeightAtPoint(startPoint);
