@@ -36,8 +36,8 @@ public class CTrack
     private int mSegmentCounter;
 	private int mVertexCount;
 	private int mSegmentEdges;
-	private int mRoadSplineSection;
-	private float mRoadSplineDistance;
+	private int mWallSplineSection;
+	private float mWallSplineDistance;
 	private float mEdgeLen;
 	private CPolyGrid mPolyGrid;
 
@@ -54,8 +54,8 @@ public class CTrack
 		mSegmentCounter = 0;
 		mVertexCount = 0;
 		mSegmentEdges = 0;
-		mRoadSplineSection = 0;
-		mRoadSplineDistance = 0.0f;
+		mWallSplineSection = 0;
+		mWallSplineDistance = 0.0f;
 		mEdgeLen = 1.0f;
 
 		mPolyGrid = null;
@@ -310,8 +310,8 @@ public class CTrack
 			mEdgeLen = actualSegLen / mSegmentEdges;
 			mVertexCount = (mSegmentEdges + 1) * 2;
 			
-			mRoadSplineSection = 0;
-			mRoadSplineDistance = 0.0f;
+			mWallSplineSection = 0;
+			mWallSplineDistance = 0.0f;
 			
 			// successfully initializated
 			return true;
@@ -341,11 +341,11 @@ public class CTrack
 				TVector3 vec;
 				TVector3 offset;
 				
-				mWallParam.mWallSpline.GetPoint(ref mRoadSplineSection, ref mRoadSplineDistance, out point, out vec, out offset);
+				mWallParam.mWallSpline.GetPoint(ref mWallSplineSection, ref mWallSplineDistance, out point, out vec, out offset);
 				offset *= mWallParam.mWallThickness * 0.5f;
 				
 				if (i < mSegmentEdges)
-					mRoadSplineDistance += mEdgeLen;
+					mWallSplineDistance += mEdgeLen;
 
 				// One side is filled forwards and the other backwards, so the vertex array goes
 				// round the outline of the wall strip in order.
