@@ -338,10 +338,10 @@ public class CTrack
 			for (int i = 0; i < mSegmentEdges + 1; i++)
 			{
 				TVector3 point;
-				TVector3 vec;
+				TVector3 tangent;
 				TVector3 offset;
 				
-				mWallParam.mWallSpline.GetPoint(ref mWallSplineSection, ref mWallSplineDistance, out point, out vec, out offset);
+				mWallParam.mWallSpline.GetPoint(ref mWallSplineSection, ref mWallSplineDistance, out point, out tangent, out offset);
 				offset *= mWallParam.mWallThickness * 0.5f;
 				
 				if (i < mSegmentEdges)
