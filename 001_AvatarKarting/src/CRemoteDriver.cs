@@ -118,8 +118,7 @@ public class CRemoteDriver : CDriver, IMessageReceiver
                 break;
 
             case EMessageCode.CAR_POSITION:
-                CCarPositionMessage posMsg = msg as CCarPositionMessage;
-                this.OnCarPositionMsg(posMsg);
+                this.OnCarPositionMsg(msg as CCarPositionMessage);
                 break;
 
             case EMessageCode.PLAYER_LEAVING:
