@@ -139,9 +139,9 @@ public class CSharingSession : GameComponent, ISessionEventHandler, IMessageRece
         }
         else
         {
-            for (int board_type = 0; board_type <= 16;  ++board_type)
+            for (int board_id = 0; board_id <= 16;  ++board_id)
             {
-                CScoreBoard board = CRankings.Global().GetScoreBoard(board_type);
+                CScoreBoard board = CRankings.Global().GetScoreBoard(board_id);
                 if (board != null)
                 {
                     CScoreBoardMessage msg = new CScoreBoardMessage(board);
