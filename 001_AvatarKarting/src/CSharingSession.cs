@@ -139,7 +139,7 @@ public class CSharingSession : GameComponent, ISessionEventHandler, IMessageRece
         }
         else
         {
-            for (int board_id = 0; board_id <= 16;  ++board_id)
+            for (int board_id = 0; board_id <= (int)CRankings.EScoreBoardId.GLOBAL_ONLINE;  ++board_id)
             {
                 CScoreBoard board = CRankings.Global().GetScoreBoard(board_id);
                 if (board != null)
@@ -187,7 +187,7 @@ public class CSharingSession : GameComponent, ISessionEventHandler, IMessageRece
     {
         switch (msg.GetCode())
         {
-            case 11:
+            case CMessageEngine.EType.eType_ScoreBoard:
                 {
                     CScoreBoardMessage scoreboard_msg = msg as CScoreBoardMessage;
                     if (scoreboard_msg != null)
