@@ -77,7 +77,7 @@ public class CSinglePlayerRankingsWindow : CWindow
     private void ShowScores()
     {
         // Local boards start at index 17, global ones at 0.
-        int index = (mLocal ? 17 : 0) + mCurrentTrack;
+        int index = (mLocal ? (int)CRankings.EScoreBoardId.LOCAL_TRACK01 : (int)CRankings.EScoreBoardId.GLOBAL_TRACK01) + mCurrentTrack;
         CScoreBoard board = CRankings.Global().GetScoreBoard(index);
         if (board != null)
         {
