@@ -555,7 +555,7 @@ public class CRaceWindow: CWindow, IMessageReceiver
     {
         if (CSession.Global().IsHost())
         {
-            CSession.Global().SendMessageToAll(new CMessage(6, true, true, false));
+            CSession.Global().SendMessageToAll(new CMessage((int)EMessage.RESTART_RACE, true, true, false));
         }
     }
 
@@ -563,11 +563,11 @@ public class CRaceWindow: CWindow, IMessageReceiver
     {
         if (CSession.Global().IsHost())
         {
-            CSession.Global().SendMessageToAll(new CMessage(7, true, true, false));
+            CSession.Global().SendMessageToAll(new CMessage((int)EMessage.QUIT_RACE, true, true, false));
         }
         else
         {
-            CSession.Global().SendMessageToAll(new CMessage(8, true, true, true));
+            CSession.Global().SendMessageToAll(new CMessage((int)EMessage.PLAYER_LEFT_RACE, true, true, true));
         }
     }
 
@@ -580,8 +580,8 @@ public class CRaceWindow: CWindow, IMessageReceiver
         {
             // A client receiving the host's restart opens the restarting window, which in turn
             // calls RestartRace.
-            case 6:             OnRestartRace();            break;
-            case 7:
+            case (int)EMessage.RESTART_RACE: OnRestartRace();            break;
+            case (int)EMessage.QUIT_RACE:
                 CWindowManager.CloseWindow("PauseDialog");
                 CWindowManager.CloseWindow(GetRaceResultsWindowName());
                 CloseThis();
