@@ -1103,7 +1103,7 @@ public class CRace
 			if (finished2)
 			{
 				// Both finished
-				result = (int)(driver1.GetTotalRaceTime() - driver2.GetTotalRaceTime()).ToMilliseconds();
+				result = (driver1.GetTotalRaceTime() - driver2.GetTotalRaceTime()).ToMilliseconds();
 				if (result == 0)
 				{
 					// On an exact time tie the human driver is placed ahead; two bots with equal
