@@ -27,17 +27,17 @@ public class CPlayerProperties : IMessageReceiver
 
 	public void OnMessage(CMessage msg, CPlayer player)
 	{
-		switch ((int)msg.GetCode())
+		switch (msg.GetCode())
 		{
-			case (int)CMessage.TCode.CAR_SETUP:
+			case CMessage.TCode.CAR_SETUP:
 				// A message that is not a CCarSetupMessage becomes null and is ignored.
 				OnCarSetupMsg(msg as CCarSetupMessage);
 				break;
-			case (int)CMessage.TCode.LOBBY_EXIT_MSG:
+			case CMessage.TCode.LOBBY_EXIT_MSG:
 				// Leaving the race sends the player back to the lobby state.
 				mInLobby = true;
 				break;
-			case (int)CMessage.TCode.PLAYER_SCORE:
+			case CMessage.TCode.PLAYER_SCORE:
 				OnPlayerScoreMsg(msg as CPlayerScoreMessage);
 				break;
 		}

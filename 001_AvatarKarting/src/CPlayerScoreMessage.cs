@@ -10,10 +10,10 @@ public class CPlayerScoreMessage : CMessage
     /// <summary>
     /// Parameterless form is for receiving; Unpack fills mScore.
     /// </summary>
-    public CPlayerScoreMessage() : base((int)TCode.PLAYER_SCORE, true, true, true)
+    public CPlayerScoreMessage() : base(TCode.PLAYER_SCORE, true, true, true)
     {
     }
-    public CPlayerScoreMessage(int score) : base((int)TCode.PLAYER_SCORE, true, true, true)
+    public CPlayerScoreMessage(int score) : base(TCode.PLAYER_SCORE, true, true, true)
     {
         mScore = score;
     }
