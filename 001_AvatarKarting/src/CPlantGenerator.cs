@@ -47,7 +47,7 @@ public static class CPlantGenerator
                     else
                     {
                         // Single instance objects don't need to be batched
-                        CreateModel(CEngine.GetScene((int)EScene.TRACK), record, splineList.Get(i), terrain);
+                        CreateModel(CEngine.GetScene(EScene.TRACK), record, splineList.Get(i), terrain);
                     }
                 }
             }
@@ -57,7 +57,7 @@ public static class CPlantGenerator
         // models were placed.
         if (dbRecord.IsValid())
         {
-            CScene scene = CEngine.GetScene((int)EScene.TRACK);
+            CScene scene = CEngine.GetScene(EScene.TRACK);
             
             if (!String.IsNullOrEmpty(dbRecord.mModel))
             {

@@ -21,7 +21,7 @@ public class CPodiumCamera : CEntity
         : base(entityId)
     {
         // Create a fixed pos camera
-        mCamera = CEngine.GetScene((int)EScene.TRACK).CreateCamera(cameraId, CCamera.EMode.Fixed, record.mNearPlane, record.mFarPlane, record.mFov);
+        mCamera = CEngine.GetScene(EScene.TRACK).CreateCamera(cameraId, CCamera.EMode.Fixed, record.mNearPlane, record.mFarPlane, record.mFov);
         mRecord = record;
         mStartAngle = startAngle;
         mSunAngle = sunAngleXZ;
@@ -38,7 +38,7 @@ public class CPodiumCamera : CEntity
     {
         if (mCamera != null)
         {
-            CEngine.GetScene((int)EScene.TRACK).DestroyCamera(ref mCamera);
+            CEngine.GetScene(EScene.TRACK).DestroyCamera(ref mCamera);
         }
         mBloomShader = null;
     }
@@ -84,7 +84,7 @@ public class CPodiumCamera : CEntity
     private void  UpdateBloom()
     {
         // Bloom is driven only by the scene's first camera, so other cameras leave it alone.
-        if (mBloomShader != null && mCamera.GetId() == CEngine.GetScene((int)EScene.TRACK).GetFirstCameraId())
+        if (mBloomShader != null && mCamera.GetId() == CEngine.GetScene(EScene.TRACK).GetFirstCameraId())
         {
             TAngle differenceAngle = TAngle.GetShortestDistance(mCamera.GetRotation().mYaw, mSunAngle);
             float value = CMathUtils.Abs(differenceAngle.ToDegrees(false));
