@@ -27,8 +27,8 @@ public class CPodium
         mCamera = CCameraManager.GetPodiumCamera();
         CCameraManager.SetFirstCamera(ECameraId.PODIUM);
         CCameraManager.DisableSecondCamera();
-        float cameraHeight = 230.0f;
-        mCamera.Reset(mCenter + new TVector3(0.0f, 1.5f, 0.0f), 20, 6.0f, 0.4f, cameraHeight);
+        float startAngleDeg = 230.0f;
+        mCamera.Reset(mCenter + new TVector3(0.0f, 1.5f, 0.0f), 20, 6.0f, 0.4f, startAngleDeg);
 
         CModel model = scene.CreateModel("models\\stadium\\podium");
         if (model != null)
