@@ -68,13 +68,13 @@ public class CPodiumCamera : CEntity
             // Turn around while keeping at the same distance
             TAngle angle = new TAngle(CMathUtils.Clamp(80.0f * normalisedInterp, 0.0f, 80.0f), true);
             angle += mStartAngle;
-            TVector3 position = angle.GetDirectionXZ();
+            TVector3 direction = angle.GetDirectionXZ();
 
             // Offset the height
             TVector3 upOffset = new TVector3(0, mRecord.mHeight, 0);
 
             // Multiply by the distance, so override Y
-            mCamera.SetPosition((mCamera.GetTarget() - (position * mRecord.mDistance)) + upOffset);
+            mCamera.SetPosition((mCamera.GetTarget() - (direction * mRecord.mDistance)) + upOffset);
         }
     }
 
