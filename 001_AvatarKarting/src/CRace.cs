@@ -1284,16 +1284,16 @@ public class CRace
 	{
 		if (mState != EState.LOADING)
 		{
-			CHumanDriver driver = null;
+			CHumanDriver humanDriver = null;
 			for (int i = 0; i < mDrivers.Size(); i++)
 			{
-				CDriver driver2 = mDrivers[i];
-				if (driver2.IsHuman())
+				CDriver driver = mDrivers[i];
+				if (driver.IsHuman())
 				{
-					driver = driver2 as CHumanDriver;
-					if (driver != null)
+					humanDriver = driver as CHumanDriver;
+					if (humanDriver != null)
 					{
-						driver.ApplyUserPreferences();
+						humanDriver.ApplyUserPreferences();
 					}
 				}
 			}
