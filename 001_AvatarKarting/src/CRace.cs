@@ -282,16 +282,16 @@ public class CRace
 	//---------------------------------------------------------------------------------------------
 	protected virtual void InitCarsAndDrivers(CTrackGuide trackGuide, bool restart)
 	{
-		int section = 0;
+		int lane = 0;
 		int startRow = 0;
 		int botId = 0;
 		CDriver refDriver = null;
 		
 		for (int i = 0; i < mParams.mNumCars; i++)
 		{
-			// Lane offset alternates between -20% and +20% of the road width: section 0 gives -0.2
-			// * width, section 1 gives +0.2 * width.
-			float startLaneOffs = (section * 2 - 1) * mParams.mTrackData.mRoadWidth * 0.2f;
+			// Lane offset alternates between -20% and +20% of the road width: lane 0 gives -0.2
+			// * width, lane 1 gives +0.2 * width.
+			float startLaneOffs = (lane * 2 - 1) * mParams.mTrackData.mRoadWidth * 0.2f;
 
 			// Create human driver
 			if (IsDriverHuman(i))
@@ -353,7 +353,7 @@ public class CRace
 			}
 
 			// Switch between left and right row
-			section = (section + 1) % 2;
+			lane = (lane + 1) % 2;
 			startRow++;
 		}
 
