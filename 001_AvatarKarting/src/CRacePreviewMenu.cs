@@ -202,12 +202,11 @@ public class CRacePreviewMenu : CWindow
                 mSelectedTrackName = mAvailableTracks.Get(value);
 
                 CTrackDatabase.TRecord trackRecord = CDatabaseManager.GetTrackDB().GetRecord(mSelectedTrackName);
-                string hb = trackRecord.mPreviewImage;
                 
                 CWindow previewWindow = GetChild("TrackPreviewWindow");
                 if(previewWindow != null)
                 {
-                    previewWindow.SetBackground(hb);
+                    previewWindow.SetBackground(trackRecord.mPreviewImage);
                 }
                 
                 // Lock flags change only in trial mode; in the full version they stay false.
