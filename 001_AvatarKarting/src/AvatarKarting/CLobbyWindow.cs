@@ -486,7 +486,7 @@ namespace AvatarKarting
             int lowestLap = 0;
 
             // Returns 0 when the board or the player's entry is missing.
-            CScoreBoard board = CRankings.Global().GetScoreBoard( 33 );
+            CScoreBoard board = CRankings.Global().GetScoreBoard( (int)CRankings.EScoreBoardId.LOCAL_ONLINE );
             if ( board != null )
             {
                 int entryIndex = 0;
