@@ -483,7 +483,7 @@ namespace AvatarKarting
 
         private int GetLocalPlayerScore()
         {
-            int lowestLap = 0;
+            int score = 0;
 
             // Returns 0 when the board or the player's entry is missing.
             CScoreBoard board = CRankings.Global().GetScoreBoard( (int)CRankings.EScoreBoardId.LOCAL_ONLINE );
@@ -492,11 +492,11 @@ namespace AvatarKarting
                 int entryIndex = 0;
                 if ( board.FindEntry( CSession.Global().GetLocalPlayerName(), ref entryIndex ) )
                 {
-                    lowestLap = board.GetEntry( entryIndex ).mScore;
+                    score = board.GetEntry( entryIndex ).mScore;
                 }
             }
 
-            return lowestLap;
+            return score;
         }
 
         //---------------------
