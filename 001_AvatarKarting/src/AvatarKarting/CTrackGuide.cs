@@ -49,23 +49,23 @@ namespace AvatarKarting
             {
                 // TSection is a struct, so it is copied out, filled in and written back. Changing
                 // the array element in place through a copy would be lost.
-                CTrackGuide.TSection temp = mSections[i];
-                temp.mIndex = i;
-                temp.mMaxSpeed = mUnlimitedSpeed;
+                CTrackGuide.TSection section = mSections[i];
+                section.mIndex = i;
+                section.mMaxSpeed = mUnlimitedSpeed;
                 // The default is top gear. Only 90-degree and closed curves lower it.
-                temp.mRecommendedGear = numGears;
-                ComputeSection(spline, ref temp, category);
-                mSections[i] = temp;
+                section.mRecommendedGear = numGears;
+                ComputeSection(spline, ref section, category);
+                mSections[i] = section;
             }
             
             // Optimize for each section
             for (int i = 0; i < mSections.Length; ++i)
             {
                 int prevIndex =  (i == 0 ? mSections.Length - 1 : i - 1);
-                CTrackGuide.TSection temp = mSections[prevIndex];
-                if (OptimizeSection(spline, mSections[i], ref temp))
+                CTrackGuide.TSection prevSection = mSections[prevIndex];
+                if (OptimizeSection(spline, mSections[i], ref prevSection))
                 {
-                    mSections[prevIndex] = temp;
+                    mSections[prevIndex] = prevSection;
                 }
             }
         }
@@ -140,10 +140,10 @@ namespace AvatarKarting
                 // Degrees turned per unit of length. The limit is 45 divided by this rate. For
                 // example, 90 degrees over 180 units gives 0.5, so the limit is 90. A curve that
                 // does not turn keeps the unlimited speed.
-                float maxSpeed = CMathUtils.Abs(section.mAngleInc.ToDegrees(false) / spline.GetSectionLength(section.mIndex));
-                if (!CMathUtils.FloatEquals(maxSpeed, 0))
+                float turnRate = CMathUtils.Abs(section.mAngleInc.ToDegrees(false) / spline.GetSectionLength(section.mIndex));
+                if (!CMathUtils.FloatEquals(turnRate, 0))
                 {
-                    section.mMaxSpeed = CMathUtils.Clamp(45.0f / maxSpeed, 0, mUnlimitedSpeed);
+                    section.mMaxSpeed = CMathUtils.Clamp(45.0f / turnRate, 0, mUnlimitedSpeed);
                 }
             }
             else
