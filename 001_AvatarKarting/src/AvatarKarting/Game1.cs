@@ -211,11 +211,11 @@ namespace AvatarKarting
         private void InitWindows()
         {
             // Get preferred language (not fully implemnented yet)
-            string format = System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
+            string language = System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
             // The detected UI language is discarded, so baseGuiPath always resolves to
             // Content\gui\en\.
-            format = "en"; // force langauge to english
-            string baseGuiPath = "Content\\gui\\" + format + "\\";
+            language = "en"; // force langauge to english
+            string baseGuiPath = "Content\\gui\\" + language + "\\";
 
             // Register custom window creators
             CWindowManager.RegisterWindowCreatorCallback("BuyWindow", new CWindowCreator.CreationCallback(CBuyWindow.Create));
