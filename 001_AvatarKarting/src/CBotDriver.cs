@@ -61,8 +61,8 @@ public class CBotDriver : CDriver
         mGuide.Advance(new TTime(), mMinTargetDistance, GetCar().GetPosition().mY);
 
         CScene scene = CEngine.GetScene(CEngine.ESceneID.SCREEN);
-        mMinimapIcon = scene.CreateSprite("gui\\textures\\MinimapBot", (string)null);
-        ((CSceneNode)mMinimapIcon).SetRenderOrder(115);
+        mMinimapIcon = scene.CreateSprite("gui\\textures\\MinimapBot", null);
+        mMinimapIcon.SetRenderOrder(115);
     }
 
     //--------------------------------------------------------------
