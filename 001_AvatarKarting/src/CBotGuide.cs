@@ -73,9 +73,9 @@ public class CBotGuide
         mSplineDistance = startDistance;
 
         mLaneWidth = laneWidth;
-        mSourceLane = (float)startLane;
+        mSourceLane = startLane;
         mDestLane = startLane;
-        mInterpLane = (float)startLane;
+        mInterpLane = startLane;
         mChangingLane = false;
         mLaneChangeTime.Clear();
         mLaneChangeDuration = new TTime(800);
@@ -91,7 +91,7 @@ public class CBotGuide
     {
         if (mModel != null)
         {
-            CEngine.GetScene((int)EScene.GAME).DestroyModel(ref mModel);
+            CEngine.GetScene(EScene.GAME).DestroyModel(ref mModel);
         }
     }
 
@@ -209,7 +209,7 @@ public class CBotGuide
                 // A linear blend over the duration. With 800 ms, 400 ms gone and lanes 0 to 2, t
                 // is 0.5 and the offset is 1.0.
                 float t = mLaneChangeTime.ToFloatSeconds() / mLaneChangeDuration.ToFloatSeconds();
-                mInterpLane = CMathUtils.Lerp(mSourceLane, (float)mDestLane, t);
+                mInterpLane = CMathUtils.Lerp(mSourceLane, mDestLane, t);
             }
             else
             {
