@@ -151,8 +151,8 @@ public class CCar : CEntity
         mThrottle = 0.0f;
         mBrake = 0.0f;
         mSteering = 0.0f;
-        mMaxSteeringAngle = new TAngle((float)param.mData.mMaxSteeringAngle, true);
-        mMinSteeringAngle = new TAngle((float)param.mData.mMinSteeringAngle, true);
+        mMaxSteeringAngle = new TAngle(param.mData.mMaxSteeringAngle, true);
+        mMinSteeringAngle = new TAngle(param.mData.mMinSteeringAngle, true);
         // The record stores this threshold in km/h and it is converted to m/s here, so it can be
         // compared with mLinearVelocity.
         mSteeringAngleThreshold = CMathUtils.KMHToMetersPerSecond(param.mData.mSteeringAngleThresholdKMH);
