@@ -119,19 +119,19 @@ public class CCar : CEntity
         // setup physiscs
         if (param.mPhysics)
         {
-            CBody.TParams param2;
-            param2.mShape = CBody.EShape.CAR;
-            param2.mSize = new TVector3(param.mData.mWidth, param.mData.mHeight, param.mData.mLength);
-            param2.mPivotOffset = param.mData.mPivotOffset;
+            CBody.TParams bodyParams;
+            bodyParams.mShape = CBody.EShape.CAR;
+            bodyParams.mSize = new TVector3(param.mData.mWidth, param.mData.mHeight, param.mData.mLength);
+            bodyParams.mPivotOffset = param.mData.mPivotOffset;
             // Mass stays at 1 for every car, so engine and brake force values act directly as
             // accelerations.
-            param2.mMass = 1.0f;
-            param2.mLinearDrag = param.mData.mLinearDrag;
-            param2.mAngularDrag = param.mData.mAngularDrag;
-            param2.mRestitution = 0.0f;
-            param2.mFriction =  1.0f;
+            bodyParams.mMass = 1.0f;
+            bodyParams.mLinearDrag = param.mData.mLinearDrag;
+            bodyParams.mAngularDrag = param.mData.mAngularDrag;
+            bodyParams.mRestitution = 0.0f;
+            bodyParams.mFriction =  1.0f;
             
-            mBody = CPhysEngine.CreateBody(param2, pos, rot);
+            mBody = CPhysEngine.CreateBody(bodyParams, pos, rot);
             mBody.SetCollisionCallback(OnCollision);
             
             if (param.mCreateAnchor)
