@@ -891,14 +891,14 @@ public class CCar : CEntity
             
             // apply drag based on terrain type
             // With no terrain there is no blend map, and the ground counts as dirt.
-            Microsoft.Xna.Framework.Color colStrip4 = mParams.mTerrain != null ? mParams.mTerrain.GetBlendMapColorAtPoint(carPos) : new Microsoft.Xna.Framework.Color();
-            if ( colStrip4.R > colStrip4.G && colStrip4.R > colStrip4.B )
+            Microsoft.Xna.Framework.Color blendColor = mParams.mTerrain != null ? mParams.mTerrain.GetBlendMapColorAtPoint(carPos) : new Microsoft.Xna.Framework.Color();
+            if ( blendColor.R > blendColor.G && blendColor.R > blendColor.B )
             {
                 // gravel road
                 mBody.SetLinearDrag(mParams.mData.mLinearDragOnGravel);
                 mBody.SetAngularDrag(mParams.mData.mAngularDragOnGravel);
             }
-            else if ( colStrip4.G > colStrip4.R && colStrip4.G > colStrip4.B )
+            else if ( blendColor.G > blendColor.R && blendColor.G > blendColor.B )
             {
                 // grass
                 mBody.SetLinearDrag(mParams.mData.mLinearDragOnGrass);
