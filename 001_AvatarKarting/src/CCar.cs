@@ -761,11 +761,11 @@ public class CCar : CEntity
         {
             float wheelDiff = linearVelocity * elapsed.ToFloatSeconds();
             wheelDiff *= mReversing ? -1 : 1;
-            float rad = CMathUtils.TwoPi() * mParams.mData.mWheelRadius;
+            float circumference = CMathUtils.TwoPi() * mParams.mData.mWheelRadius;
             // The value is in wheel turns, not radians: distance divided by circumference, then
             // multiplied by 360 to get degrees.
-            float num = wheelDiff / rad; // no of rad traveled
-            TAngle rot = new TAngle(num * 360.0f, true);
+            float turns = wheelDiff / circumference; // no of circumferences traveled
+            TAngle rot = new TAngle(turns * 360.0f, true);
             TAngle steering = GetMaxSteeringAngle().GetScaled(-mSteering);
 
             if (mFrontLeftWheelMesh != null)
