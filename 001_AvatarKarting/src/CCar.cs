@@ -620,8 +620,7 @@ public class CCar : CEntity
         TAngle roll = TAngle.GetSlope(wheel2, wheel1);
         
         float height = GetFloorHeight(ref carPos) + mCarHeightAboveRoad;  
-        TVector3 carPos2 = new TVector3(carPos.mX, height, carPos.mZ);
-        mModel.SetPosition(carPos2);
+        mModel.SetPosition(new TVector3(carPos.mX, height, carPos.mZ));
         mModel.SetRotation(new TAngle3(carYaw, pitch, roll));
     }
     
