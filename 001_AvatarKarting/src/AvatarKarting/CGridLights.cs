@@ -98,14 +98,12 @@ namespace AvatarKarting
 
         private void ScrollIn(float alpha)
         {
-            TColor col = new TColor(1, 1, 1, alpha);
-            mSprite.SetColor(col);
+            mSprite.SetColor(new TColor(1, 1, 1, alpha));
         }
 
         private void ScrollOut(float alpha)
         {
-            TColor col = new TColor(1, 1, 1, 1 - alpha);
-            mSprite.SetColor(col);
+            mSprite.SetColor(new TColor(1, 1, 1, 1 - alpha));
         }
 
         private void SwitchOnRedLights(float alpha)
