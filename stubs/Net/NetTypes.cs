@@ -1,7 +1,6 @@
 // Stand-in for the small types of XNA 3.1's Microsoft.Xna.Framework.Net (MonoGame has no Net
 // namespace): session types and states, send options, the session's event arguments, and
-// INetworkSession with GotMessageEventArgs, the names Framework.Online.CSimpleOnlineComponent uses
-// for the session and for a received message.
+// GotMessageEventArgs, the name Framework.Online.CSimpleOnlineComponent uses for a received message.
 using System;
 
 namespace Microsoft.Xna.Framework.Net
@@ -57,13 +56,6 @@ namespace Microsoft.Xna.Framework.Net
     public class InviteAcceptedEventArgs : EventArgs
     {
         public bool IsCurrentSession { get; internal set; }
-    }
-
-    /// <summary>What CSimpleOnlineComponent reads of a session: its state and the start of the game.</summary>
-    public interface INetworkSession
-    {
-        event EventHandler<GameStartedEventArgs> GameStarted;
-        NetworkSessionState SessionState { get; }
     }
 
     /// <summary>A received packet as LocalNetworkGamer.ReceiveData() returns it.</summary>

@@ -19,7 +19,7 @@ using Microsoft.Xna.Framework.GamerServices;
 
 namespace Microsoft.Xna.Framework.Net
 {
-    public class NetworkSession : INetworkSession, IDisposable
+    public class NetworkSession : IDisposable
     {
         const int PORT_COUNT = 8;
 

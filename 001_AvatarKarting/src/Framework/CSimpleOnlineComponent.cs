@@ -13,7 +13,7 @@ namespace Framework
         /// </summary>
         public class CSimpleOnlineComponent
         {
-            private INetworkSession mNetSession;
+            private NetworkSession mNetSession;
             private LocalNetworkGamer mLocalGamer;
             private List<CMessage> mTaskList;
             private bool mQuitAsked;
@@ -42,7 +42,7 @@ namespace Framework
             /// Call once per frame. The session and gamer are re-captured on every call, so a null
             /// session does nothing and an ended session only sets the quit request.
             /// </summary>
-            public void HandleMessages(INetworkSession net, LocalNetworkGamer lgamer)
+            public void HandleMessages(NetworkSession net, LocalNetworkGamer lgamer)
             {
                 mNetSession = net;
                 mLocalGamer = lgamer;
