@@ -11,12 +11,12 @@ namespace AvatarKarting
     public class CCarSetupMessage : CMessage
     {
         public CCarSetupMessage()
-            : base( 1, true, true, true )
+            : base( (int)EMessage.CAR_SETUP, true, true, true )
         {
         }
 
         public CCarSetupMessage( string carName, TColor color, string flag, AvatarDescription avatar )
-            : base( 1, true, true, true ) 
+            : base( (int)EMessage.CAR_SETUP, true, true, true ) 
         { 
             mCarName = carName;
             mColor = color;

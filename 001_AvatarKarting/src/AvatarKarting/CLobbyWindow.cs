@@ -508,10 +508,10 @@ namespace AvatarKarting
             switch ( msg.GetCode() )
             {
                 // Code 0 is race setup and code 3 is the start signal sent by SendStartRaceMsg.
-                case 0:
+                case (int)EMessage.RACE_SETUP:
                     OnRaceSetupMsg( msg as CRaceSetupMessage );
                     break;
-                case 3:
+                case (int)EMessage.START_RACE:
                     OnStartRace();
                     break;
             }

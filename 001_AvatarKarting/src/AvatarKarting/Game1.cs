@@ -590,7 +590,7 @@ namespace AvatarKarting
             {
                 // Message type 3 is the start signal. The boolean flags are passed straight to
                 // CMessage.
-                CSession.Global().SendMessageToAll(new CMessage(3, true, true, false));
+                CSession.Global().SendMessageToAll(new CMessage((int)EMessage.START_RACE, true, true, false));
             }
         }
 
