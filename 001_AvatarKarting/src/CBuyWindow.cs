@@ -19,7 +19,7 @@ public class CBuyWindow : CWindow
 
     public CBuyWindow(string name, Rectangle rect, int renderOrder)
     :
-        base(name, rect, CEngine.GetScene(2), renderOrder, true)
+        base(name, rect, CEngine.GetScene(CScene.ID_COMPOSE), renderOrder, true)
     {
     }
 

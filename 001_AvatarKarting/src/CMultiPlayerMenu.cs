@@ -39,7 +39,7 @@ public class CMultiPlayerMenu : CWindow
 	}
 
 	public CMultiPlayerMenu(string name, Rectangle rect, int renderOrder) :
-		base(name, rect, CEngine.GetScene(2), renderOrder, true)
+		base(name, rect, CEngine.GetScene(CScene.ID_COMPOSE), renderOrder, true)
 	{
 	}
 

@@ -17,7 +17,7 @@ public class CMultiPlayerRankingsWindow : CWindow
     private static bool   mLocal = false;
 
     public CMultiPlayerRankingsWindow(String name, Rectangle rect, int renderOrder)
-        : base(name, rect, CEngine.GetScene(2), renderOrder, true)
+        : base(name, rect, CEngine.GetScene(CScene.ID_COMPOSE), renderOrder, true)
     {       
     }
 

@@ -34,7 +34,7 @@ public class COptionsMenu : CWindow
 	}
 
 	public COptionsMenu(string name, Rectangle rect, int renderOrder) :
-		base(name, rect, Framework.Gfx.CEngine.GetScene(2), renderOrder, true)
+		base(name, rect, Framework.Gfx.CEngine.GetScene(Framework.Gfx.CScene.ID_COMPOSE), renderOrder, true)
 	{
 	}
 

@@ -14,7 +14,7 @@ public class CPlayer2StartWindow : CWindow
     private TTime mTime;
 
     public CPlayer2StartWindow(string name, Rectangle rect, int renderOrder)
-        : base(name, rect, Framework.Gfx.CEngine.GetScene(2), renderOrder, true)
+        : base(name, rect, Framework.Gfx.CEngine.GetScene(Framework.Gfx.CScene.ID_COMPOSE), renderOrder, true)
     {
     }
 

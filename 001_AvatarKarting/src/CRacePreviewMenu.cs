@@ -23,7 +23,7 @@ public class CRacePreviewMenu : CWindow
     /// <summary>
     /// Constructor.
     /// </summary>
-    public CRacePreviewMenu(string name, Rectangle rect, int renderOrder) : base(name, rect, CEngine.GetScene(2), renderOrder, true)
+    public CRacePreviewMenu(string name, Rectangle rect, int renderOrder) : base(name, rect, CEngine.GetScene(CScene.ID_COMPOSE), renderOrder, true)
     {
         mSelectedTrackName = null;
         mSelectedTrackIndex = 0;

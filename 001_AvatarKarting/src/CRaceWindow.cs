@@ -100,7 +100,7 @@ public class CRaceWindow: CWindow, IMessageReceiver
     /// Constructor.
     /// </summary>
     public CRaceWindow(string name, Xn.Rectangle rect, int renderOrder)
-        : base(name, rect, CGfxEngine.GetScene(2), renderOrder, true)
+        : base(name, rect, CGfxEngine.GetScene(Framework.Gfx.CScene.ID_COMPOSE), renderOrder, true)
     {
         mRace = null;
         mPaused = false;

@@ -14,7 +14,7 @@ public class CRestartingRaceWindow : CWindow
     private TTime mTime;
 
     public CRestartingRaceWindow(string name, Rectangle rect, int renderOrder)
-        : base(name, rect, Framework.Gfx.CEngine.GetScene(2), renderOrder, true) 
+        : base(name, rect, Framework.Gfx.CEngine.GetScene(Framework.Gfx.CScene.ID_COMPOSE), renderOrder, true) 
     {
     }
 

@@ -10,7 +10,7 @@ using CEngine = Framework.Gfx.CEngine;
 public class CSinglePlayerMenu : CWindow
 {
 	public CSinglePlayerMenu(string name, Rectangle rect, int renderOrder)
-		: base(name, rect, CEngine.GetScene(2), renderOrder, true)
+		: base(name, rect, CEngine.GetScene(CScene.ID_COMPOSE), renderOrder, true)
 	{
 	}
 

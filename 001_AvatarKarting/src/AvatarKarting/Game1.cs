@@ -443,7 +443,7 @@ namespace AvatarKarting
 
         // Constructor
         public COnlineChampionshipWindow(string name, int renderOrder)
-            : base(name, new Rectangle(), Framework.Gfx.CEngine.GetScene(2), renderOrder, true)
+            : base(name, new Rectangle(), Framework.Gfx.CEngine.GetScene(Framework.Gfx.CScene.ID_COMPOSE), renderOrder, true)
         {
             mChamp = null;
             mFinished = false;
